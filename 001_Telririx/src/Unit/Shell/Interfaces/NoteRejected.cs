@@ -1,0 +1,7 @@
+namespace Telririx.Unit.Shell.Interfaces
+{
+  /// <summary>
+  /// Carries no details about the rejected note.
+  /// </summary>
+  public delegate void NoteRejectedHandler(object sender);
+}

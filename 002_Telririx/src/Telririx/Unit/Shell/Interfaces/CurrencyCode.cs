@@ -1,0 +1,7 @@
+namespace Telririx.Unit.Shell.Interfaces
+{
+  public class CurrencyCode
+  {
+    public static string GBP = "GBP";
+  }
+}
