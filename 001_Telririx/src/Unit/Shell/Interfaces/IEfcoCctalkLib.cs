@@ -1,5 +1,5 @@
 using System.Runtime.InteropServices;
-using EfcoCctalkLibTypes;
+using static Telririx.Unit.Shell.Interfaces.EfcoCctalkLibTypes;
 
 namespace Telririx.Unit.Shell.Interfaces
 {

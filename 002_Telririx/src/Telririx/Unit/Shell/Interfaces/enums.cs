@@ -1,6 +1,5 @@
 using System;
 
-using Telririx.Unit.Common;
 
 namespace Telririx.Unit.Shell.Interfaces
 {

@@ -1,0 +1,9 @@
+namespace Telririx.Unit.Shell.Interfaces
+{
+    /// <summary>
+    /// Argument of InputChangedHandler.
+    /// </summary>
+    public class InputChangedEventArgs
+    {
+    }
+}

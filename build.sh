@@ -1,0 +1,23 @@
+#!/bin/bash
+# Builds the shell, its stand-ins and the tests, then runs the tests under Mono.
+# Ends with a line "N passed, N failed"; exits non-zero when the build or a test fails.
+set -eo pipefail
+cd "$(dirname "$0")"
+
+dotnet build tests/Telririx.Tests/Telririx.Tests.csproj -nologo -v q -clp:ErrorsOnly
+
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+log=$(mktemp)
+status=0
+xvfb-run -a mono "$runner" tests/Telririx.Tests/bin/Debug/net48/Telririx.Tests.dll -noappdomain 2>&1 | tee "$log" || status=$?
+
+summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+" "$log" | tail -1)
+rm -f "$log"
+total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<< "$summary")
+errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "$summary")
+failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<< "$summary")
+skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<< "$summary")
+if [ -z "$summary" ]; then echo "0 passed, 1 failed"; exit 1; fi
+echo "$((total - failed - skipped - errors)) passed, $((failed + errors)) failed"
+[ "$status" -eq 0 ] && [ "$((failed + errors))" -eq 0 ]
