@@ -1,3 +1,4 @@
+using System;
 using Microsoft.Win32;
 
 namespace Telririx.Unit.Shell
@@ -84,6 +85,39 @@ namespace Telririx.Unit.Shell
         {
             AppRegistryKey.DeleteValue(key, false);
             AppRegistryKey.Flush();
+        }
+
+        /// <summary>
+        /// Sets the current user's policy that disables the Task Manager, or clears it when
+        /// disable is false. Windows only: elsewhere it does nothing and returns false.
+        /// </summary>
+        public static bool DisableTaskManager(bool disable)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return false;
+
+            using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Policies\System"))
+            {
+                key.SetValue("DisableTaskMgr", disable ? 1 : 0, RegistryValueKind.DWord);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Sets the program that Windows starts as the current user's shell at logon, e.g.
+        /// "Explorer.exe" for the desktop. Windows only: elsewhere it does nothing and returns
+        /// false.
+        /// </summary>
+        public static bool SetWinlogon(string shell)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return false;
+
+            using (RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Winlogon"))
+            {
+                key.SetValue("Shell", shell, RegistryValueKind.String);
+            }
+            return true;
         }
 
     }

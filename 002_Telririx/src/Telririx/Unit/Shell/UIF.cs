@@ -839,36 +839,7 @@ namespace Telririx.Unit.Shell
         /// <returns></returns>
         public static Object GetObjectFromXmlNode(XmlNode root, string columnId, System.Type type)
         {
-            // The column name is treated as an XPath relative to root. A missing node, a failed
-            // parse or an unsupported type all give null, so callers test the result with "is".
-            XmlNode node = root.SelectSingleNode(columnId);
-            if (node == null) return null;
-
-            if (type == typeof(Int32))
-            {
-                int r = 0;
-                if (Int32.TryParse(node.InnerText, out r)) return r;
-                return null;
-            }
-            else if (type == typeof(Int64))
-            {
-                Int64 r = 0;
-                if (Int64.TryParse(node.InnerText, out r)) return r;
-                return null;
-            }
-            else if (type == typeof(String))
-            {
-                // Empty text counts as absent, so an empty RemoteAddr sets ExternalIP to null.
-                if (node.InnerText != string.Empty) return node.InnerText;
-                return null;
-            }
-            else if (type == typeof(DateTime))
-            {
-                DateTime r = new DateTime();
-                if (DateTime.TryParse(node.InnerText, out r)) return r;
-                return null;
-            }
-            else return null;
+            return Telririx.Unit.Library.Xml.GetObjectFromXmlNode(root, columnId, type);
         }
 
         /// <summary>
