@@ -6,6 +6,14 @@ cd "$(dirname "$0")"
 
 dotnet build tests/Telririx.Tests/Telririx.Tests.csproj -nologo -v q -clp:ErrorsOnly
 
+# The native stand-ins (stubs/<Name>/<Name>.c) go next to the shell and the tests as lib<Name>.so.
+for source in stubs/*/*.c; do
+    name=$(basename "$source" .c)
+    for output in bin/Debug/net48 tests/Telririx.Tests/bin/Debug/net48; do
+        gcc -shared -fPIC -O2 -o "$output/lib$name.so" "$source" -lpthread
+    done
+done
+
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 log=$(mktemp)

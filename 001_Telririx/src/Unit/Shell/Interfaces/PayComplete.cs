@@ -28,6 +28,16 @@ namespace Telririx.Unit.Shell.Interfaces
         PAY_NOT_EXACT = -10,
         PAY_GHOST = -11,
         INITIALISING = -12,
-        MISSING = -13
+        MISSING = -13,
+        /// <summary>
+        /// A payout is under way and has no outcome yet. The four names are one code: the Paylink
+        /// coin dispenser waits while PAY_OK, the Paylink note recycler while PAY_IDLE, the GWH
+        /// coin dispenser while PAY_PAYING and the GWH note recycler while PAY_NONE, each for the
+        /// same board state, so the one status a board reports serves all four.
+        /// </summary>
+        PAY_OK = 2,
+        PAY_PAYING = PAY_OK,
+        PAY_IDLE = PAY_OK,
+        PAY_NONE = PAY_OK
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Telririx.Unit.Shell.Interfaces;
 using System.Runtime.InteropServices;
-using Telririx.Unit.Shell.Interfaces.EfcoApiTypes;
+using static Telririx.Unit.Shell.Interfaces.EfcoApiTypes;
 
 namespace Telririx.Unit.Devices
 {

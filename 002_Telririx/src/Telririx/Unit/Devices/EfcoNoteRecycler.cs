@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Telririx.Unit.Shell.Interfaces;
 using System.Runtime.InteropServices;
 
-using Telririx.Unit.Shell.Interfaces.EfcoCctalkLibTypes;
+using static Telririx.Unit.Shell.Interfaces.EfcoCctalkLibTypes;
 
 namespace Telririx.Unit.Devices
 {

@@ -275,7 +275,7 @@ namespace Telririx.Unit.Devices
                                         coinChannels[i].path = path;
                                         // Routes other than Cashbox divert, but divertMask only
                                         // collects channels whose path changed on this pass.
-                                        if (path != (int)Telririx.Unit.Shell.Interfaces.Path.Cashbox)
+                                        if (path != 1) // 1 is the cashbox path
                                             divertMask |= (1 << i);
                                     }
                                 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using InvokeLibQxt;
 using Telririx.Unit.Shell.Interfaces;
-using PInvoker.Marshal;
 namespace Telririx.Unit.Devices
 {
     public class PaylinkNoteRecycler : Device, IAcceptor, IDispenser

@@ -235,7 +235,7 @@ namespace Telririx.Unit.Shell
 
         /// <summary>
         /// Writes two Int32 values, count then value, 8 bytes in all. It overwrites the file and
-        /// forces it to disk with FlushFileBuffers before closing.
+        /// forces it to disk before closing.
         /// </summary>
         public void Save()
         {
@@ -247,8 +247,7 @@ namespace Telririx.Unit.Shell
             bw.Write((Int32)numItems);
             bw.Write((Int32)valItems);
 
-            fs.Flush();
-            FlushFileBuffers(fs.Handle);
+            fs.Flush(true);
 
             bw.Close();
             fs.Close();

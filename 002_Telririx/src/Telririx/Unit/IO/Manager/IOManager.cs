@@ -32,12 +32,12 @@ namespace Telririx.Unit.IO.Manager
         /// Cleared by Stop to ask the I/O thread to leave its pump loop; the thread checks it once
         /// per pass, so it can take up to one pump pass plus one wait to be seen.
         /// </summary>
-        bool run;
+        volatile bool run;
         /// <summary>
         /// Stop spins until this is false, and IOThread sets it false as its last step, even after
         /// an exception.
         /// </summary>
-        bool running;
+        volatile bool running;
 
         // A signal used to wait between device pump call-outs.
         ManualResetEvent waitSignal;
@@ -126,7 +126,7 @@ namespace Telririx.Unit.IO.Manager
             if (ioThread == null)
             {
                 run = true;
-                running = false;
+                running = true;
 
                 // The signal is manual-reset, so a Set left over from an earlier Stop would stay
                 // signalled and turn every WaitOne into a busy loop; resetting it first restores

@@ -15,7 +15,8 @@ namespace Telririx.Unit.Shell.Interfaces
         Idle, Ready, Restart, Restarting, Busy, Fatal, Accepting, Escrowed, Stacking, Returning, Stacked, Returned, 
         Dispense, DispensePending, Dispensing, Dump, Dumping,
         PlatenUp,
-        PaperOut, PleaseTake, Jammed, NotRegistered, Registering
+        PaperOut, PleaseTake, Jammed, NotRegistered, Registering,
+        Active, Enabling, Disabling, Registered
     };
     #endregion
 

@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Telririx.Tests
+{
+    /// <summary>
+    /// Drives the device stand-ins as a person does: lines appended to devices.in, what the
+    /// devices did read from devices.out, in one folder for the whole test run.
+    /// </summary>
+    public static class StandIn
+    {
+        public static readonly string Folder = CreateFolder();
+
+        private static string CreateFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "telririx-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Environment.SetEnvironmentVariable("TELRIRIX_DEVICES", folder);
+            return folder;
+        }
+
+        public static void Feed(string line)
+        {
+            File.AppendAllText(Path.Combine(Folder, "devices.in"), line + "\n");
+        }
+
+        public static string Log()
+        {
+            string file = Path.Combine(Folder, "devices.out");
+            return File.Exists(file) ? File.ReadAllText(file) : string.Empty;
+        }
+
+        public static void WaitFor(Func<bool> condition, int milliseconds = 15000)
+        {
+            int end = Environment.TickCount + milliseconds;
+            while (!condition())
+            {
+                if (Environment.TickCount > end)
+                    throw new TimeoutException("Condition not met in time");
+                Thread.Sleep(50);
+            }
+        }
+    }
+}
