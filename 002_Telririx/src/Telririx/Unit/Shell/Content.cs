@@ -252,7 +252,7 @@ namespace Telririx.Unit.Shell
 							contentItem.CommandArguments = commandArguments;
 							// Built from RootName, so it must come after RootName has been
 							// resolved.
-							contentItem.AdvertURL = Path.Combine(contentItem.RootName, @"Attract\attract.avi");
+							contentItem.AdvertURL = Path.Combine(contentItem.RootName, "Attract", "attract.avi");
 
                             // Default comp values
                             contentItem.InitComp("80", "4000,2500");

@@ -461,7 +461,7 @@ namespace Telririx.Unit.Shell
                     this.firstIdInThisFile = this.sequence;
                     this.rowsInThisFile = 0;
 
-                    fname = this.logFolder + "\\" + firstIdInThisFile.ToString() + fileSuffix;
+                    fname = Path.Combine(this.logFolder, firstIdInThisFile.ToString() + fileSuffix);
 
                     CoreEventLogFileInfo efi = new CoreEventLogFileInfo(fname);
                     efi.firstId = this.firstIdInThisFile;
@@ -473,7 +473,7 @@ namespace Telririx.Unit.Shell
                 }
                 else
                 {
-                    fname = this.logFolder + "\\" + firstIdInThisFile.ToString() + fileSuffix;
+                    fname = Path.Combine(this.logFolder, firstIdInThisFile.ToString() + fileSuffix);
                     // If the current file was removed from disk, the row goes into a fresh file
                     // named after this id rather than recreating the missing one.
                     if (File.Exists(fname))
@@ -490,7 +490,7 @@ namespace Telririx.Unit.Shell
                         this.firstIdInThisFile = this.sequence;
                         this.rowsInThisFile = 0;
 
-                        fname = this.logFolder + "\\" + firstIdInThisFile.ToString() + fileSuffix;
+                        fname = Path.Combine(this.logFolder, firstIdInThisFile.ToString() + fileSuffix);
 
                         CoreEventLogFileInfo efi = new CoreEventLogFileInfo(fname);
                         efi.firstId = this.firstIdInThisFile;

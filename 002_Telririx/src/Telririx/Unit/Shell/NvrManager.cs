@@ -58,7 +58,7 @@ namespace Telririx.Unit.Shell
 
                 // get the filenumber
                 string fileNumString = fileName.Substring(dir.Length);
-                if (fileNumString.StartsWith(@"\"))
+                if (fileNumString.StartsWith(Path.DirectorySeparatorChar.ToString()))
                 {
                     fileNumString = fileNumString.Substring(1);
                 }
@@ -117,7 +117,7 @@ namespace Telririx.Unit.Shell
 		{
 			// The counter is advanced before the name is built, so after Load finds 12 the next
 			// save writes 0000000013.nvr. Load must run first, or numbering starts again from 1.
-			string fileName = String.Format(@"{0}\{1}\{2:0000000000}.nvr", NvrRoot, subFolder, ++latestFileNumber);
+			string fileName = Path.Combine(NvrRoot, subFolder, String.Format("{0:0000000000}.nvr", ++latestFileNumber));
 			saveNvrDelegate(fileName);
 		}
     }

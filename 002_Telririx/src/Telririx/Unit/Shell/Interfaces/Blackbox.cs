@@ -6,7 +6,7 @@ namespace Telririx.Unit.Shell.Interfaces
     {
       Long = 0x00,
       Short = 0x01,
-      Odd = 0x02
+      SinceReboot = 0x02
     }
 
     public enum MeterCounter : byte

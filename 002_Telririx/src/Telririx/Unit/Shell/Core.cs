@@ -1,0 +1,709 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using Telririx.Models;
+using Telririx.Unit.IO.Manager;
+using Telririx.Unit.Library;
+using Telririx.Unit.Shell.Interfaces;
+
+namespace Telririx.Unit.Shell
+{
+    /// <summary>
+    /// The hub of the shell and its IShell: it loads the unit's identity and settings, builds the
+    /// services and the cabinet at boot, and switches the main window between the mode screens
+    /// as the doors and keys require.
+    /// </summary>
+    public class Core : IShell
+    {
+        /// <summary>
+        /// Modes after which a return to play waits out the anti-shudder countdown first.
+        /// </summary>
+        private static readonly ModeSetting[] DoorModes =
+        {
+            ModeSetting.CASHDOOROPEN, ModeSetting.SERVICEDOOROPEN, ModeSetting.SERVICE,
+            ModeSetting.MANAGER, ModeSetting.COLLECTOR, ModeSetting.ERROR
+        };
+
+        private readonly string exePath;
+        private FormPrimary mainForm;
+        private UCBootMode bootMode;
+        private UCLogin login;
+        private Control screen;
+        private Action<ModeSetting> endScreen;
+        private bool booting;
+        private bool bootErrors;
+        private System.Drawing.Size shellResolution;
+        private readonly Dictionary<string, int[]> plays = new Dictionary<string, int[]>();
+
+        public static Core Instance { get; private set; }
+
+        public IShell Shell { get { return this; } }
+
+        public Version ShellVersion { get; private set; }
+        public Computer Computer { get; private set; }
+        public string UnitId { get; private set; }
+        public string SoftwareEdition { get; private set; }
+        public string SoftwareVersion { get; private set; }
+        public Edition Edition { get; private set; }
+        public IPaths Paths { get; private set; }
+        public Settings Settings { get; private set; }
+        public Logger Logger { get; private set; }
+        public CoreEventLog CoreEventLog { get; private set; }
+        public Registry Registry { get; private set; }
+        public Blackbox Blackbox { get; private set; }
+        public ItemStoreManager ItemStoreManager { get; private set; }
+        public IouManager IouManager { get; private set; }
+        public IWallet Wallet { get; private set; }
+        public Jobs Jobs { get; private set; }
+        public Content Content { get; private set; }
+        public MenuManager MenuManager { get; private set; }
+        public IIO IO { get; private set; }
+        public CabinetHost Cabinet { get; private set; }
+        public IDataport Dataport { get; private set; }
+
+        public int AntiShudderTimeInSeconds { get; private set; }
+        public ModeSetting CurrentMode { get; private set; }
+        public bool Exiting { get; set; }
+
+        public event CoreEventHandler CoreEventRaised;
+
+        ISettings IShell.Settings { get { return Settings; } }
+        ICabinet IShell.Cabinet { get { return Cabinet == null ? null : Cabinet.Instance; } }
+        IBlackbox IShell.Blackbox { get { return Blackbox; } }
+        IMenuManager IShell.MenuManager { get { return MenuManager; } }
+        IItemStoreManager IShell.ItemStoreManager { get { return ItemStoreManager; } }
+        public IMediaPlayer MediaPlayer { get { return null; } }
+        public IServiceManager ServiceManager { get { return null; } }
+        public IGptManufacturerApi GptManufacturerApi { get { return null; } }
+
+        public Screen PrimaryScreen { get { return Screen.PrimaryScreen; } }
+
+        /// <summary>
+        /// The first screen that is not the primary one, or null.
+        /// </summary>
+        public Screen SecondaryScreen { get { return Screen.AllScreens.FirstOrDefault(s => !s.Primary); } }
+
+        /// <summary>
+        /// exePath is the shell's program; its folder holds the shipped files and becomes the
+        /// current folder.
+        /// </summary>
+        public Core(string exePath)
+        {
+            Instance = this;
+            this.exePath = exePath;
+        }
+
+        public FormPrimary MainForm { get { return mainForm; } }
+
+        /// <summary>
+        /// Reads the unit's identity, its folders and its settings, as the setup kiosk does, and
+        /// opens the log, the event log and the registry.
+        /// </summary>
+        public void Load()
+        {
+            ShellVersion = Assembly.GetExecutingAssembly().GetName().Version;
+            shellResolution = PrimaryScreen.Bounds.Size;
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(exePath));
+
+            bool isDevelopmentUnit = false;
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.Load("Telririx.Unit.Shell.exe.config");
+                foreach (XmlNode appSetting in doc.SelectNodes("/configuration/appSettings/add[@key='Staging']"))
+                {
+                    isDevelopmentUnit = appSetting.Attributes["value"] != null && appSetting.Attributes["value"].InnerText == "DEV";
+                }
+            }
+            catch (Exception) { }
+
+            Computer = new Computer();
+            UnitId = Computer.GetDiskId().Trim();
+            if (string.IsNullOrEmpty(UnitId))
+                UnitId = "0";
+
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.XmlResolver = null;
+                doc.Load("config.xml");
+                SoftwareEdition = doc.SelectSingleNode("shell/softwareEdition").InnerText;
+                SoftwareVersion = SoftwareEdition.Substring(0, SoftwareEdition.IndexOf('.'));
+            }
+            catch
+            {
+                SoftwareEdition = "Unknown";
+                SoftwareVersion = "Shell";
+            }
+            Edition = new Edition(SoftwareEdition);
+
+            Paths paths = new Paths();
+            paths.Init(exePath, isDevelopmentUnit ? "DEV" : UnitId, SoftwareVersion);
+            Paths = paths;
+            Directory.CreateDirectory(Paths.ShellVarsRoot);
+
+            Settings = LoadSettings(Path.Combine(Paths.ShellVarsRoot, "settings.xml"));
+            AntiShudderTimeInSeconds = Settings.Get("AntiShudderTimeInSeconds", 3);
+
+            string logFolder = Path.Combine(Paths.ShellVarsRoot, "logs");
+            Directory.CreateDirectory(logFolder);
+            Logger = new Logger();
+            Logger.Open(logFolder, "shell.log");
+            string eventFolder = Path.Combine(Paths.ShellVarsRoot, "events");
+            Directory.CreateDirectory(eventFolder);
+            CoreEventLog = new CoreEventLog(eventFolder);
+
+            Registry = new Registry();
+            Registry.Init();
+
+            mainForm = new FormPrimary();
+            mainForm.Shown += new EventHandler(mainForm_Shown);
+            mainForm.FormClosed += new FormClosedEventHandler(mainForm_FormClosed);
+        }
+
+        /// <summary>
+        /// The shipped settings.xml with the cabinets of cabinets.xml, and over them the values
+        /// saved on this unit, except the ReadOnly section; saved back at once.
+        /// </summary>
+        public static Settings LoadSettings(string fileName)
+        {
+            Settings settings = new Settings(fileName);
+            settings.LoadFrom("settings.xml");
+            settings.MergeCabinetsFrom("cabinets.xml");
+
+            if (File.Exists(fileName))
+            {
+                Settings saved = new Settings(fileName);
+                saved.Load();
+                foreach (UnitSettingModel setting in settings.Items)
+                {
+                    if (setting.Section != "ReadOnly")
+                    {
+                        object value = saved.Get(setting.Name);
+                        if (value != null && !value.Equals(setting.Value))
+                            settings.Set(setting.Name, value);
+                    }
+                }
+            }
+
+            settings.Save();
+            return settings;
+        }
+
+        private void mainForm_Shown(object sender, EventArgs e)
+        {
+            bootMode = new UCBootMode(this);
+            Show(bootMode, ModeSetting.BOOT, bootMode.End);
+            bootMode.ModeEnded += new ModeEndedHandler(ScreenEnded);
+            bootMode.Start();
+
+            booting = true;
+            Thread boot = new Thread(Boot);
+            boot.IsBackground = true;
+            boot.Start();
+        }
+
+        /// <summary>
+        /// Builds the services and the cabinet with the boot screen showing; any error raised
+        /// meanwhile makes the boot screen wait for OK.
+        /// </summary>
+        private void Boot()
+        {
+            try
+            {
+                CreateBootInfo(string.Format("Unit {0}, software {1}, shell {2}", UnitId, SoftwareEdition, ShellVersion));
+
+                string blackboxFolder = Path.Combine(Paths.VarsRoot, "blackbox");
+                Directory.CreateDirectory(blackboxFolder);
+                Blackbox = new Blackbox();
+                Blackbox.Init(blackboxFolder);
+                CreateBootInfo("Meters loaded");
+
+                ItemStoreManager = new ItemStoreManager();
+                Wallet = new Wallet(Path.Combine(Paths.ShellVarsRoot, "wallet.nvr"));
+                Wallet.WalletChanged += new WalletChangedHandler(Wallet_WalletChanged);
+                IouManager = new IouManager(this);
+                Jobs = new Jobs();
+                Jobs.Open();
+                Jobs.Start();
+
+                Content = new Content(Directory.GetCurrentDirectory());
+                Content.Init();
+                MenuManager = new MenuManager(Paths.ShellVarsRoot);
+                MenuManager.Init();
+                CreateBootInfo("Content and menu loaded");
+
+                IOManager io = new IOManager();
+                io.Initialize(Paths.VarsRoot);
+                IO = io;
+                Cabinet = new CabinetHost();
+                Cabinet.Initialize(Settings.Get("Cabinet", "Efco"), null);
+                if (Cabinet.Instance == null)
+                {
+                    CreateBootError(string.Format("Unknown cabinet {0}", Settings.Get("Cabinet", string.Empty)));
+                }
+                Dataport = IO.Devices.OfType<IDataport>().FirstOrDefault();
+                foreach (IItemStore itemStore in ItemStoreManager.ItemStores)
+                {
+                    itemStore.ItemStoreChanged += new EventHandler(ItemStore_ItemStoreChanged);
+                }
+                foreach (IDevice device in IO.Devices)
+                {
+                    device.Enable();
+                }
+                IO.InputsChanged += new InputsChangedHandler(IO_InputsChanged);
+                IO.Start();
+
+                // The doors and keys are known once the boards are up.
+                int end = Environment.TickCount + 10000;
+                while (Environment.TickCount < end && !IO.Devices.Where(d => d is IInterfacer).All(d => d.IsFunctional()))
+                {
+                    Thread.Sleep(100);
+                }
+                Thread.Sleep(500);
+                CreateBootInfo(string.Format("Cabinet {0} started", Settings.Get("Cabinet", string.Empty)));
+            }
+            catch (Exception ex)
+            {
+                CreateCoreException("Boot", ex);
+            }
+
+            booting = false;
+            if (bootErrors)
+            {
+                bootMode.WaitForOk();
+            }
+            else
+            {
+                if (Blackbox != null)
+                {
+                    Blackbox.SetWarmBoots(0);
+                    Blackbox.Save();
+                }
+                bootMode.End(ModeSetting.MATCHINPUTS);
+            }
+        }
+
+        /// <summary>
+        /// OK on the boot screen's errors: carry on to the mode the inputs require.
+        /// </summary>
+        public void OkPressed()
+        {
+            bootMode.End(ModeSetting.MATCHINPUTS);
+        }
+
+        #region Modes
+
+        /// <summary>
+        /// The mode the cabinet's doors and key require: an open service door, then an open cash
+        /// door, then the manager's key, else play.
+        /// </summary>
+        public ModeSetting ModeRequired()
+        {
+            ICabinet cabinet = Cabinet == null ? null : Cabinet.Instance;
+            if (cabinet == null || IO == null)
+                return ModeSetting.LIVE;
+
+            uint inputs = IO.GetInputs();
+            if (!cabinet.ServiceDoorClosed(inputs))
+                return ModeSetting.SERVICEDOOROPEN;
+            if (!cabinet.CashDoorClosed(inputs))
+                return ModeSetting.CASHDOOROPEN;
+            if (cabinet.ManagersKeyClosed(inputs))
+                return ModeSetting.MANAGER;
+            return ModeSetting.LIVE;
+        }
+
+        /// <summary>
+        /// Ends the screen on show with mode as its next mode; the new screen follows once the old
+        /// one has ended. May be called from any thread.
+        /// </summary>
+        public void ChangeMode(ModeSetting mode)
+        {
+            if (mainForm.InvokeRequired)
+            {
+                mainForm.BeginInvoke(new Action<ModeSetting>(ChangeMode), mode);
+                return;
+            }
+
+            if (endScreen != null)
+            {
+                endScreen(mode);
+            }
+            else
+            {
+                Next(mode);
+            }
+        }
+
+        public void RevertMode()
+        {
+            ChangeMode(ModeSetting.MATCHINPUTS);
+        }
+
+        /// <summary>
+        /// The screen on show has ended; only its first ModeEnded counts.
+        /// </summary>
+        private void ScreenEnded(object sender, ModeSetting mode)
+        {
+            if (mainForm.InvokeRequired)
+            {
+                mainForm.BeginInvoke(new ModeEndedHandler(ScreenEnded), sender, mode);
+                return;
+            }
+            if (sender != screen)
+                return;
+
+            Next(mode);
+        }
+
+        private void Next(ModeSetting mode)
+        {
+            ModeSetting previous = CurrentMode;
+            screen = null;
+            endScreen = null;
+
+            if (mode == ModeSetting.MATCHINPUTS)
+            {
+                mode = ModeRequired();
+                if (mode == ModeSetting.LIVE && DoorModes.Contains(previous))
+                    mode = ModeSetting.ANTISHUDDER;
+            }
+
+            switch (mode)
+            {
+                case ModeSetting.CASHDOOROPEN:
+                    UCCashDoorOpen cashDoorOpen = new UCCashDoorOpen(this);
+                    cashDoorOpen.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                    Show(cashDoorOpen, mode, cashDoorOpen.End);
+                    cashDoorOpen.Start();
+                    break;
+
+                case ModeSetting.SERVICEDOOROPEN:
+                    // One login serves every visit, so its count of wrong PINs is kept.
+                    if (login == null)
+                    {
+                        login = new UCLogin(this);
+                        login.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                    }
+                    Show(login, mode, login.End);
+                    login.Start(ModeSetting.SERVICE);
+                    break;
+
+                case ModeSetting.ANTISHUDDER:
+                    UCAntiShudderMode antiShudder = new UCAntiShudderMode(this);
+                    antiShudder.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                    Show(antiShudder, mode, antiShudder.End);
+                    antiShudder.Start();
+                    break;
+
+                case ModeSetting.HANDPAY:
+                    UCHandpayMode handpay = new UCHandpayMode(this);
+                    handpay.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                    Show(handpay, mode, handpay.End);
+                    handpay.Start();
+                    break;
+
+                case ModeSetting.EXIT:
+                    Application.Exit();
+                    break;
+
+                default:
+                    // Until an input change: play, and the modes that have no screen here.
+                    mainForm.ShowMessage(mode.ToString());
+                    CurrentMode = mode;
+                    break;
+            }
+
+            CreateCoreEvent(new CoreEvent { Category = CoreCategory.STATE, Source = CoreSource.CORE, Message = "MODE|" + CurrentMode });
+        }
+
+        private void Show(Control control, ModeSetting mode, Action<ModeSetting> end)
+        {
+            screen = control;
+            endScreen = end;
+            CurrentMode = mode;
+            mainForm.ShowScreen(control);
+        }
+
+        /// <summary>
+        /// Where no screen watches the inputs, a change that asks for another mode leaves the
+        /// current one.
+        /// </summary>
+        private void IO_InputsChanged(object sender, InputsChangedEventArgs args)
+        {
+            ModeSetting mode = CurrentMode;
+            if (screen == null && mode != ModeSetting.BOOT && ModeRequired() != mode)
+            {
+                ChangeMode(ModeSetting.MATCHINPUTS);
+            }
+        }
+
+        public void Show()
+        {
+            mainForm.BeginInvoke(new Action(mainForm.Show));
+        }
+
+        public void Hide()
+        {
+            mainForm.BeginInvoke(new Action(mainForm.Hide));
+        }
+
+        #endregion
+
+        #region Events
+
+        public string GetCoreEventConfiguration()
+        {
+            return SoftwareEdition;
+        }
+
+        /// <summary>
+        /// Logs the event and raises it; an error or exception during boot makes the boot screen
+        /// wait for OK.
+        /// </summary>
+        public void CreateCoreEvent(CoreEvent coreEvent)
+        {
+            if (booting && (coreEvent.Category == CoreCategory.ERROR || coreEvent.Category == CoreCategory.EXCEPTION))
+                bootErrors = true;
+
+            if (CoreEventLog != null)
+                CoreEventLog.Add(coreEvent);
+
+            if (CoreEventRaised != null)
+                CoreEventRaised(this, coreEvent);
+        }
+
+        private void CreateCoreEvent(CoreCategory category, CoreSource source, string message)
+        {
+            CreateCoreEvent(new CoreEvent { Category = category, Source = source, Message = message });
+        }
+
+        public void CreateCoreException(string where, Exception ex)
+        {
+            CreateCoreEvent(CoreCategory.EXCEPTION, CoreSource.CORE, where + ": " + ex.Message);
+        }
+
+        public void CreateContentException(string where, Exception ex)
+        {
+            CreateCoreEvent(CoreCategory.EXCEPTION, CoreSource.CONTENT, where + ": " + ex.Message);
+        }
+
+        public void CreateContentError(string message)
+        {
+            CreateCoreEvent(CoreCategory.ERROR, CoreSource.CONTENT, message);
+        }
+
+        public void CreateApmInfo(string message)
+        {
+            CreateCoreEvent(CoreCategory.APM, CoreSource.APM, message);
+        }
+
+        public void CreateBootInfo(string message)
+        {
+            CreateCoreEvent(CoreCategory.INFO, CoreSource.BOOT, message);
+        }
+
+        public void CreateBootError(string message)
+        {
+            CreateCoreEvent(CoreCategory.ERROR, CoreSource.BOOT, message);
+        }
+
+        #endregion
+
+        #region Money and play
+
+        private void ItemStore_ItemStoreChanged(object sender, EventArgs e)
+        {
+            ((IItemStore)sender).Save();
+        }
+
+        /// <summary>
+        /// Logs the credit and bank used and added by the game in play, as the event log's
+        /// summary counts them.
+        /// </summary>
+        private void Wallet_WalletChanged(object sender, int creditUsed, int creditAdded, int bankUsed, int bankAdded)
+        {
+            string appId = plays.Keys.FirstOrDefault() ?? string.Empty;
+            string[] names = { "CUSE", "CADD", "BUSE", "BADD" };
+            int[] amounts = { creditUsed, creditAdded, bankUsed, bankAdded };
+            for (int i = 0; i < names.Length; i++)
+            {
+                if (amounts[i] != 0)
+                    CreateCoreEvent(CoreCategory.CASHFLOW, CoreSource.WALLET, string.Format("{0},{1},{2}", names[i], amounts[i], appId));
+            }
+        }
+
+        /// <summary>
+        /// Settings the games read, as a query-string fragment.
+        /// </summary>
+        public string GetAppSettings(int clientNo)
+        {
+            return string.Format("unitId={0}&siteName={1}&payoutType={2}", Uri.EscapeDataString(UnitId),
+                Uri.EscapeDataString(Settings.Get("SiteName", string.Empty)), Uri.EscapeDataString(Settings.Get("PayoutType", "Cash")));
+        }
+
+        public bool Launch(string appId)
+        {
+            return Content.Launch(appId);
+        }
+
+        public void NewPlay(string sessionId, int pId, int spend)
+        {
+            lock (plays)
+            {
+                plays[sessionId ?? string.Empty] = new[] { pId, 0, 0 };
+            }
+            Blackbox.PlaysAdd(1);
+            Spend(sessionId, pId, spend);
+        }
+
+        public void Spend(string sessionId, int pId, int amount)
+        {
+            lock (plays)
+            {
+                int[] play;
+                if (plays.TryGetValue(sessionId ?? string.Empty, out play))
+                    play[1] += amount;
+            }
+            Blackbox.SpentAdd(amount);
+            Blackbox.Save();
+        }
+
+        public void Award(string sessionId, int pId, int amount)
+        {
+            lock (plays)
+            {
+                int[] play;
+                if (plays.TryGetValue(sessionId ?? string.Empty, out play))
+                    play[2] += amount;
+            }
+            Blackbox.WonAdd(amount);
+            Blackbox.Save();
+        }
+
+        /// <summary>
+        /// The win at the end of a play has already been awarded to the wallet; it is metered here
+        /// with the rest of the play.
+        /// </summary>
+        public void EndPlay(string sessionId, int pId, int award)
+        {
+            Award(sessionId, pId, award);
+            int[] play;
+            lock (plays)
+            {
+                if (!plays.TryGetValue(sessionId ?? string.Empty, out play))
+                    play = new[] { pId, 0, award };
+                plays.Remove(sessionId ?? string.Empty);
+            }
+            CreateCoreEvent(CoreCategory.PLAY, CoreSource.LIVE, string.Format("ENDPLAY,{0}|{1}|{2}|{3}", pId, sessionId, play[1], play[2]));
+        }
+
+        public bool Inactive(string appId)
+        {
+            return false;
+        }
+
+        public void Active(string appId)
+        {
+        }
+
+        public bool IsShowMode()
+        {
+            return CurrentMode == ModeSetting.DEMO;
+        }
+
+        #endregion
+
+        #region Cabinet services
+
+        public GptSsuConfiguration GetGptSsuConfiguration()
+        {
+            string varsRoot = Path.Combine(Paths.VarsRoot, "gpt");
+            return new GptSsuConfiguration
+            {
+                Enabled = Settings.Get("CashlessDevice", "Disabled") == "GPT-SSU",
+                VarsRoot = varsRoot,
+                StaticDirectory = Path.Combine(varsRoot, "static"),
+                DynamicDirectory = Path.Combine(varsRoot, "dynamic"),
+                TempDirectory = Path.Combine(varsRoot, "temp"),
+                AssetToken = Settings.Get("GptAssetToken", string.Empty),
+                OperatorToken = Settings.Get("GptOperatorToken", string.Empty),
+                MachineTypeToken = Settings.Get("GptMachineTypeToken", string.Empty)
+            };
+        }
+
+        public ITicketDispenser CreateTicketDispenser()
+        {
+            return null;
+        }
+
+        #endregion
+
+        #region Display
+
+        public void StartSecondary()
+        {
+        }
+
+        public void StopSecondary()
+        {
+        }
+
+        public void SetDisplayResolution(int width, int height)
+        {
+            Windows.SetDisplayResolution(PrimaryScreen.DeviceName, width, height, 0);
+        }
+
+        /// <summary>
+        /// Back to the resolution the shell started with.
+        /// </summary>
+        public void ResetDisplayResolution()
+        {
+            Windows.SetDisplayResolution(PrimaryScreen.DeviceName, shellResolution.Width, shellResolution.Height, 0);
+        }
+
+        /// <summary>
+        /// The display driver's acceleration level is a Windows driver setting that the shell
+        /// leaves as it is.
+        /// </summary>
+        public void SetVideoAccelerationLevel(int level)
+        {
+        }
+
+        #endregion
+
+        private void mainForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            Exit();
+        }
+
+        /// <summary>
+        /// Stops the hardware and saves what is held in memory.
+        /// </summary>
+        public void Exit()
+        {
+            if (Exiting)
+                return;
+            Exiting = true;
+
+            if (IO != null)
+                IO.Stop();
+            if (Jobs != null)
+                Jobs.Stop();
+            if (ItemStoreManager != null)
+                foreach (IItemStore itemStore in ItemStoreManager.ItemStores)
+                    itemStore.Save();
+            if (Blackbox != null)
+                Blackbox.Save();
+            if (Logger != null)
+                Logger.Close();
+        }
+    }
+}

@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Telririx.Unit.Shell;
+using Telririx.Unit.Shell.Interfaces;
+using Xunit;
+
+namespace Telririx.Tests
+{
+    [Collection("Shell")]
+    public class CoreTests : IDisposable
+    {
+        public void Dispose()
+        {
+            // Every test leaves the cabinet closed.
+            StandIn.Feed("door service close");
+            StandIn.Feed("door cash close");
+            StandIn.Feed("key manager off");
+        }
+
+        private static void Login(ShellRun shell, string pin)
+        {
+            shell.OnUi(() =>
+            {
+                shell.Core.MainForm.ModeScreen.Controls.Find("inputTextBox", true).First().Text = pin;
+                ((Button)shell.Core.MainForm.ModeScreen.Controls.Find("loginButton", true).First()).PerformClick();
+            });
+        }
+
+        [Fact]
+        public void ABootErrorWaitsForOkWhichGoesOnOrExitWhichEnds()
+        {
+            string bin = ShellRun.NewInstall();
+            File.WriteAllText(Path.Combine(bin, "content_C.xml"), "<shell><content><items><item id=");
+
+            using (ShellRun shell = new ShellRun(bin))
+            {
+                StandIn.WaitFor(() => shell.OnUi(() => shell.Find<Button>("buttonNext").Visible));
+                Assert.Equal(ModeSetting.BOOT, shell.Core.CurrentMode);
+                Assert.Equal("Errors Found", shell.Find<Label>("messageLabel").Text);
+                Assert.Contains(shell.OnUi(() => shell.Find<ListView>("listViewEvents").Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text).ToList()), m => m.StartsWith("ContentInit"));
+
+                shell.OnUi(() => shell.Find<Button>("buttonNext").PerformClick());
+                shell.WaitForMode(ModeSetting.LIVE);
+            }
+
+            using (ShellRun shell = new ShellRun(bin))
+            {
+                StandIn.WaitFor(() => shell.OnUi(() => shell.Find<Button>("buttonExit").Visible));
+                shell.OnUi(() => shell.Find<Button>("buttonExit").PerformClick());
+                StandIn.WaitFor(() => shell.Ended);
+            }
+        }
+
+        [Fact]
+        public void AfterBootTheCashDoorShowsAndClosingItReturnsThroughTheCountdown()
+        {
+            StandIn.Feed("door cash open");
+            using (ShellRun shell = new ShellRun(ShellRun.NewInstall()))
+            {
+                shell.WaitForMode(ModeSetting.CASHDOOROPEN);
+                Assert.IsType<UCCashDoorOpen>(shell.Core.MainForm.ModeScreen);
+
+                StandIn.Feed("door cash close");
+                shell.WaitForMode(ModeSetting.ANTISHUDDER);
+                shell.WaitForMode(ModeSetting.LIVE);
+            }
+        }
+
+        [Fact]
+        public void TheServiceDoorAsksForTheOperatorPinAndThreeWrongPinsEndInError()
+        {
+            using (ShellRun shell = new ShellRun(ShellRun.NewInstall()))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                StandIn.Feed("door service open");
+                shell.WaitForMode(ModeSetting.SERVICEDOOROPEN);
+
+                Login(shell, "0000");
+                Assert.Equal("Incorrect password - Please try again", shell.Find<Label>("messageLabel").Text);
+                shell.OnUi(() => shell.Find<Button>("cancelButton").PerformClick());
+                Assert.Equal(ModeSetting.SERVICEDOOROPEN, shell.Core.CurrentMode);
+                Login(shell, "1234");
+                shell.WaitForMode(ModeSetting.SERVICE);
+
+                StandIn.Feed("door service close");
+                shell.WaitForMode(ModeSetting.LIVE);
+                StandIn.Feed("door service open");
+                shell.WaitForMode(ModeSetting.SERVICEDOOROPEN);
+                Login(shell, "1");
+                Login(shell, "2");
+                Assert.Equal(ModeSetting.SERVICEDOOROPEN, shell.Core.CurrentMode);
+                Login(shell, "3");
+                shell.WaitForMode(ModeSetting.ERROR);
+            }
+        }
+
+        [Fact]
+        public void TheRequiredModeFollowsTheServiceDoorThenTheCashDoorThenTheKey()
+        {
+            using (ShellRun shell = new ShellRun(ShellRun.NewInstall()))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                StandIn.Feed("key manager on");
+                StandIn.WaitFor(() => shell.Core.ModeRequired() == ModeSetting.MANAGER);
+                StandIn.Feed("door cash open");
+                StandIn.WaitFor(() => shell.Core.ModeRequired() == ModeSetting.CASHDOOROPEN);
+                StandIn.Feed("door service open");
+                StandIn.WaitFor(() => shell.Core.ModeRequired() == ModeSetting.SERVICEDOOROPEN);
+                StandIn.Feed("door service close");
+                StandIn.Feed("door cash close");
+                StandIn.Feed("key manager off");
+                StandIn.WaitFor(() => shell.Core.ModeRequired() == ModeSetting.LIVE);
+            }
+        }
+
+        [Fact]
+        public void MetersStoreCountsEventIdsAndTheWalletSurviveARestart()
+        {
+            string bin = ShellRun.NewInstall();
+            long nextEventId;
+            using (ShellRun shell = new ShellRun(bin))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                shell.Core.Wallet.AddCredit(500);
+                shell.Core.Blackbox.CashInAdd(100);
+                shell.Core.Blackbox.Save();
+                shell.Core.ItemStoreManager.ItemStores[0].NumItems = 7;
+                nextEventId = shell.Core.CoreEventLog.NextEventId;
+            }
+
+            using (ShellRun shell = new ShellRun(bin))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                Assert.Equal(500, shell.Core.Wallet.GetWalletState().Credit);
+                Assert.Equal(100, shell.Core.Blackbox.GetCashIn(Telririx.Unit.Shell.Interfaces.Blackbox.Term.Long));
+                Assert.Equal(7, shell.Core.ItemStoreManager.ItemStores[0].NumItems);
+                Assert.True(shell.Core.CoreEventLog.NextEventId > nextEventId);
+            }
+        }
+
+        [Fact]
+        public void SavedSettingsOverTheShippedOnesExceptReadOnly()
+        {
+            string bin = ShellRun.NewInstall();
+            string saved = Path.Combine(bin, "saved.xml");
+            File.WriteAllText(saved,
+                "<Settings><Setting Name=\"OperatorPin\"><Value>9999</Value></Setting>" +
+                "<Setting Name=\"Category\"><Value>X</Value></Setting>" +
+                "<Setting Name=\"Gone\"><Value>1</Value></Setting></Settings>");
+            string current = Directory.GetCurrentDirectory();
+            try
+            {
+                Directory.SetCurrentDirectory(bin);
+                Settings settings = Core.LoadSettings(saved);
+
+                Assert.Equal("9999", settings.Get("OperatorPin", null));
+                Assert.Equal("C", settings.Get("Category", null));
+                Assert.Null(settings.Get("Gone"));
+                Assert.Equal("Cashless", settings.GetItems("Cashless").Select(s => s.Section).Distinct().Single());
+                Assert.Contains("Efco", settings.GetUnitSettingModel("Cabinet").Options.Select(o => (string)o.Value));
+                Assert.Equal("9999", Core.LoadSettings(saved).Get("OperatorPin", null));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
+        }
+    }
+}

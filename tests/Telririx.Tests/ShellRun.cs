@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Telririx.Unit.Shell;
+using Telririx.Unit.Shell.Interfaces;
+
+namespace Telririx.Tests
+{
+    /// <summary>
+    /// Runs the shell as Program.Main does, on a UI thread of its own, from an install folder
+    /// made for the test: the shipped files in "bin", the unit's data beside it.
+    /// </summary>
+    public sealed class ShellRun : IDisposable
+    {
+        private readonly Thread ui;
+        private readonly ManualResetEvent shown = new ManualResetEvent(false);
+
+        public Core Core { get; private set; }
+
+        /// <summary>
+        /// A new install folder's bin folder, holding the shipped files.
+        /// </summary>
+        public static string NewInstall()
+        {
+            string bin = Path.Combine(StandIn.Folder, "install-" + Guid.NewGuid().ToString("N"), "bin");
+            Directory.CreateDirectory(bin);
+            string shipped = Path.GetDirectoryName(typeof(ShellRun).Assembly.Location);
+            foreach (string file in Directory.GetFiles(shipped, "*.xml").Concat(Directory.GetFiles(shipped, "*.png")))
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+            File.Copy(Path.Combine(shipped, "Telririx.Unit.Shell.exe.config"), Path.Combine(bin, "Telririx.Unit.Shell.exe.config"));
+            return bin;
+        }
+
+        public ShellRun(string bin)
+        {
+            ui = new Thread(() =>
+            {
+                Core = new Core(Path.Combine(bin, "Telririx.Unit.Shell.exe"));
+                Core.Load();
+                Core.MainForm.Shown += (s, e) => shown.Set();
+                Application.Run(Core.MainForm);
+                Core.Exit();
+            });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            if (!shown.WaitOne(30000))
+                throw new TimeoutException("The shell did not start");
+        }
+
+        public bool Ended
+        {
+            get { return !ui.IsAlive; }
+        }
+
+        public void WaitForMode(ModeSetting mode)
+        {
+            StandIn.WaitFor(() => Core.CurrentMode == mode, 20000);
+        }
+
+        /// <summary>
+        /// Runs on the shell's UI thread.
+        /// </summary>
+        public T OnUi<T>(Func<T> function)
+        {
+            return (T)Core.MainForm.Invoke(function);
+        }
+
+        public void OnUi(Action action)
+        {
+            Core.MainForm.Invoke(action);
+        }
+
+        /// <summary>
+        /// The named control of the screen on show.
+        /// </summary>
+        public T Find<T>(string name) where T : Control
+        {
+            return OnUi(() => (T)Core.MainForm.ModeScreen.Controls.Find(name, true).First());
+        }
+
+        public void Dispose()
+        {
+            if (ui.IsAlive)
+            {
+                try
+                {
+                    OnUi(() => Core.MainForm.Close());
+                }
+                catch (InvalidOperationException)
+                {
+                    // It has just closed.
+                }
+                ui.Join(30000);
+            }
+        }
+    }
+}
