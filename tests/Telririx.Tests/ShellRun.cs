@@ -30,6 +30,12 @@ namespace Telririx.Tests
             foreach (string file in Directory.GetFiles(shipped, "*.xml").Concat(Directory.GetFiles(shipped, "*.png")))
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             File.Copy(Path.Combine(shipped, "Telririx.Unit.Shell.exe.config"), Path.Combine(bin, "Telririx.Unit.Shell.exe.config"));
+            foreach (string file in Directory.GetFiles(Path.Combine(shipped, "res"), "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(bin, file.Substring(shipped.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
             return bin;
         }
 

@@ -65,6 +65,7 @@ namespace Telririx.Unit.Shell
         public IIO IO { get; private set; }
         public CabinetHost Cabinet { get; private set; }
         public IDataport Dataport { get; private set; }
+        public IMediaPlayer MediaPlayer { get; private set; }
 
         public int AntiShudderTimeInSeconds { get; private set; }
         public ModeSetting CurrentMode { get; private set; }
@@ -77,7 +78,6 @@ namespace Telririx.Unit.Shell
         IBlackbox IShell.Blackbox { get { return Blackbox; } }
         IMenuManager IShell.MenuManager { get { return MenuManager; } }
         IItemStoreManager IShell.ItemStoreManager { get { return ItemStoreManager; } }
-        public IMediaPlayer MediaPlayer { get { return null; } }
         public IServiceManager ServiceManager { get { return null; } }
         public IGptManufacturerApi GptManufacturerApi { get { return null; } }
 
@@ -225,6 +225,7 @@ namespace Telririx.Unit.Shell
                 Blackbox.Init(blackboxFolder);
                 CreateBootInfo("Meters loaded");
 
+                MediaPlayer = new MediaPlayer();
                 ItemStoreManager = new ItemStoreManager();
                 Wallet = new Wallet(Path.Combine(Paths.ShellVarsRoot, "wallet.nvr"));
                 Wallet.WalletChanged += new WalletChangedHandler(Wallet_WalletChanged);
@@ -401,6 +402,13 @@ namespace Telririx.Unit.Shell
                     antiShudder.ModeEnded += new ModeEndedHandler(ScreenEnded);
                     Show(antiShudder, mode, antiShudder.End);
                     antiShudder.Start();
+                    break;
+
+                case ModeSetting.MANAGER:
+                    UCManagerMode manager = new UCManagerMode(this);
+                    manager.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                    Show(manager, mode, manager.End);
+                    manager.Start();
                     break;
 
                 case ModeSetting.HANDPAY:

@@ -15,6 +15,16 @@ namespace Telririx.Unit.Shell
         private bool loop = false;
         private int volume;
 
+        /// <summary>
+        /// Creates the player and gives it the volume saved in the registry.
+        /// </summary>
+        public MediaPlayer()
+        {
+            wmPlayer = new WindowsMediaPlayer();
+            wmPlayer.PlayStateChange += new _WMPOCXEvents_PlayStateChangeEventHandler(wmPlayer_PlayStateChange);
+            volume = Core.Instance.Registry.GetAppSetting("Volume", 50);
+            wmPlayer.settings.volume = volume;
+        }
 
 
         #region Event Handlers
@@ -53,7 +63,8 @@ namespace Telririx.Unit.Shell
             if (volume < 0 || volume > 100)
                 return;
 
-            this.volume = volume;   // Set locally - not assured initialise has been called.
+            this.volume = volume;
+            wmPlayer.settings.volume = volume;
 
             Core.Instance.Registry.SetAppSetting("Volume", this.volume);
         }
@@ -61,7 +72,7 @@ namespace Telririx.Unit.Shell
         public void PlayTestAudio(bool loop)
         {
             this.loop = loop;
-            wmPlayer.URL = Path.Combine(Environment.CurrentDirectory, @"res\wav\test tune.wav");
+            wmPlayer.URL = Path.Combine(Environment.CurrentDirectory, "res", "wav", "test tune.wav");
             wmPlayer.controls.play();
 
             return;

@@ -136,6 +136,7 @@ namespace Telririx.Unit.Shell
             if (InvokeRequired) { this.Invoke(new InputsChangedHandler(IO_InputsChanged), new object[] { sender, args }); return; }
 
             ModeSetting requiredMode = _core.ModeRequired();
+            if (requiredMode != ModeSetting.MANAGER) End(ModeSetting.MATCHINPUTS);
         }
 
         private void buttonExit_Click(object sender, EventArgs e)
