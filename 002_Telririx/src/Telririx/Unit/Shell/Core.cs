@@ -42,6 +42,18 @@ namespace Telririx.Unit.Shell
 
         public static Core Instance { get; private set; }
 
+        /// <summary>
+        /// The application code of the shell's smartcard licences, which a card formatted for the
+        /// shell carries in its header (SmartcardManager.Format).
+        /// </summary>
+        public const string ApplicationID = "HW";
+
+        /// <summary>
+        /// The company of the unit's registration, which a smartcard licence exclusive to a company
+        /// must match; null while the unit holds no registration, as the shell does not keep one yet.
+        /// </summary>
+        public static int? CompanyID { get { return null; } }
+
         public IShell Shell { get { return this; } }
 
         public Version ShellVersion { get; private set; }

@@ -243,8 +243,7 @@ namespace Telririx.Unit.Shell
 
         public string Reason()
         {
-            // The prefix is added whatever the active method is.
-            return "Smartcard: " + _Reason;
+            return (activeMethod == Method.Smartcard ? "Smartcard: " : "") + _Reason;
         }
 
         #endregion
