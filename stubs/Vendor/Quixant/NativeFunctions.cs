@@ -2,7 +2,18 @@
 // QXI-200 IO board. It keeps the board's state in memory: the platform id, the driver inventory,
 // the input and output dwords, the intrusion sensors and the interrupt handlers that Qxi200
 // registers. Only the calls Qxi200 makes are here; each returns 0 for success.
+//
+// The board's inputs and intrusion sensors follow the shared feed (see Stubs.DeviceFeed), read on
+// every call; a change raises the interrupt handlers registered for it, as the board does:
+//   door cash|service open|close           intrusion sensors 2 and 3 (active while the door is open)
+//   key manager on|off                     input 10
+//   button test|calibrate press|release    inputs 11 and 12
+//   switch <n> on|off                      any input 0-31
+// An input that is on (a closed contact) reads 0 in the input dword. Outputs that change are
+// written to devices.out, each line starting "quixant:".
+using System;
 using PInvoker.Marshal;
+using Stubs;
 
 namespace InvokeLibQxt
 {
@@ -48,6 +59,16 @@ namespace InvokeLibQxt
             new qxt_std_interrupts_interruptHandler_Delegate[8];
 
         private static qxt_din_interrupts_interruptHandler_Delegate dinHandler;
+
+        private const string Device = "quixant";
+
+        /// <summary>
+        /// The intrusion sensors that the cash and service doors are wired to.
+        /// </summary>
+        private const int CashDoorSensor = 2;
+        private const int ServiceDoorSensor = 3;
+
+        private static readonly DeviceFeed feed = new DeviceFeed();
 
         /// <summary>
         /// Reads a byte of the board; address 36 is the platform id, any other reads 0.
@@ -120,6 +141,7 @@ namespace InvokeLibQxt
         {
             lock (board)
             {
+                Poll();
                 return port == 0 ? inputs : 0;
             }
         }
@@ -131,8 +153,17 @@ namespace InvokeLibQxt
         {
             lock (board)
             {
+                Poll();
                 if (port == 0)
                 {
+                    for (int n = 0; n < 32; n++)
+                    {
+                        int bit = 1 << n;
+                        if ((outputs & bit) != (value & bit))
+                        {
+                            DeviceFeed.Log(Device, "output {0} {1}", n, (value & bit) != 0 ? "on" : "off");
+                        }
+                    }
                     outputs = value;
                 }
                 return 0;
@@ -146,8 +177,92 @@ namespace InvokeLibQxt
         {
             lock (board)
             {
+                Poll();
                 state.Bytes[0] = (byte)(intrusions & mask);
                 return 0;
+            }
+        }
+
+        /// <summary>
+        /// Takes the feed's new lines, then raises the digital input handler when the input dword
+        /// changed and the standard interrupt handlers when the intrusion sensors did.
+        /// </summary>
+        private static void Poll()
+        {
+            int inputsBefore = inputs;
+            byte intrusionsBefore = intrusions;
+
+            feed.Poll(Handle);
+
+            if (inputs != inputsBefore && dinHandler != null)
+            {
+                dinHandler(new intHandler { value = inputs ^ inputsBefore, actual1 = inputs });
+            }
+            if (intrusions != intrusionsBefore)
+            {
+                for (int source = 0; source < stdHandlers.Length; source++)
+                {
+                    // A handler registered for several sources is raised once.
+                    qxt_std_interrupts_interruptHandler_Delegate handler = stdHandlers[source];
+                    if (handler != null && Array.IndexOf(stdHandlers, handler) == source)
+                    {
+                        handler(new intHandler { value = intrusions ^ intrusionsBefore, actual1 = inputs });
+                    }
+                }
+            }
+        }
+
+        private static void Handle(string[] words)
+        {
+            if (words.Length == 3 && words[0] == "door" && (words[2] == "open" || words[2] == "close"))
+            {
+                int sensor = words[1] == "cash" ? CashDoorSensor : words[1] == "service" ? ServiceDoorSensor : -1;
+                if (sensor >= 0)
+                {
+                    SetIntrusion(sensor, words[2] == "open");
+                }
+            }
+            else if (words.Length == 3 && words[0] == "key" && words[1] == "manager")
+            {
+                SetInput(10, words[2] == "on");
+            }
+            else if (words.Length == 3 && words[0] == "button")
+            {
+                SetInput(words[1] == "test" ? 11 : words[1] == "calibrate" ? 12 : -1, words[2] == "press");
+            }
+            else if (words.Length == 3 && words[0] == "switch")
+            {
+                int n;
+                if (int.TryParse(words[1], out n))
+                {
+                    SetInput(n, words[2] == "on");
+                }
+            }
+        }
+
+        private static void SetInput(int n, bool on)
+        {
+            if (n < 0 || n >= 32)
+            {
+                return;
+            }
+            int bit = 1 << n;
+            int value = on ? inputs & ~bit : inputs | bit;
+            if (value != inputs)
+            {
+                inputs = value;
+                DeviceFeed.Log(Device, "input {0} {1}", n, on ? "on" : "off");
+            }
+        }
+
+        private static void SetIntrusion(int sensor, bool active)
+        {
+            byte bit = (byte)(1 << sensor);
+            byte value = active ? (byte)(intrusions | bit) : (byte)(intrusions & ~bit);
+            if (value != intrusions)
+            {
+                intrusions = value;
+                DeviceFeed.Log(Device, "intrusion {0} {1}", sensor, active ? "on" : "off");
             }
         }
     }

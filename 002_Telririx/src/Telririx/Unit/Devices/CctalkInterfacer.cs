@@ -89,7 +89,7 @@ namespace Telririx.Unit.Devices
 
         public override void Enable()
         {
-
+            enabled = true;
         }
        
         /// <summary>
@@ -163,8 +163,7 @@ namespace Telririx.Unit.Devices
                         nextTick = Environment.TickCount;
                         break;
                     case Telririx.Unit.Shell.Interfaces.DeviceStatus.Initialized:
-                        // Nothing in this class sets enabled, and Enable is empty, so from here
-                        // the device stays Initialized.
+                        // The bus stays Initialized until Enable has been called.
                         if (enabled)
                         {
                             UpdateStatus(Telririx.Unit.Shell.Interfaces.DeviceStatus.Idle, String.Empty);

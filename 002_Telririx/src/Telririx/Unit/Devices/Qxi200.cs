@@ -94,7 +94,7 @@ namespace Telririx.Unit.Devices
         {
             DeviceStatus status = Status;
 
-            return status == DeviceStatus.Enabling || status == DeviceStatus.Disabling ||
+            return status == DeviceStatus.Idle || status == DeviceStatus.Enabling || status == DeviceStatus.Disabling ||
                 status == DeviceStatus.Busy;
         }
 
