@@ -39,12 +39,17 @@ namespace Telririx.Tests
             return bin;
         }
 
-        public ShellRun(string bin)
+        /// <summary>
+        /// loaded, if given, sees the shell once it has read the unit, before it boots.
+        /// </summary>
+        public ShellRun(string bin, Action<Core> loaded = null)
         {
             ui = new Thread(() =>
             {
                 Core = new Core(Path.Combine(bin, "Telririx.Unit.Shell.exe"));
                 Core.Load();
+                if (loaded != null)
+                    loaded(Core);
                 Core.MainForm.Shown += (s, e) => shown.Set();
                 Application.Run(Core.MainForm);
                 Core.Exit();

@@ -78,6 +78,24 @@ namespace Telririx.Unit.Shell
         public CabinetHost Cabinet { get; private set; }
         public IDataport Dataport { get; private set; }
         public IMediaPlayer MediaPlayer { get; private set; }
+        public UnitRegistrationManager RegistrationManager { get; private set; }
+        public UIF UIF { get; private set; }
+
+        public string HardwareSerialNumber { get; private set; }
+        public string MacAddress { get; private set; }
+        public string VarsSerialNo { get; private set; }
+
+        /// <summary>
+        /// Empty when no backup module is fitted.
+        /// </summary>
+        public string BbmSerialNo { get; private set; }
+
+        public bool HasRestoreOperationRun { get; set; }
+
+        /// <summary>
+        /// Events not yet acknowledged by the back office at which the heartbeat hurries.
+        /// </summary>
+        public long EventBacklogLimit { get; private set; }
 
         public int AntiShudderTimeInSeconds { get; private set; }
         public ModeSetting CurrentMode { get; private set; }
@@ -159,9 +177,14 @@ namespace Telririx.Unit.Shell
             paths.Init(exePath, isDevelopmentUnit ? "DEV" : UnitId, SoftwareVersion);
             Paths = paths;
             Directory.CreateDirectory(Paths.ShellVarsRoot);
+            HardwareSerialNumber = Computer.HardwareSerialNumber;
+            MacAddress = Computer.MacAddress;
+            VarsSerialNo = Computer.GetVolumeSerialNumber(Paths.VarsRoot);
+            BbmSerialNo = Paths.BbmRoot == null ? string.Empty : Computer.GetVolumeSerialNumber(Paths.BbmRoot);
 
             Settings = LoadSettings(Path.Combine(Paths.ShellVarsRoot, "settings.xml"));
             AntiShudderTimeInSeconds = Settings.Get("AntiShudderTimeInSeconds", 3);
+            EventBacklogLimit = Settings.Get("EventBacklogLimit", 100);
 
             string logFolder = Path.Combine(Paths.ShellVarsRoot, "logs");
             Directory.CreateDirectory(logFolder);
@@ -231,6 +254,20 @@ namespace Telririx.Unit.Shell
             {
                 CreateBootInfo(string.Format("Unit {0}, software {1}, shell {2}", UnitId, SoftwareEdition, ShellVersion));
 
+                // A restore from the backup module replaces the unit's data, so it comes first.
+                // The log, kept in that data, is closed meanwhile, and what was read from the
+                // data before is read again after a restore.
+                UIF = new UIF();
+                RegistrationManager = new UnitRegistrationManager(this, UIF);
+                Logger.Close();
+                RegistrationManager.InitialiseRegistration();
+                Logger.Open(Path.Combine(Paths.ShellVarsRoot, "logs"), "shell.log");
+                if (HasRestoreOperationRun)
+                {
+                    Settings = LoadSettings(Path.Combine(Paths.ShellVarsRoot, "settings.xml"));
+                    CoreEventLog = new CoreEventLog(Path.Combine(Paths.ShellVarsRoot, "events"));
+                }
+
                 string blackboxFolder = Path.Combine(Paths.VarsRoot, "blackbox");
                 Directory.CreateDirectory(blackboxFolder);
                 Blackbox = new Blackbox();
@@ -281,6 +318,10 @@ namespace Telririx.Unit.Shell
                 }
                 Thread.Sleep(500);
                 CreateBootInfo(string.Format("Cabinet {0} started", Settings.Get("Cabinet", string.Empty)));
+
+                UIF.Create(this, Settings.Get("UifUrl", string.Empty));
+                UIF.Start();
+                CreateBootInfo("Back office " + Settings.Get("UifUrl", string.Empty));
             }
             catch (Exception ex)
             {
@@ -493,11 +534,28 @@ namespace Telririx.Unit.Shell
             if (booting && (coreEvent.Category == CoreCategory.ERROR || coreEvent.Category == CoreCategory.EXCEPTION))
                 bootErrors = true;
 
+            // The event belongs to the company the unit is registered with.
+            if (coreEvent.CompanyId == 0 && RegistrationManager != null && RegistrationManager.CurrentRegistration != null)
+                coreEvent.CompanyId = RegistrationManager.CurrentRegistration.CompanyID ?? 0;
+
             if (CoreEventLog != null)
                 CoreEventLog.Add(coreEvent);
 
             if (CoreEventRaised != null)
                 CoreEventRaised(this, coreEvent);
+        }
+
+        /// <summary>
+        /// Shows the event (on the boot screen) without logging it; an error or exception during
+        /// boot still makes the boot screen wait for OK.
+        /// </summary>
+        public void RaiseCoreEventWithoutLog(CoreCategory category, CoreSource source, string message)
+        {
+            if (booting && (category == CoreCategory.ERROR || category == CoreCategory.EXCEPTION))
+                bootErrors = true;
+
+            if (CoreEventRaised != null)
+                CoreEventRaised(this, new CoreEvent { Category = category, Source = source, Message = message });
         }
 
         private void CreateCoreEvent(CoreCategory category, CoreSource source, string message)
@@ -662,6 +720,44 @@ namespace Telririx.Unit.Shell
         public ITicketDispenser CreateTicketDispenser()
         {
             return null;
+        }
+
+        /// <summary>
+        /// The coin acceptors as the heartbeat reports them: OK while they all work, FAULT when
+        /// one does not, MISSING when the cabinet has none.
+        /// </summary>
+        public CoinAcceptorStatusSetting GetLastCoinAcceptorStatusSetting()
+        {
+            bool? working = DevicesWork(IO == null ? null : IO.Devices.OfType<IAcceptor>().Where(a => a.AcceptorItems != null && a.AcceptorItems.Any(i => i.Type == AcceptorItemType.Coin)));
+            return working == null ? CoinAcceptorStatusSetting.MISSING : working.Value ? CoinAcceptorStatusSetting.OK : CoinAcceptorStatusSetting.FAULT;
+        }
+
+        /// <summary>
+        /// The note acceptors and recyclers, as GetLastCoinAcceptorStatusSetting.
+        /// </summary>
+        public NoteAcceptorStatusSetting GetLastNoteAcceptorStatusSetting()
+        {
+            bool? working = DevicesWork(IO == null ? null : IO.Devices.OfType<IAcceptor>().Where(a => a.AcceptorItems != null && a.AcceptorItems.Any(i => i.Type == AcceptorItemType.Note)));
+            return working == null ? NoteAcceptorStatusSetting.MISSING : working.Value ? NoteAcceptorStatusSetting.OK : NoteAcceptorStatusSetting.FAULT;
+        }
+
+        /// <summary>
+        /// The coin dispensers (hoppers): PAY_FINISHED while they all work (no payout left
+        /// unpaid), PAY_US when one is out of service, PAY_NO_HOPPER when the cabinet has none.
+        /// </summary>
+        public PayStatus GetLastPayStatus()
+        {
+            bool? working = DevicesWork(IO == null ? null : IO.Devices.OfType<IDispenser>().Where(d => d.DispenserItems != null && d.DispenserItems.Any(i => i.Type == DispenserItemType.Coin)));
+            return working == null ? PayStatus.PAY_NO_HOPPER : working.Value ? PayStatus.PAY_FINISHED : PayStatus.PAY_US;
+        }
+
+        /// <summary>
+        /// Null for no devices, else whether every one of them works.
+        /// </summary>
+        private static bool? DevicesWork(IEnumerable<IDevice> devices)
+        {
+            List<IDevice> list = devices == null ? new List<IDevice>() : devices.ToList();
+            return list.Count == 0 ? (bool?)null : list.All(d => d.IsFunctional());
         }
 
         #endregion

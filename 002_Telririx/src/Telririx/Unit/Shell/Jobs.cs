@@ -236,8 +236,9 @@ namespace Telririx.Unit.Shell
                     writer.WriteElementString("JobID", job.JobId.ToString());
                     writer.WriteElementString("State", job.State.ToString());
 
-                    // Jobs whose action ends in ".BITS" send only their id and state.
-                    if (!job.Action.EndsWith(".BITS")) // BITS jobs have no status
+                    // Jobs whose action ends in ".BITS" send only their id and state; a job the
+                    // server gave without an action is no BITS job.
+                    if (!(job.Action ?? string.Empty).EndsWith(".BITS")) // BITS jobs have no status
                     {
                         writer.WriteElementString("StatusCode", job.StatusCode.ToString());
                         writer.WriteElementString("StatusInfo", job.StatusInfo);

@@ -331,8 +331,14 @@ namespace Telririx.Unit.Shell
             {
                 HeartbeatAsync();
             }
-            catch
+            catch (Exception ex)
             {
+                // Nothing went out, so no reply will release the heartbeat thread: it is
+                // released here, and the next beat is tried after the usual period.
+                Status = "Error";
+                Reason = ex.Message;
+                finished = true;
+                autoEvent.Set();
             }
         }
 
@@ -382,8 +388,8 @@ namespace Telririx.Unit.Shell
                 #region Blackbox
                 if (_core.Blackbox != null)
                 {
-                    sys.AppendFormat("<Spent>{0},{1}</Spent>", _core.Blackbox.GetSpent(Blackbox.Term.Long), _core.Blackbox.GetSpent(Blackbox.Term.Short));
-                    sys.AppendFormat("<Won>{0},{1}</Won>", _core.Blackbox.GetWon(Blackbox.Term.Long), _core.Blackbox.GetWon(Blackbox.Term.Short));
+                    sys.AppendFormat("<Spent>{0},{1}</Spent>", _core.Blackbox.GetSpent(Telririx.Unit.Shell.Interfaces.Blackbox.Term.Long), _core.Blackbox.GetSpent(Telririx.Unit.Shell.Interfaces.Blackbox.Term.Short));
+                    sys.AppendFormat("<Won>{0},{1}</Won>", _core.Blackbox.GetWon(Telririx.Unit.Shell.Interfaces.Blackbox.Term.Long), _core.Blackbox.GetWon(Telririx.Unit.Shell.Interfaces.Blackbox.Term.Short));
                 }
                 #endregion
 
@@ -422,14 +428,14 @@ namespace Telririx.Unit.Shell
                                 itemStoreName = itemStoreName + " (" + r.Title + ")";
                             }
                         }
-                        sys.AppendFormat(string.Format("<ItemStore Name=\"{0}\" MaxItems=\"{1}\" NumItems=\"{2}\" ValItems=\"{3}\" />", new object[] { itemStoreName, itemStore.MaxItems, itemStore.NumItems, itemStore.ValItems }), new object[0]);
+                        sys.Append(string.Format("<ItemStore Name=\"{0}\" MaxItems=\"{1}\" NumItems=\"{2}\" ValItems=\"{3}\" />", new object[] { XmlHelper.XmlString(itemStoreName, true), itemStore.MaxItems, itemStore.NumItems, itemStore.ValItems }));
                     }
                     sys.AppendFormat("</ItemStores>", new object[0]);
                 } 
                 #endregion
 
-                sys.AppendFormat(GetLastPlaysAsXml(), new object[0]);
-                sys.AppendFormat(GetLastPayoutsAsXml(), new object[0]);
+                sys.Append(GetLastPlaysAsXml());
+                sys.Append(GetLastPayoutsAsXml());
 
                 sys.Append("</System>");
             }
@@ -604,21 +610,21 @@ namespace Telririx.Unit.Shell
                                         // a 90 s gap is left alone.
                                         if (Math.Abs(diff.TotalSeconds) > _ClockToleranceInSeconds) 
                                         {
-                                            // The change is logged as a core event before the
-                                            // clock moves, so the message holds both the old and
-                                            // the new time in UTC.
+                                            // The message holds both the old and the new time
+                                            // in UTC; it is logged only once the clock has moved
+                                            // (SetLocalTime does nothing off Windows).
                                             string logMessage = "Clock changed from " + us.ToString("O") + " to " + s2.ToString("O");
                                             Telririx.Unit.Shell.Interfaces.CoreEvent nextEvent = new Telririx.Unit.Shell.Interfaces.CoreEvent();
                                             nextEvent.Source = Telririx.Unit.Shell.Interfaces.CoreSource.CLOCK;
                                             nextEvent.Category = Telririx.Unit.Shell.Interfaces.CoreCategory.INFO;
                                             nextEvent.Message = logMessage;
-                                            _core.CreateCoreEvent(nextEvent);
                                             // SetLocalTime expects local time, so the corrected
                                             // UTC value is converted first.
                                             DateTime dt = s2.ToLocalTime();
                                             Telririx.Unit.Library.Windows.SYSTEMTIME stime = new Telririx.Unit.Library.Windows.SYSTEMTIME();
                                             stime.FromDateTime(dt);
-                                            Telririx.Unit.Library.Windows.SetLocalTime(ref stime);
+                                            if (Telririx.Unit.Library.Windows.SetLocalTime(ref stime))
+                                                _core.CreateCoreEvent(nextEvent);
                                         }
                                     }
 
@@ -1205,11 +1211,4 @@ namespace Telririx.Unit.Shell
         #endregion
         #endregion
     }
-
-    /// <summary>
-    /// Delegate to handle heartbeat received event
-    /// </summary>
-    /// <param name="sender"></param>
-    /// <param name="e"></param>
-    public delegate void HeartbeatReceivedEventHandler(object sender, EventArgs e);
 }

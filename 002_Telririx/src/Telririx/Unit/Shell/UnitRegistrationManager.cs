@@ -204,7 +204,7 @@ namespace Telririx.Unit.Shell
             Registration registration = this.LoadRegistrationFile(registrationFilePath);
             if (registration == null)
             {
-                registrationFilePath = System.IO.Path.Combine(this.core.Paths.VarsRoot, core.SoftwareVersion + "\\" + this.regFileName);
+                registrationFilePath = System.IO.Path.Combine(this.core.Paths.VarsRoot, core.SoftwareVersion, this.regFileName);
                 registration = this.LoadRegistrationFile(registrationFilePath);
             }
 
@@ -239,11 +239,11 @@ namespace Telririx.Unit.Shell
         /// </summary>
         private Registration LoadBbmRegistration()
         {
-            string registrationFilePath = System.IO.Path.Combine(this.core.Paths.BbmRoot, @"Backup.Latest\" + this.regFileName);
+            string registrationFilePath = System.IO.Path.Combine(this.core.Paths.BbmRoot, "Backup.Latest", this.regFileName);
             Registration registration = this.LoadRegistrationFile(registrationFilePath);
             if (registration == null)
             {
-                registrationFilePath = System.IO.Path.Combine(this.core.Paths.BbmRoot, @"Backup.Latest\" + core.SoftwareVersion + "\\" + this.regFileName);
+                registrationFilePath = System.IO.Path.Combine(this.core.Paths.BbmRoot, "Backup.Latest", core.SoftwareVersion, this.regFileName);
                 registration = this.LoadRegistrationFile(registrationFilePath);
             }
 
@@ -687,7 +687,7 @@ namespace Telririx.Unit.Shell
 
         private void WriteBbmRegistration(Registration bbmRegistration)
         {
-            string registrationFilePath = System.IO.Path.Combine(this.core.Paths.BbmRoot, @"Backup.Latest\" + this.regFileName);
+            string registrationFilePath = System.IO.Path.Combine(this.core.Paths.BbmRoot, "Backup.Latest", this.regFileName);
             this.SaveRegistration(bbmRegistration, registrationFilePath);
         }
 
