@@ -6,6 +6,14 @@ cd "$(dirname "$0")"
 
 dotnet build tests/Telririx.Tests/Telririx.Tests.csproj -nologo -v q -clp:ErrorsOnly
 
+# The stand-in programs (stubs/<Name>/*.csproj other than Vendor) go next to the shell and the tests.
+for project in $(ls stubs/*/*.csproj | grep -v /Vendor/); do
+    dotnet build "$project" -nologo -v q -clp:ErrorsOnly
+    for output in bin/Debug/net48 tests/Telririx.Tests/bin/Debug/net48; do
+        cp "$(dirname "$project")"/bin/Debug/net48/*.exe "$output"/
+    done
+done
+
 # The native stand-ins (stubs/<Name>/<Name>.c) go next to the shell and the tests as lib<Name>.so.
 for source in stubs/*/*.c; do
     name=$(basename "$source" .c)

@@ -39,7 +39,8 @@ typedef struct {
 } CCTALKLIB_INIT;
 #pragma pack(pop)
 
-typedef struct { int16_t Coin; int32_t Path[4]; } COIN_PATH;
+/* Mono lays COIN_PATH's Path out as four bytes: it ignores the Bool array subtype. */
+typedef struct { int16_t Coin; uint8_t Path[4]; } COIN_PATH;
 
 typedef struct {
     uint32_t Events;
@@ -505,6 +506,7 @@ EXPORT int32_t HopperFloatSet(int32_t h, int32_t coins)
     if (h >= 0 && h < HOPPERS) {
         hoppers[h].coins = coins;
         result = 0;
+        feed_log(DEVICE, "hopper %d float %d", h, coins);
     }
     leave();
     return result;

@@ -30,7 +30,7 @@ namespace Telririx.Tests
             foreach (string file in Directory.GetFiles(shipped, "*.xml").Concat(Directory.GetFiles(shipped, "*.png")))
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             File.Copy(Path.Combine(shipped, "Telririx.Unit.Shell.exe.config"), Path.Combine(bin, "Telririx.Unit.Shell.exe.config"));
-            foreach (string file in Directory.GetFiles(Path.Combine(shipped, "res"), "*", SearchOption.AllDirectories))
+            foreach (string file in new[] { "res", "menu" }.SelectMany(folder => Directory.GetFiles(Path.Combine(shipped, folder), "*", SearchOption.AllDirectories)).Concat(Directory.GetFiles(shipped, "*.exe")).Concat(Directory.GetFiles(shipped, "Vendor.Stubs.dll")))
             {
                 string copy = Path.Combine(bin, file.Substring(shipped.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));

@@ -52,7 +52,7 @@ namespace WMPLib
                 else
                 {
                     int milliseconds = Duration(URL);
-                    Log(string.Format("media: playing {0} at volume {1} ({2} ms)", Path.GetFileName(URL), volume, milliseconds));
+                    Stubs.DeviceFeed.Log("media", "playing {0} at volume {1} ({2} ms)", Path.GetFileName(URL), volume, milliseconds);
                     timer = new Timer(s => Ended(session), null, milliseconds, Timeout.Infinite);
                 }
             }
@@ -63,7 +63,7 @@ namespace WMPLib
         {
             if (Cancel())
             {
-                Log("media: stopped");
+                Stubs.DeviceFeed.Log("media", "stopped");
                 Raise(WMPPlayState.wmppsStopped);
             }
         }
@@ -118,12 +118,6 @@ namespace WMPLib
                 int dataSize = reader.ReadInt32();
                 return bytesPerSecond > 0 ? (int)(dataSize * 1000L / bytesPerSecond) : 0;
             }
-        }
-
-        private static void Log(string line)
-        {
-            string folder = Environment.GetEnvironmentVariable("TELRIRIX_DEVICES");
-            File.AppendAllText(Path.Combine(string.IsNullOrEmpty(folder) ? "." : folder, "devices.out"), line + "\n");
         }
     }
 }

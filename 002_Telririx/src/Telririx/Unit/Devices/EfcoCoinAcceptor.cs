@@ -348,6 +348,7 @@ namespace Telririx.Unit.Devices
                                             if (item.DispenserItemStore != null)
                                             {
                                                 item.DispenserItemStore.NumItems++;
+                                                item.DispenserItemStore.ValItems += item.Value;
                                             }
                                         }
                                         else

@@ -78,10 +78,27 @@ namespace Telririx.Unit.Servers
         this.Connections[index] = new SocketConnection(index);
       }
       this.m_mainSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+      this.m_mainSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
       IPEndPoint endPoint = new IPEndPoint(ipAddress, port);
       this.m_mainSocket.Bind(endPoint);
       this.m_mainSocket.Listen(MaxConnections);
       this.m_mainSocket.BeginAccept(new AsyncCallback(this.OnClientConnect), null);
+    }
+
+    /// <summary>
+    /// Stops listening and closes every connection.
+    /// </summary>
+    public void Stop()
+    {
+      this.m_mainSocket.Close();
+      for (int index = 0; index < MaxConnections; index++)
+      {
+        Socket workerSocket = this.Connections[index].workerSocket;
+        this.Connections[index].workerSocket = null;
+        this.Connections[index].status = null;
+        if (workerSocket != null)
+          workerSocket.Close();
+      }
     }
 
     #endregion
@@ -113,8 +130,12 @@ namespace Telririx.Unit.Servers
         {
           this.RaiseConnectionListChanged();
           this.WaitForData(this.Connections[connectionNo].workerSocket, connectionNo);
-          this.m_mainSocket.BeginAccept(new AsyncCallback(this.OnClientConnect), null);
         }
+        else
+        {
+          workerSocket.Close();
+        }
+        this.m_mainSocket.BeginAccept(new AsyncCallback(this.OnClientConnect), null);
       }
       catch (ObjectDisposedException)
       {

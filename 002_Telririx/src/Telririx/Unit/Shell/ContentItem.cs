@@ -629,7 +629,14 @@ namespace Telririx.Unit.Shell
 		{
 			if (process != null)
 			{
-				process.Kill();
+				try
+				{
+					process.Kill();
+				}
+				catch (InvalidOperationException)
+				{
+					// It has just exited.
+				}
 			}
 		}
 

@@ -96,6 +96,7 @@ namespace Telririx.Unit.Shell
         /// Events not yet acknowledged by the back office at which the heartbeat hurries.
         /// </summary>
         public long EventBacklogLimit { get; private set; }
+        public IGameServerHost GameServerHost { get; private set; }
 
         public int AntiShudderTimeInSeconds { get; private set; }
         public ModeSetting CurrentMode { get; private set; }
@@ -309,6 +310,8 @@ namespace Telririx.Unit.Shell
                 }
                 IO.InputsChanged += new InputsChangedHandler(IO_InputsChanged);
                 IO.Start();
+                GameServerHost = new GameServerHost();
+                GameServerHost.LoadPlugin("FSA");
 
                 // The doors and keys are known once the boards are up.
                 int end = Environment.TickCount + 10000;
@@ -402,10 +405,13 @@ namespace Telririx.Unit.Shell
         }
 
         /// <summary>
-        /// The screen on show has ended; only its first ModeEnded counts.
+        /// The screen on show has ended; only its first ModeEnded counts, and none once the main
+        /// window has closed.
         /// </summary>
         private void ScreenEnded(object sender, ModeSetting mode)
         {
+            if (!mainForm.IsHandleCreated)
+                return;
             if (mainForm.InvokeRequired)
             {
                 mainForm.BeginInvoke(new ModeEndedHandler(ScreenEnded), sender, mode);
@@ -462,6 +468,20 @@ namespace Telririx.Unit.Shell
                     manager.ModeEnded += new ModeEndedHandler(ScreenEnded);
                     Show(manager, mode, manager.End);
                     manager.Start();
+                    break;
+
+                case ModeSetting.LIVE:
+                    UCLiveMode live = new UCLiveMode(this);
+                    live.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                    Show(live, mode, live.End);
+                    live.Start();
+                    break;
+
+                case ModeSetting.DEMO:
+                    UCDemoMode demo = new UCDemoMode(this);
+                    demo.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                    Show(demo, mode, demo.End);
+                    demo.Start();
                     break;
 
                 case ModeSetting.HANDPAY:
@@ -619,12 +639,23 @@ namespace Telririx.Unit.Shell
         }
 
         /// <summary>
-        /// Settings the games read, as a query-string fragment.
+        /// The live play mode while the shell plays, else null.
+        /// </summary>
+        public UCLiveMode GetPlayMode()
+        {
+            return screen as UCLiveMode;
+        }
+
+        /// <summary>
+        /// Settings the game on the connection reads, as a query-string fragment: the unit, the
+        /// site and the game's active configuration.
         /// </summary>
         public string GetAppSettings(int clientNo)
         {
-            return string.Format("unitId={0}&siteName={1}&payoutType={2}", Uri.EscapeDataString(UnitId),
-                Uri.EscapeDataString(Settings.Get("SiteName", string.Empty)), Uri.EscapeDataString(Settings.Get("PayoutType", "Cash")));
+            ClientConnection connection = GameServerHost.Instance.ConnectionList.Find(c => c.ConnectionNo == clientNo);
+            IContentItem item = connection == null || connection.SessionId == null ? null : Content.Find(connection.SessionId);
+            return string.Format("unitId={0}&siteName={1}&configId={2}", Uri.EscapeDataString(UnitId),
+                Uri.EscapeDataString(Settings.Get("SiteName", string.Empty)), item == null || item.ActiveConfigItem == null ? 0 : item.ActiveConfigItem.Id);
         }
 
         public bool Launch(string appId)
@@ -683,13 +714,22 @@ namespace Telririx.Unit.Shell
             CreateCoreEvent(CoreCategory.PLAY, CoreSource.LIVE, string.Format("ENDPLAY,{0}|{1}|{2}|{3}", pId, sessionId, play[1], play[2]));
         }
 
+        /// <summary>
+        /// The game has gone quiet: attract runs until it is played again.
+        /// </summary>
         public bool Inactive(string appId)
         {
-            return false;
+            UCLiveMode live = GetPlayMode();
+            if (live != null)
+                live.Inactive();
+            return live != null;
         }
 
         public void Active(string appId)
         {
+            UCLiveMode live = GetPlayMode();
+            if (live != null)
+                live.Active();
         }
 
         public bool IsShowMode()
@@ -809,8 +849,22 @@ namespace Telririx.Unit.Shell
                 return;
             Exiting = true;
 
+            if (Content != null && Content.ContentItems != null)
+                Content.KillAll();
+            if (GameServerHost != null && GameServerHost.Instance != null)
+                GameServerHost.Instance.Dispose();
             if (IO != null)
-                IO.Stop();
+            {
+                // The IO thread may be waiting on this thread to run a screen's input handler, so
+                // this one keeps handling messages while the IO thread stops.
+                Thread stop = new Thread(IO.Stop);
+                stop.Start();
+                while (stop.IsAlive)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+            }
             if (Jobs != null)
                 Jobs.Stop();
             if (ItemStoreManager != null)

@@ -312,6 +312,8 @@ namespace Telririx.Unit.Shell
             {
                 components.Dispose();
             }
+            // A closed screen no longer follows the games.
+            _core.Content.ContentChanged -= Content_OnContentChanged;
             base.Dispose(disposing);
         }
 

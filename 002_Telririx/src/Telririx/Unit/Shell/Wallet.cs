@@ -188,8 +188,28 @@ namespace Telririx.Unit.Shell
             Change(() =>
             {
                 credit += iou.Amount;
+                unpaid = Math.Max(0, unpaid - iou.Amount);
                 moneyType = iou.MoneyType;
                 return new[] { 0, iou.Amount, 0, 0 };
+            });
+        }
+
+        /// <summary>
+        /// Records the end of a payout that Collect asked for: what was paid, and what was not,
+        /// which is owed (an IOU) or, for a hand pay, goes back to the bank.
+        /// </summary>
+        public void PayoutEnded(int paid, int notPaid, bool handpay)
+        {
+            Change(() =>
+            {
+                paying = Math.Max(0, paying - paid - notPaid);
+                if (handpay)
+                {
+                    bank += notPaid;
+                    return new[] { 0, 0, 0, notPaid };
+                }
+                unpaid += notPaid;
+                return new[] { 0, 0, 0, 0 };
             });
         }
 

@@ -66,6 +66,7 @@ namespace Telririx.Unit.GameServer.FSA
 
         public void Dispose() 
         {
+            _socketServer.Stop();
         }
 
         public IPAddress AllowIPAddress
@@ -573,8 +574,7 @@ namespace Telririx.Unit.GameServer.FSA
         {
             IWallet sw = (IWallet)sender;
             WalletState walletState = shell.Wallet.GetWalletState(); 
-            string response = string.Format(
-                string.Format("/wallet?moneyType={0}&spendable={1}&credit={2}&bank={3}&transferable={4}&collectable={5}&paying={6}&unpaid={7}&message={8}",
+            string response = string.Format("/wallet?moneyType={0}&spendable={1}&credit={2}&bank={3}&transferable={4}&collectable={5}&paying={6}&unpaid={7}&message={8}",
                     walletState.MoneyType,
                     walletState.Spendable,
                     walletState.Credit,
@@ -583,7 +583,7 @@ namespace Telririx.Unit.GameServer.FSA
                     walletState.Collectable,
                     walletState.Paying,
                     walletState.Unpaid, 
-                    walletState.Message));
+                    walletState.Message);
             if (GameMessageProcessed != null)
             {
                 GameMessage gm = new GameMessage
@@ -625,6 +625,10 @@ namespace Telririx.Unit.GameServer.FSA
             if (appId == null)
             {
                 _socketServer.Broadcast(response);
+            }
+            else
+            {
+                SendMessage(appId, response);
             }
         }
 
