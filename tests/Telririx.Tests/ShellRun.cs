@@ -30,6 +30,7 @@ namespace Telririx.Tests
             foreach (string file in Directory.GetFiles(shipped, "*.xml").Concat(Directory.GetFiles(shipped, "*.png")))
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             File.Copy(Path.Combine(shipped, "Telririx.Unit.Shell.exe.config"), Path.Combine(bin, "Telririx.Unit.Shell.exe.config"));
+            File.Copy(Path.Combine(shipped, "touchscreen"), Path.Combine(bin, "touchscreen"));
             foreach (string file in new[] { "res", "menu" }.SelectMany(folder => Directory.GetFiles(Path.Combine(shipped, folder), "*", SearchOption.AllDirectories)).Concat(Directory.GetFiles(shipped, "*.exe")).Concat(Directory.GetFiles(shipped, "Vendor.Stubs.dll")))
             {
                 string copy = Path.Combine(bin, file.Substring(shipped.Length + 1));
@@ -51,6 +52,11 @@ namespace Telririx.Tests
                 if (loaded != null)
                     loaded(Core);
                 Core.MainForm.Shown += (s, e) => shown.Set();
+                // Mono's WindowsFormsSynchronizationContext posts to the first UI thread of the
+                // process, which an earlier run has ended: this run's posts (a BackgroundWorker's
+                // completion) go to its own window instead.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new FormContext(Core.MainForm));
                 Application.Run(Core.MainForm);
                 Core.Exit();
             });
@@ -58,6 +64,31 @@ namespace Telririx.Tests
             ui.Start();
             if (!shown.WaitOne(30000))
                 throw new TimeoutException("The shell did not start");
+        }
+
+        private sealed class FormContext : SynchronizationContext
+        {
+            private readonly Control control;
+
+            public FormContext(Control control)
+            {
+                this.control = control;
+            }
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                control.BeginInvoke(callback, state);
+            }
+
+            public override void Send(SendOrPostCallback callback, object state)
+            {
+                control.Invoke(callback, state);
+            }
+
+            public override SynchronizationContext CreateCopy()
+            {
+                return this;
+            }
         }
 
         public bool Ended

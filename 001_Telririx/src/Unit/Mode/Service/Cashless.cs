@@ -266,7 +266,7 @@ namespace Telririx.Unit.Mode.Service
 				args.Data = this.numOfItems * di.Value;
 			}
 
-			IDataBlock data = shell.IO.Dispense( args );
+			DispenseResult data = shell.IO.Dispense( args );
 
 			if ( data == null )
 			{

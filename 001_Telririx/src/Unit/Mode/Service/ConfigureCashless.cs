@@ -136,7 +136,8 @@ namespace Telririx.Unit.Mode.Service
             // The state must be set before the request starts, so the first completion is read as
             // a machine-type response.
             moduleStatus = ModuleStatus.GetMachineTypes;
-            shell.GptManufacturerApi.StartGetMachineTypes();
+            if (!shell.GptManufacturerApi.StartGetMachineTypes())
+                SetDownloadErrorState();
         }
 
         /// <summary>
@@ -202,7 +203,8 @@ namespace Telririx.Unit.Mode.Service
                     apiLabel.Text = "Downloading Operators";
                     apiStatusLabel.Text = String.Empty;
                     moduleStatus = ModuleStatus.GetOperators;
-                    shell.GptManufacturerApi.StartGetOperators();
+                    if (!shell.GptManufacturerApi.StartGetOperators())
+                        SetDownloadErrorState();
                 }
                 else if (moduleStatus == ModuleStatus.GetOperators)
                 {
@@ -251,6 +253,8 @@ namespace Telririx.Unit.Mode.Service
         /// </summary>
         public void End()
         {
+            shell.GptManufacturerApi.OnStatusChanged -= GptManufacturerApi_OnStatusChanged;
+
             // Removes the child controls of both panels when the module closes.
             loadingPanel.Controls.Clear();
 

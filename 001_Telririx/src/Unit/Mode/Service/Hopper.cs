@@ -275,7 +275,7 @@ namespace Telririx.Unit.Mode.Service
 
 		private void UpdateControls()
 		{
-			dispenserStatusLabel.Text = dispenser.Status.ToString()+" "+dispenser.State.ToString();
+			dispenserStatusLabel.Text = dispenser.Status.ToString()+" "+dispenser.State;
 		}
 
 

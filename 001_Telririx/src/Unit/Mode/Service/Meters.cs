@@ -74,6 +74,9 @@ namespace Telririx.Unit.Mode.Service
         /// </summary>
         private string FormatCounter(int v)
         {
+            // -1 is the answer of a cabinet with no meter board: there is no count to show.
+            if (v < 0)
+                return String.Empty;
             if (displayInCash)
                 return String.Format("{0:C}", v / 10.0);
             else

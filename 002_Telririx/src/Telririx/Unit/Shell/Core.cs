@@ -33,6 +33,7 @@ namespace Telririx.Unit.Shell
         private FormPrimary mainForm;
         private UCBootMode bootMode;
         private UCLogin login;
+        private ServiceModeHost serviceModeHost;
         private Control screen;
         private Action<ModeSetting> endScreen;
         private bool booting;
@@ -110,7 +111,7 @@ namespace Telririx.Unit.Shell
         IMenuManager IShell.MenuManager { get { return MenuManager; } }
         IItemStoreManager IShell.ItemStoreManager { get { return ItemStoreManager; } }
         public IServiceManager ServiceManager { get { return null; } }
-        public IGptManufacturerApi GptManufacturerApi { get { return null; } }
+        public IGptManufacturerApi GptManufacturerApi { get; private set; }
 
         public Screen PrimaryScreen { get { return Screen.PrimaryScreen; } }
 
@@ -289,6 +290,8 @@ namespace Telririx.Unit.Shell
                 MenuManager = new MenuManager(Paths.ShellVarsRoot);
                 MenuManager.Init();
                 CreateBootInfo("Content and menu loaded");
+
+                GptManufacturerApi = new GptManufacturerApi(GptApiConnection());
 
                 IOManager io = new IOManager();
                 io.Initialize(Paths.VarsRoot);
@@ -484,6 +487,21 @@ namespace Telririx.Unit.Shell
                     demo.Start();
                     break;
 
+                case ModeSetting.SERVICE:
+                    // One service mode serves every visit; it is a control, so it is made here,
+                    // on the UI thread.
+                    if (serviceModeHost == null)
+                    {
+                        serviceModeHost = new ServiceModeHost();
+                        serviceModeHost.LoadPlugin(null);
+                        serviceModeHost.Instance.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                        serviceModeHost.Instance.ModeException += new ModeExceptionHandler(ServiceMode_ModeException);
+                    }
+                    IMode service = serviceModeHost.Instance;
+                    Show((Control)service, mode, service.End);
+                    service.Start();
+                    break;
+
                 case ModeSetting.HANDPAY:
                     UCHandpayMode handpay = new UCHandpayMode(this);
                     handpay.ModeEnded += new ModeEndedHandler(ScreenEnded);
@@ -505,6 +523,11 @@ namespace Telririx.Unit.Shell
             CreateCoreEvent(new CoreEvent { Category = CoreCategory.STATE, Source = CoreSource.CORE, Message = "MODE|" + CurrentMode });
         }
 
+        private void ServiceMode_ModeException(object sender, string description, Exception ex)
+        {
+            CreateCoreException(description, ex);
+        }
+
         private void Show(Control control, ModeSetting mode, Action<ModeSetting> end)
         {
             screen = control;
@@ -521,6 +544,11 @@ namespace Telririx.Unit.Shell
         {
             ModeSetting mode = CurrentMode;
             if (screen == null && mode != ModeSetting.BOOT && ModeRequired() != mode)
+            {
+                ChangeMode(ModeSetting.MATCHINPUTS);
+            }
+            // Service mode does not watch the doors itself: it ends when the service door closes.
+            else if (mode == ModeSetting.SERVICE && ModeRequired() != ModeSetting.SERVICEDOOROPEN)
             {
                 ChangeMode(ModeSetting.MATCHINPUTS);
             }
@@ -753,7 +781,23 @@ namespace Telririx.Unit.Shell
                 TempDirectory = Path.Combine(varsRoot, "temp"),
                 AssetToken = Settings.Get("GptAssetToken", string.Empty),
                 OperatorToken = Settings.Get("GptOperatorToken", string.Empty),
-                MachineTypeToken = Settings.Get("GptMachineTypeToken", string.Empty)
+                MachineTypeToken = Settings.Get("GptMachineTypeToken", string.Empty),
+                GptManufacturerApiConnectionProperties = GptApiConnection()
+            };
+        }
+
+        /// <summary>
+        /// Where the GPT manufacturer API is and who the shell is to it, from the settings.
+        /// </summary>
+        private GptManufacturerApiConnectionProperties GptApiConnection()
+        {
+            return new GptManufacturerApiConnectionProperties
+            {
+                Endpoint = Settings.Get("GptApiEndpoint", string.Empty),
+                UserName = Settings.Get("GptApiUserName", string.Empty),
+                Password = Settings.Get("GptApiPassword", string.Empty),
+                UserPoolId = Settings.Get("GptApiUserPoolId", string.Empty),
+                ClientId = Settings.Get("GptApiClientId", string.Empty)
             };
         }
 
@@ -848,6 +892,16 @@ namespace Telririx.Unit.Shell
             if (Exiting)
                 return;
             Exiting = true;
+
+            // The screen on show ends first, so that none is left handling the events of the
+            // devices being stopped.
+            if (endScreen != null)
+            {
+                Action<ModeSetting> end = endScreen;
+                screen = null;
+                endScreen = null;
+                end(ModeSetting.EXIT);
+            }
 
             if (Content != null && Content.ContentItems != null)
                 Content.KillAll();

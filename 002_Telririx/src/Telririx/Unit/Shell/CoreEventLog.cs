@@ -602,14 +602,14 @@ namespace Telririx.Unit.Shell
 
         /// <summary>
         /// Lists ERROR and EXCEPTION events newest first, up to qty of them. It stops at the latest
-        /// ERRLOG CLEARED event and includes that event. At most qty recent events are scanned.
+        /// ERRLOG CLEARED event and includes that event. The last 1000 events are scanned.
         /// </summary>
         public List<CoreEventLogItem> GetEventsForErrorLog(int qty)
         {
             List<CoreEventLogItem> elist = new List<CoreEventLogItem>();
 
             // Get the last thousand events
-            List<CoreEventLogItem> alllist = GetEventsById(-1000, qty);
+            List<CoreEventLogItem> alllist = GetEventsById(-1000, eventsPerFile);
             int n = 0;
 
             // Work backwards and find last event and any exceptions

@@ -811,17 +811,21 @@ namespace Telririx.Unit.IO.Manager
         }
 
         /// <summary>
-        /// Only a QXI200 answers; any other interfacer yields 0.
+        /// Only a QXI200 or an Efco answers; any other interfacer yields 0.
         /// </summary>
         public byte GetOutput(int i)
         {
-            // only implements QXI-200-INF
             if (outputDevice != null)
             {
                 if (outputDevice.Model == DeviceModel.QXI200)
                 {
                     Qxi200 qxi200 = (Qxi200)outputDevice;
                     return qxi200.GetOutput(i);
+                }
+                else if (outputDevice.Model == DeviceModel.EFCO)
+                {
+                    Efco efco = (Efco)outputDevice;
+                    return efco.GetOutput(i);
                 }
             }
 

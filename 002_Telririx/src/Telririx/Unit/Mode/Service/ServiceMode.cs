@@ -307,7 +307,7 @@ namespace Telririx.Unit.Mode.Service
                         EnterModule(typeof(ChangeSettings), target);
                         break;
                     case ModuleMode.ConfigureCabinet:
-                        EnterModule(typeof(ConfigureCashless), target);
+                        EnterModule(typeof(ChangeSettings), "Cabinet");
                         break;
                     case ModuleMode.ChangePin:
                         EnterModule(typeof(ChangePin), target);
@@ -370,11 +370,22 @@ namespace Telririx.Unit.Mode.Service
         {
             if (_Module != null)
             {
-                // End is called before the reference is dropped. The field is then null, so a
-                // repeated leave, for example from End followed by a mode change, calls End only
-                // once.
-                _Module.End();
+                // The reference is dropped before End is called, so a repeated leave, for example
+                // from End followed by a mode change, calls End only once, and a module whose End
+                // throws is still left: its exception is reported through ModeException.
+                IModule module = _Module;
                 _Module = null;
+                try
+                {
+                    module.End();
+                }
+                catch (Exception ex)
+                {
+                    if (ModeException != null)
+                    {
+                        ModeException(this, "End of " + module.GetType().Name, ex);
+                    }
+                }
             }
         }
 

@@ -198,10 +198,11 @@ namespace Telririx.Unit.Mode.Service
             {
                 // if
                 //      the drive is ready for use and
-                //      it's a removable or CD drive type and
+                //      it's a removable or CD drive type (Mono reports every drive on Linux as
+                //      fixed, CDs aside: there a removable drive is one mounted under /media) and
                 //      one of its sub directories holds the update file then use the drive as the update source
                 //
-                if (di.IsReady && (di.DriveType == System.IO.DriveType.Removable || di.DriveType == System.IO.DriveType.CDRom))
+                if (di.IsReady && (di.DriveType == System.IO.DriveType.Removable || di.DriveType == System.IO.DriveType.CDRom || (!Utils.IsWindows && (di.Name.StartsWith("/media/") || di.Name.StartsWith("/run/media/")))))
                 {
                     System.IO.DirectoryInfo rootInfo = di.RootDirectory;
                     foreach (System.IO.DirectoryInfo dir in di.RootDirectory.GetDirectories())
