@@ -22,6 +22,11 @@ for source in stubs/*/*.c; do
     done
 done
 
+# The Paylink driver program's stand-in goes where the Paylink cabinet looks for it.
+for output in bin/Debug/net48 tests/Telririx.Tests/bin/Debug/net48; do
+    cp -r stubs/paylink "$output/"
+done
+
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 log=$(mktemp)

@@ -203,20 +203,16 @@ static void insert_ticket(const char *digits)
 
 static void handle(int argc, char **argv)
 {
+    int n, on;
+
     if (argc == 2 && strcmp(argv[0], "coin") == 0)
         insert_coin(atoi(argv[1]));
     else if (argc == 2 && strcmp(argv[0], "note") == 0)
         insert_note(atoi(argv[1]));
     else if (argc == 2 && strcmp(argv[0], "barcode") == 0)
         insert_ticket(argv[1]);
-    else if (argc == 3 && strcmp(argv[0], "door") == 0)
-        set_switch(strcmp(argv[1], "service") == 0 ? 9 : strcmp(argv[1], "cash") == 0 ? 8 : -1, strcmp(argv[2], "open") == 0);
-    else if (argc == 3 && strcmp(argv[0], "key") == 0 && strcmp(argv[1], "manager") == 0)
-        set_switch(10, strcmp(argv[2], "on") == 0);
-    else if (argc == 3 && strcmp(argv[0], "button") == 0)
-        set_switch(strcmp(argv[1], "test") == 0 ? 11 : strcmp(argv[1], "calibrate") == 0 ? 12 : -1, strcmp(argv[2], "press") == 0);
-    else if (argc == 3 && strcmp(argv[0], "switch") == 0)
-        set_switch(atoi(argv[1]), strcmp(argv[2], "on") == 0);
+    else if ((n = feed_switch(argc, argv, &on)) >= 0)
+        set_switch(n, on);
     else if (argc == 4 && strcmp(argv[0], "hopper") == 0 && strcmp(argv[2], "coins") == 0) {
         int h = atoi(argv[1]);
         if (h >= 0 && h < HOPPERS) {

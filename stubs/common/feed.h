@@ -73,6 +73,27 @@ static void feed_poll(feed_handler handler)
     fclose(f);
 }
 
+/*
+ * The board switch a door, key, button or switch line names (service door 9, cash door 8,
+ * manager's key 10, test 11, calibrate 12, or switch <n>), with *on set when it turns the switch
+ * on (a door opened, the key turned on, a button pressed); -1 for any other line.
+ */
+static int feed_switch(int argc, char **argv, int *on)
+{
+    if (argc != 3)
+        return -1;
+    *on = strcmp(argv[2], "open") == 0 || strcmp(argv[2], "on") == 0 || strcmp(argv[2], "press") == 0;
+    if (strcmp(argv[0], "door") == 0)
+        return strcmp(argv[1], "service") == 0 ? 9 : strcmp(argv[1], "cash") == 0 ? 8 : -1;
+    if (strcmp(argv[0], "key") == 0)
+        return strcmp(argv[1], "manager") == 0 ? 10 : -1;
+    if (strcmp(argv[0], "button") == 0)
+        return strcmp(argv[1], "test") == 0 ? 11 : strcmp(argv[1], "calibrate") == 0 ? 12 : -1;
+    if (strcmp(argv[0], "switch") == 0)
+        return atoi(argv[1]);
+    return -1;
+}
+
 /* Appends one line to devices.out. */
 static void feed_log(const char *device, const char *format, ...)
 {

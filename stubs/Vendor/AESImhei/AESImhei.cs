@@ -3,7 +3,17 @@
 // acceptor (address 2) whose path 2 feeds a £1 hopper (address 3, 100 coins at start), a note
 // acceptor (address 40) whose path 1 feeds a note recycler (address 40, empty at start), 32
 // inputs, 32 outputs and 256 counters. Payouts and dumps run in time, one coin or note a step.
-// Nothing feeds coins, notes or switch changes into it yet.
+//
+// Events come from the shared feed (stubs/Vendor/Common/DeviceFeed.cs), one per line:
+//   coin <pence>                           a coin is inserted
+//   note <pence>                           a note is inserted
+//   door service|cash open|close           inputs 9 and 8 (an input is active while its door is open)
+//   key manager on|off                     input 10
+//   button test|calibrate press|release    inputs 11 and 12
+//   switch <n> on|off                      any input 0-31
+//   hopper 0 coins <count>                 what the £1 hopper physically holds
+// What the board does (coins and notes taken, stacked, returned and paid, outputs, counters) goes
+// to devices.out, each line starting "paylink:".
 using System;
 using System.Collections.Generic;
 
@@ -13,6 +23,8 @@ using System.Collections.Generic;
 /// </summary>
 public static class AESImhei
 {
+    private const string Device = "paylink";
+
     /// <summary>
     /// Outcome of a dispenser's last payout. Finished is also what a dispenser that has never paid
     /// reports; Missing is reported for a dispenser number the board does not have.
@@ -104,6 +116,7 @@ public static class AESImhei
     }
 
     private static readonly object sync = new object();
+    private static readonly Stubs.DeviceFeed feed = new Stubs.DeviceFeed();
     private static readonly List<Acceptor> acceptors = new List<Acceptor>();
     private static readonly List<Dispenser> dispensers = new List<Dispenser>();
     private static readonly uint[] counters = new uint[256];
@@ -185,6 +198,7 @@ public static class AESImhei
     {
         lock (sync)
         {
+            feed.Poll(Handle);
             if (index < 0 || index >= acceptors.Count || block == null)
             {
                 return -1;
@@ -254,6 +268,7 @@ public static class AESImhei
     {
         lock (sync)
         {
+            feed.Poll(Handle);
             if (index < 0 || index >= dispensers.Count || block == null)
             {
                 return -1;
@@ -322,6 +337,7 @@ public static class AESImhei
             }
 
             dispenser.ToPay = count;
+            Stubs.DeviceFeed.Log(Device, "{0} {1} paying {2}", dispenser.Recycler ? "recycler" : "hopper", dispenser.Block.Address, count);
             dispenser.Status = count > 0 ? PayoutStatus.Running : PayoutStatus.Finished;
             dispenser.NextStep = Environment.TickCount + dispenser.StepTime;
             return 0;
@@ -366,6 +382,7 @@ public static class AESImhei
     {
         lock (sync)
         {
+            feed.Poll(Handle);
             return inputs;
         }
     }
@@ -377,6 +394,14 @@ public static class AESImhei
     {
         lock (sync)
         {
+            for (int n = 0; n < 32; n++)
+            {
+                uint bit = 1u << n;
+                if (((outputs ^ outputWord) & bit) != 0)
+                {
+                    Stubs.DeviceFeed.Log(Device, "output {0} {1}", n, (outputWord & bit) != 0 ? "on" : "off");
+                }
+            }
             outputs = outputWord;
         }
     }
@@ -391,6 +416,7 @@ public static class AESImhei
             if (counter >= 0 && counter < counters.Length && amount > 0)
             {
                 counters[counter] += (uint)amount;
+                Stubs.DeviceFeed.Log(Device, "counter {0} +{1} = {2}", counter, amount, counters[counter]);
             }
         }
     }
@@ -419,6 +445,7 @@ public static class AESImhei
                 return 0;
             }
             deviceKey = key;
+            Stubs.DeviceFeed.Log(Device, "note acceptor key set");
             return 1;
         }
     }
@@ -479,6 +506,10 @@ public static class AESImhei
             {
                 foreach (AcceptorCoin coin in acceptor.Block.Coins)
                 {
+                    if (coin.EscrowCount > 0)
+                    {
+                        Stubs.DeviceFeed.Log(Device, "note {0} returned", coin.Value);
+                    }
                     coin.EscrowCount = 0;
                 }
             }
@@ -503,10 +534,99 @@ public static class AESImhei
             if (dispenser.Block.Value == coin.Value)
             {
                 dispenser.Block.Count++;
+                Stubs.DeviceFeed.Log(Device, "{0} {1} stacked to {2} {3} ({4} held)", Kind(acceptor), coin.Value,
+                    dispenser.Recycler ? "recycler" : "hopper", dispenser.Block.Address, dispenser.Block.Count);
                 return;
             }
         }
         acceptor.Cashbox++;
+        Stubs.DeviceFeed.Log(Device, "{0} {1} stacked to cashbox", Kind(acceptor), coin.Value);
+    }
+
+    private static string Kind(Acceptor acceptor)
+    {
+        return acceptor.Feeds != null && acceptor.Feeds.Recycler ? "note" : "coin";
+    }
+
+    /// <summary>
+    /// One line of the feed: a coin or note inserted, an input changed, the hopper filled.
+    /// </summary>
+    private static void Handle(string[] words)
+    {
+        lock (sync)
+        {
+            if (words.Length == 2 && words[0] == "coin")
+            {
+                Insert(acceptors[0], words[1]);
+            }
+            else if (words.Length == 2 && words[0] == "note")
+            {
+                Insert(acceptors[1], words[1]);
+            }
+            else if (words.Length == 3 && words[0] == "door")
+            {
+                SetInput(words[1] == "service" ? 9 : words[1] == "cash" ? 8 : -1, words[2] == "open");
+            }
+            else if (words.Length == 3 && words[0] == "key" && words[1] == "manager")
+            {
+                SetInput(10, words[2] == "on");
+            }
+            else if (words.Length == 3 && words[0] == "button")
+            {
+                SetInput(words[1] == "test" ? 11 : words[1] == "calibrate" ? 12 : -1, words[2] == "press");
+            }
+            else if (words.Length == 3 && words[0] == "switch")
+            {
+                int n;
+                SetInput(int.TryParse(words[1], out n) ? n : -1, words[2] == "on");
+            }
+            else if (words.Length == 4 && words[0] == "hopper" && words[1] == "0" && words[2] == "coins")
+            {
+                int count;
+                if (int.TryParse(words[3], out count) && count >= 0)
+                {
+                    dispensers[0].Block.Count = count;
+                    Stubs.DeviceFeed.Log(Device, "hopper 3 holds {0}", count);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// An acceptor takes an item of a value it knows while its master enable and the channel are
+    /// on; a note is held in escrow while escrow is enabled and no other note is held.
+    /// </summary>
+    private static void Insert(Acceptor acceptor, string valueText)
+    {
+        int value;
+        int.TryParse(valueText, out value);
+        AcceptorCoin coin = Array.Find(acceptor.Block.Coins, c => c.Value == value);
+        bool noteHeld = Array.Exists(acceptor.Block.Coins, c => c.EscrowCount > 0);
+        string kind = Kind(acceptor);
+
+        if (coin == null || !acceptor.Block.MasterEnable || !coin.Enabled || noteHeld)
+        {
+            Stubs.DeviceFeed.Log(Device, "{0} {1} {2}", kind, value, kind == "coin" ? "rejected" : "returned");
+        }
+        else if (kind == "note" && escrowEnabled)
+        {
+            coin.EscrowCount = 1;
+            Stubs.DeviceFeed.Log(Device, "note {0} held in escrow", value);
+        }
+        else
+        {
+            Stack(acceptor, coin);
+        }
+    }
+
+    private static void SetInput(int n, bool on)
+    {
+        if (n < 0 || n >= 32 || ((inputs & (1u << n)) != 0) == on)
+        {
+            return;
+        }
+        inputs = on ? inputs | (1u << n) : inputs & ~(1u << n);
+        Stubs.DeviceFeed.Log(Device, "input {0} {1}", n, on ? "on" : "off");
     }
 
     /// <summary>
@@ -577,12 +697,15 @@ public static class AESImhei
                     if (dispenser.Block.Count == 0)
                     {
                         dispenser.Status = PayoutStatus.Empty;
+                        Stubs.DeviceFeed.Log(Device, "{0} {1} empty", dispenser.Recycler ? "recycler" : "hopper", dispenser.Block.Address);
                     }
                     else
                     {
                         dispenser.Block.Count--;
                         dispenser.ToPay--;
                         dispenser.Paid += dispenser.Block.Value;
+                        Stubs.DeviceFeed.Log(Device, "{0} {1} paid from {2} {3} ({4} held)", dispenser.Recycler ? "note" : "coin",
+                            dispenser.Block.Value, dispenser.Recycler ? "recycler" : "hopper", dispenser.Block.Address, dispenser.Block.Count);
                         if (dispenser.ToPay == 0)
                         {
                             dispenser.Status = PayoutStatus.Finished;
@@ -595,6 +718,8 @@ public static class AESImhei
                     {
                         dispenser.Block.Count--;
                         dispenser.Dumped++;
+                        Stubs.DeviceFeed.Log(Device, "{0} {1} dumped to cashbox ({2} held)", dispenser.Recycler ? "recycler" : "hopper",
+                            dispenser.Block.Address, dispenser.Block.Count);
                     }
                     if (dispenser.Block.Count == 0)
                     {

@@ -647,7 +647,7 @@ namespace Telririx.Unit.Cabinets {
         }
 
         /// <summary>
-        /// The doors and the manager's key read as closed when their bit is clear. TEST and TCAL
+        /// The doors read as closed when their bit is clear. TEST, TCAL and the manager's key
         /// read as closed when their bit is set.
         /// </summary>
         public bool ServiceDoorClosed(uint ips) {
@@ -663,7 +663,7 @@ namespace Telririx.Unit.Cabinets {
         }
 
         public bool ManagersKeyClosed(uint ips) {
-            return (ips & InputMKEYBit) == 0;
+            return (ips & InputMKEYBit) != 0;
         }
 
         public bool CalibrateSWClosed(uint ips) {

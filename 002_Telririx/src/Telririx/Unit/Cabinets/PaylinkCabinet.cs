@@ -237,6 +237,9 @@ namespace Telririx.Unit.Cabinets
 
             LoadMappings("cabinets.xml", shell.Settings.Get("Cabinet", (string)null));
 
+            string payoutType = shell.Settings.Get("PayoutType", "Cash");
+            ticketPayout = (payoutType == "Ticket") || (payoutType == "PlaysafeTicket");
+
             CreateSoftDevices();
 
             // The handler is attached last, because it uses the item stores and calls
@@ -590,8 +593,6 @@ namespace Telririx.Unit.Cabinets
                     noteAcceptor.CreateAcceptorItem(AcceptorItemType.Note, 1, 500, 500, 0, 1, false, noteboxItemStore, noteDispenserItemStore);
                     noteAcceptor.CreateAcceptorItem(AcceptorItemType.Note, 2, 1000, 500, 0, 0, false, noteboxItemStore, null);
                     noteAcceptor.CreateAcceptorItem(AcceptorItemType.Note, 3, 2000, 500, 0, 0, false, noteboxItemStore, null);
-                    // ticketPayout is set only by Settings_SettingsChanged. During the first Load
-                    // it is still false, so no barcode item is created.
                     if (ticketPayout)
                     {
                         noteAcceptor.CreateAcceptorItem(AcceptorItemType.Barcode, 4, 0, 0, 0, 0, false, noteboxItemStore, null);

@@ -90,6 +90,9 @@ namespace Telririx.Unit.Devices
                     case DeviceStatus.Initializing:
                         if (InitialiseBus())
                         {
+                            // Every output is written on the first pass, whatever the board was
+                            // left showing.
+                            outputsWritten = ~OutputWord();
                             UpdateStatus(DeviceStatus.Initialized, string.Empty);
                         }
                         else

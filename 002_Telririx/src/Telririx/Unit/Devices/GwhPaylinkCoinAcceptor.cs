@@ -115,7 +115,7 @@ namespace Telririx.Unit.Devices
             {
                 for (int i = 0; i < coinChannels.Length; i++)
                 {
-                    if (coinChannels[i].itemId == item.Id)
+                    if (coinChannels[i].itemId == item.Value)
                     {
                         coinChannels[i].enableRequired = enable ? 1 : 0;
                     }
@@ -128,8 +128,6 @@ namespace Telririx.Unit.Devices
             {
                 for (int i = 0; i < coinChannels.Length; i++)
                 {
-                    // This match is by item value, while the enable setting above matches by item
-                    // id.
                     if (coinChannels[i].itemId == item.Value)
                     {
                         coinChannels[i].pathRequired = (byte)path;
@@ -333,7 +331,7 @@ namespace Telririx.Unit.Devices
                                                     // A coin sent to the dispenser path goes to the
                                                     // hopper store if there is one; any other path is
                                                     // counted in the cashbox store.
-                                                    if (path == item.DispenserPath)
+                                                    if (path == item.DispenserPath && path != item.CashboxPath)
                                                     {
                                                         // In the item store
                                                         if (item.DispenserItemStore != null)

@@ -137,7 +137,7 @@ namespace Telririx.Unit.Devices
 		}
 
         /// <summary>
-        /// Matches channels by item Id and has no effect until Start has built the channels.
+        /// Matches channels by note value and has no effect until Start has built the channels.
         /// </summary>
         public void ConfigureAcceptorItemEnable(AcceptorItem item, bool enable)
 		{
@@ -145,7 +145,7 @@ namespace Telririx.Unit.Devices
 			{
 				for (int n = 0; n < coinChannels.Length; n++)
 				{
-					if (coinChannels[n].itemId == item.Id)
+					if (coinChannels[n].itemId == item.Value)
 					{
 						coinChannels[n].enableRequired = enable ? 1 : 0;
 					}
@@ -523,7 +523,7 @@ namespace Telririx.Unit.Devices
 									}
 								}
 
-                                GwhImhei.NotesAccept(1);
+                                GwhImhei.NotesAccept(active ? 1 : 0);
 							}
 
 							GwhPaylink parentx2 = (GwhPaylink)ParentDevice;
@@ -576,7 +576,7 @@ namespace Telririx.Unit.Devices
                                                     if (this.ItemAccepted != null)
                                                     {
                                                         ItemAcceptedArgs eventArg = new ItemAcceptedArgs(this, acceptorItem.Id);
-                                                        eventArg.Type = AcceptorItemType.Coin;
+                                                        eventArg.Type = acceptorItem.Type;
                                                         eventArg.Value = acceptorItem.Value;
                                                         eventArg.Path = coinPath;
                                                         ItemAccepted(this, eventArg);
@@ -629,7 +629,7 @@ namespace Telririx.Unit.Devices
                                 logger.Write(string.Format("Dispense: lastCount {0}", lastCount));
                                 logger.Write(string.Format("Dispense: rc_itemValue {0}", rc_itemValue));
                                 GwhImhei.NotePayoutEnable(1);
-                                GwhImhei.PayOut((int)rc_itemValue);
+                                GwhImhei.PayOut((int)rc_itemValue * itemstopay);
                                 nextTick = System.Environment.TickCount + 500;
                                 // Deadline for the Dispensing state. See the timeout check below.
                                 dispenseTick = System.Environment.TickCount + 20000;
@@ -867,7 +867,8 @@ namespace Telririx.Unit.Devices
             {
                 int coinsToDispense = (int)dispensabilityObject;
 
-                int coinsAvailable = 0;
+                // What the notes in the recycler's store cover, up to the value asked for.
+                int coinsAvailable = DispenserItems.Count == 0 ? 0 : Math.Min(DispenserItems[0].Value * DispenserItems[0].ItemStore.NumItems, coinsToDispense);
 
                 return new DispensabilityResult() { IsDispensable = (coinsAvailable > 0), DispensableValue = coinsAvailable};
             }

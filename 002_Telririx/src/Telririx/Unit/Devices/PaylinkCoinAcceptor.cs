@@ -451,7 +451,7 @@ namespace Telririx.Unit.Devices
                                                         while (delta-- > 0)
                                                         {
                                                             // increment the number accepted.
-                                                            if (path == coinItem.DispenserPath)
+                                                            if (path == coinItem.DispenserPath && path != coinItem.CashboxPath)
                                                             {
                                                                 if (coinItem.DispenserItemStore != null)
                                                                     coinItem.DispenserItemStore.NumItems += 1;

@@ -253,9 +253,9 @@ namespace Telririx.Unit.Devices
 
                 result.Empty = empty;
 
-                // For a dump, paid is never incremented (Dumping raises events but does not count
-                // them), so paid equals 9999 only if something else sets it.
-                if (payCount == 9999)
+                // A dump succeeds once it ends (Dumping raises events but does not count them in
+                // paid); a payout only when every note asked for was paid.
+                if (payCount != 9999)
                 {
                     if (paid != payCount)
                     {
@@ -696,9 +696,8 @@ namespace Telririx.Unit.Devices
                                             break;
                                         }
                                     }
-                                    // Subtract 1 from the item store so we don't attempt to pay an extra through the paylink.
-                                    if (rc_num_bills_in_recycler > 0)
-                                        rc_num_bills_in_recycler--;
+                                    // Subtract the notes to pay from the item store so we don't attempt to pay an extra through the paylink.
+                                    rc_num_bills_in_recycler = Math.Max(0, rc_num_bills_in_recycler - itemstopay);
                                     DispenserItem item = null;
                                     foreach (DispenserItem di in DispenserItems)
                                     {
@@ -711,9 +710,8 @@ namespace Telririx.Unit.Devices
                                     if (item != null)
                                         item.ItemStore.NumItems = rc_num_bills_in_recycler;
 
-                                    // One note of the recycler's current value is requested at a
-                                    // time.
-                                    res = paylink.PayStart(dispenserIndex, 1, dispenserItemValue);
+                                    // The notes asked for, of the recycler's current value.
+                                    res = paylink.PayStart(dispenserIndex, itemstopay, dispenserItemValue);
                                     if (res < 0)
                                     {
                                         System.Diagnostics.Debug.WriteLine("PayStart = " + res);
@@ -967,7 +965,7 @@ namespace Telririx.Unit.Devices
                 // The payable value is capped at the request, using only the first dispenser
                 // item's value: with 500 per note, 3 notes and a request of 2000, the result is
                 // 1500.
-                int dispensableValue = Math.Min(this.DispenserItems[0].Value * rc_num_bills_in_recycler, requiredValue);
+                int dispensableValue = Math.Min(this.DispenserItems[0].Value * this.DispenserItems[0].ItemStore.NumItems, requiredValue);
 
                 return new DispensabilityResult()
                 {

@@ -110,7 +110,8 @@ namespace Telririx.Unit.Shell
         IBlackbox IShell.Blackbox { get { return Blackbox; } }
         IMenuManager IShell.MenuManager { get { return MenuManager; } }
         IItemStoreManager IShell.ItemStoreManager { get { return ItemStoreManager; } }
-        public IServiceManager ServiceManager { get { return null; } }
+        public ServiceManager ServiceManager { get; private set; }
+        IServiceManager IShell.ServiceManager { get { return ServiceManager; } }
         public IGptManufacturerApi GptManufacturerApi { get; private set; }
 
         public Screen PrimaryScreen { get { return Screen.PrimaryScreen; } }
@@ -293,6 +294,7 @@ namespace Telririx.Unit.Shell
 
                 GptManufacturerApi = new GptManufacturerApi(GptApiConnection());
 
+                ServiceManager = new ServiceManager(this);
                 IOManager io = new IOManager();
                 io.Initialize(Paths.VarsRoot);
                 IO = io;
@@ -919,6 +921,8 @@ namespace Telririx.Unit.Shell
                     Thread.Sleep(10);
                 }
             }
+            if (ServiceManager != null)
+                ServiceManager.Stop();
             if (Jobs != null)
                 Jobs.Stop();
             if (ItemStoreManager != null)

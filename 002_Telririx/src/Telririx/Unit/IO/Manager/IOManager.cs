@@ -445,14 +445,18 @@ namespace Telririx.Unit.IO.Manager
                         }
                         break;
 
-                    // The meter is never added to the device list, so the I/O thread never starts,
-                    // pumps or stops it, and the method returns null for this model.
+                    // The meter is not a soft device that RemoveSoftDevices takes away, so a meter
+                    // created again replaces the previous one in the list.
                     case DeviceModel.PAYLINK_METER:
                         {
                             PaylinkMeter paylinkMeter = new PaylinkMeter();
                             paylinkMeter.Initialize(devices.Count + 1, DeviceType.METER, DeviceModel.PAYLINK_METER, name, parentDevice, configuration);
 
-                            // Assume the first meter is the default meter.
+                            devices.Remove(meterDevice);
+                            device = paylinkMeter;
+                            devices.Add(device);
+
+                            // The last meter created is the default meter.
                             meterDevice = paylinkMeter;
                         }
                         break;
