@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Telririx.Unit.Shell;
 using Telririx.Unit.Shell.Interfaces;
@@ -89,7 +90,7 @@ namespace Telririx.Tests
             StandIn.Feed("game play 20");
             StandIn.WaitFor(() => Since().Contains("/newp?pId="));
             StandIn.Feed("game win 100");
-            StandIn.WaitFor(() => Since().Contains("/endp?pId="));
+            StandIn.WaitFor(() => Regex.IsMatch(Since(), @"received \d+/endp\?pId="));
 
             WalletState wallet = shell.Core.Wallet.GetWalletState();
             Assert.Equal(new[] { 80, 100 }, new[] { wallet.Credit, wallet.Bank });

@@ -27,8 +27,13 @@ namespace Telririx.Tests
 
         public static string Log()
         {
+            // Read while the stand-ins may write: Mono refuses a writer while a reader that does
+            // not share writing holds the file, and the stand-ins drop a line they cannot write.
             string file = Path.Combine(Folder, "devices.out");
-            return File.Exists(file) ? File.ReadAllText(file) : string.Empty;
+            if (!File.Exists(file))
+                return string.Empty;
+            using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                return reader.ReadToEnd();
         }
 
         public static void WaitFor(Func<bool> condition, int milliseconds = 15000)

@@ -274,16 +274,15 @@ namespace Telririx.Unit.Shell
             // The timer is one-shot: a due time of 0 fires the first heartbeat at once, and the
             // infinite period means each later heartbeat is armed by hand through Change. A new
             // request is therefore never sent while the previous one is still pending.
+            // Both flags are reset before the timer is armed. The completion handler can then
+            // set them for this round only, however soon it runs, and a short interval requested
+            // earlier does not carry over.
+            finished = false;
+            forceShortHeartbeatInterval = false;
+            autoEvent.Reset();
             System.Threading.Timer t = new System.Threading.Timer(new TimerCallback(HeartbeatTimerCallback), autoEvent, 0, System.Threading.Timeout.Infinite);
             while (!_core.Exiting)
             {
-                // Both flags are reset at the top of every cycle. The completion handler can then
-                // set them for this round only, and a short interval requested earlier does not
-                // carry over.
-                finished = false;
-                forceShortHeartbeatInterval = false;
-
-                autoEvent.Reset();
                 // The loop polls every 500 ms rather than waiting without a limit. A shutdown is
                 // then seen within half a second even when no heartbeat reply ever arrives.
                 while ((!finished) && (!_core.Exiting))
@@ -306,6 +305,9 @@ namespace Telririx.Unit.Shell
                         // Half-interval delay used while the backlog is at or over the limit.
                         nextTime = 30000;
                     }
+                    finished = false;
+                    forceShortHeartbeatInterval = false;
+                    autoEvent.Reset();
                     t.Change(nextTime, System.Threading.Timeout.Infinite);
                 }
             }
