@@ -37,12 +37,13 @@ import sys
 import threading
 import urllib.request
 import xml.etree.ElementTree as ET
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from xml.sax.saxutils import escape
 
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "common"))
+import soapserver  # noqa: E402
+from soapserver import local  # noqa: E402
+
 NS = "urn:telririx:uif"
-SOAP_NS = "http://schemas.xmlsoap.org/soap/envelope/"
-XSI_NS = "http://www.w3.org/2001/XMLSchema-instance"
 
 PENDING, RUNNING, COMPLETED = 0, 1, 2
 JOB_STATES = {"Pending": PENDING, "Running": RUNNING, "Completed": COMPLETED}
@@ -88,10 +89,6 @@ def unit_file(unit_id, name, text):
     os.makedirs(folder, exist_ok=True)
     with open(os.path.join(folder, name), "w", encoding="utf-8") as f:
         f.write(text)
-
-
-def local(tag):
-    return tag.rsplit("}", 1)[-1]
 
 
 def child_text(element, name):
@@ -309,29 +306,11 @@ def control(command, args):
     return {"ok": True}
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
+class Handler(soapserver.Handler):
+    lock = lock
 
-    def log_message(self, format, *args):
-        pass
-
-    def reply(self, code, body, content_type):
-        data = body.encode("utf-8")
-        self.send_response(code)
-        self.send_header("Content-Type", content_type)
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
-
-    def body(self):
-        return self.rfile.read(int(self.headers.get("Content-Length") or 0))
-
-    def do_GET(self):
-        if self.path.rstrip("/") == "/control/show":
-            with lock:
-                self.reply(200, json.dumps(state, indent=1), "application/json")
-        else:
-            self.reply(404, "Not found", "text/plain")
+    def shown(self):
+        return state
 
     def do_POST(self):
         if self.path.startswith("/control/"):
@@ -342,24 +321,13 @@ class Handler(BaseHTTPRequestHandler):
             except (ValueError, KeyError) as e:
                 self.reply(400, json.dumps({"error": str(e)}), "application/json")
             return
+        self.soap(self.answer)
 
-        try:
-            envelope = ET.fromstring(self.body())
-            operation = next(iter(envelope.find("{%s}Body" % SOAP_NS)))
-            name = local(operation.tag)
-            params = {local(p.tag): (None if p.get("{%s}nil" % XSI_NS) == "true" else (p.text or "")) for p in operation}
-            if name not in OPERATIONS:
-                raise ValueError("Unknown operation " + name)
-            with lock:
-                content = OPERATIONS[name](params, self.client_address[0])
-        except Exception as e:
-            self.reply(500, '<?xml version="1.0" encoding="utf-8"?><soap:Envelope xmlns:soap="%s"><soap:Body><soap:Fault>'
-                            "<faultcode>soap:Client</faultcode><faultstring>%s</faultstring></soap:Fault></soap:Body></soap:Envelope>"
-                       % (SOAP_NS, escape(str(e))), "text/xml; charset=utf-8")
-            return
-        self.reply(200, '<?xml version="1.0" encoding="utf-8"?><soap:Envelope xmlns:soap="%s"><soap:Body>'
-                        '<u:%sResponse xmlns:u="%s"><u:%sResult>%s</u:%sResult></u:%sResponse></soap:Body></soap:Envelope>'
-                   % (SOAP_NS, name, NS, name, content, name, name), "text/xml; charset=utf-8")
+    def answer(self, name, params):
+        if name not in OPERATIONS:
+            raise ValueError("Unknown operation " + name)
+        content = OPERATIONS[name](params, self.client_address[0])
+        return '<u:%sResponse xmlns:u="%s"><u:%sResult>%s</u:%sResult></u:%sResponse>' % (name, NS, name, content, name, name)
 
 
 def send(port, command, args=None):
@@ -403,12 +371,7 @@ def main():
         data_folder = os.path.abspath(args.data)
         os.makedirs(data_folder, exist_ok=True)
         load_state()
-        server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-        print("UIF stand-in on http://127.0.0.1:%d/UIF.asmx, data in %s" % (args.port, data_folder), flush=True)
-        try:
-            server.serve_forever()
-        except KeyboardInterrupt:
-            pass
+        soapserver.serve(args.port, Handler, "UIF stand-in on http://127.0.0.1:%d/UIF.asmx, data in %s" % (args.port, data_folder))
     elif args.command == "show":
         print(send(args.port, "show"))
     elif args.command == "company":

@@ -22,21 +22,16 @@ namespace Telririx.Tests
         /// </summary>
         public LiveTests()
         {
-            int games = Games();
+            int games = StandIn.Games();
             shell = new ShellRun(ShellRun.NewInstall());
             shell.WaitForMode(ModeSetting.LIVE);
-            StandIn.WaitFor(() => Games() > games);
+            StandIn.WaitFor(() => StandIn.Games() > games);
         }
 
         public void Dispose()
         {
             shell.Dispose();
             StandIn.Feed("key manager off");
-        }
-
-        private static int Games()
-        {
-            return StandIn.Log().Split('\n').Count(l => l.StartsWith("game: received 1/ini?ver=FSA.5"));
         }
 
         private int Count(string line)
@@ -132,10 +127,10 @@ namespace Telririx.Tests
         [Fact]
         public void DemoLaunchesTheFirstGameAndTermAndKillEndIt()
         {
-            int games = Games();
+            int games = StandIn.Games();
             shell.Core.ChangeMode(ModeSetting.DEMO);
             shell.WaitForMode(ModeSetting.DEMO);
-            StandIn.WaitFor(() => Games() > games);
+            StandIn.WaitFor(() => StandIn.Games() > games);
 
             shell.OnUi(() => shell.Find<Button>("buttonTerm").PerformClick());
             StandIn.WaitFor(() => shell.Core.Content.RunningApps() == string.Empty);

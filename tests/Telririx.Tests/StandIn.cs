@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace Telririx.Tests
@@ -34,6 +35,14 @@ namespace Telririx.Tests
                 return string.Empty;
             using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
                 return reader.ReadToEnd();
+        }
+
+        /// <summary>
+        /// How many times a game has connected to the shell's game server.
+        /// </summary>
+        public static int Games()
+        {
+            return Log().Split('\n').Count(l => l.StartsWith("game: received 1/ini?ver=FSA.5"));
         }
 
         public static void WaitFor(Func<bool> condition, int milliseconds = 15000)

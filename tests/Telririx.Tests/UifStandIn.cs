@@ -9,12 +9,14 @@ using Newtonsoft.Json.Linq;
 namespace Telririx.Tests
 {
     /// <summary>
-    /// Runs the UIF back-office stand-in (stubs/UifServer/UifServer.py) on a free port with a data
+    /// Runs the UIF back-office stand-in (stubs/UifServer/UifServer.py), or another server
+    /// stand-in named as its folder (stubs/TitoServer/TitoServer.py), on a free port with a data
     /// folder of its own, and tells it and reads it as a person does through its control commands.
     /// </summary>
     public sealed class UifStandIn : IDisposable
     {
         private Process process;
+        private readonly string server;
 
         public int Port { get; private set; }
 
@@ -25,8 +27,9 @@ namespace Telririx.Tests
             get { return string.Format("http://127.0.0.1:{0}/UIF.asmx", Port); }
         }
 
-        public UifStandIn()
+        public UifStandIn(string server = "UifServer")
         {
+            this.server = server;
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -35,12 +38,12 @@ namespace Telririx.Tests
             Start();
         }
 
-        private static string Script()
+        private string Script()
         {
             string folder = Path.GetDirectoryName(typeof(UifStandIn).Assembly.Location);
-            while (!File.Exists(Path.Combine(folder, "stubs", "UifServer", "UifServer.py")))
+            while (!File.Exists(Path.Combine(folder, "stubs", server, server + ".py")))
                 folder = Path.GetDirectoryName(folder);
-            return Path.Combine(folder, "stubs", "UifServer", "UifServer.py");
+            return Path.Combine(folder, "stubs", server, server + ".py");
         }
 
         public void Start()

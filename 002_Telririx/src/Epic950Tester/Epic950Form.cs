@@ -293,8 +293,8 @@ namespace Epic950Tester
                 statusResponse = posPrinter.ReadString(200); // 200 ms timeout
             }
 
-            // Convert response string to byte array
-            byte[] statusBytes = Encoding.ASCII.GetBytes(statusResponse);
+            // Convert response string to byte array, one byte a character
+            byte[] statusBytes = Encoding.GetEncoding(28591).GetBytes(statusResponse);
 
             // Check if the response is valid (expected 4-byte response)
             if (statusBytes.Length != 4 || statusBytes[0] != GS || statusBytes[1] != 121)

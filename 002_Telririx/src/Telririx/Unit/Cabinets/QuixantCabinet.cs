@@ -274,6 +274,9 @@ namespace Telririx.Unit.Cabinets
             // already set when the coin acceptor items are built.
             LoadMappings("cabinets.xml", shell.Settings.Get("Cabinet", (string)null));
 
+            string payoutType = shell.Settings.Get("PayoutType", "Cash");
+            ticketPayout = (payoutType == "Ticket") || (payoutType == "PlaysafeTicket");
+
             CreateSoftDevices();
 
             shell.Settings.SettingsChanged += new EventHandler(Settings_SettingsChanged);
@@ -624,8 +627,6 @@ namespace Telririx.Unit.Cabinets
                     acceptor.CreateAcceptorItem(AcceptorItemType.Note, 2, 1000, temp1000, 0, 0, false, noteboxItemStore, null);
                     acceptor.CreateAcceptorItem(AcceptorItemType.Note, 3, 2000, temp2000, 0, 0, false, noteboxItemStore, null);
                     // Barcode acceptance is added only when tickets are the payout type.
-                    // ticketPayout is set only by the settings handler, so the first build at Load
-                    // always runs with it false.
                     if (ticketPayout == true)
                     {
                         acceptor.CreateAcceptorItem(AcceptorItemType.Barcode, 4, 0, 0, 0, 0, false, noteboxItemStore, null);

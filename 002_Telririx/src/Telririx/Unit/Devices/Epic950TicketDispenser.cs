@@ -298,26 +298,6 @@ namespace Telririx.Unit.Devices
 
                 if (voucher != null)
                 {
-
-                if (dispenserItem != null) // SMIB has no ticket dispenser
-                {
-					// NOTE that we could have dispensed some money before generating the message
-					if (ItemDispensed != null)
-					{
-						ItemDispensedArgs ida = new ItemDispensedArgs(this, dispenserItem.Id);
-						// Value of ticket
-						ida.Value = voucher.ValueInPence;
-						ItemDispensed(this, ida);
-					}
-
-					// The stock count is decremented before the print is attempted, so a failed
-					// print still uses up one ticket. The count never goes below zero.
-					if (dispenserItem.ItemStore.NumItems > 0)
-						--dispenserItem.ItemStore.NumItems;
-                    else
-                        dispenserItem.ItemStore.NumItems = 0;
-                }
-
 				if (ticketDispenser.Print(voucher) == 1)
 				{
 					printing = true;
@@ -335,6 +315,24 @@ namespace Telririx.Unit.Devices
 				{
 					result.Success = true;
 					result.ResultText = "OK";
+                if (dispenserItem != null) // SMIB has no ticket dispenser
+                {
+					// NOTE that we could have dispensed some money before generating the message
+					if (ItemDispensed != null)
+					{
+						ItemDispensedArgs ida = new ItemDispensedArgs(this, dispenserItem.Id);
+						// Value of ticket
+						ida.Value = voucher.ValueInPence;
+						ItemDispensed(this, ida);
+					}
+
+					// A ticket is counted and taken from the stock once it is printed. The count
+					// never goes below zero.
+					if (dispenserItem.ItemStore.NumItems > 0)
+						--dispenserItem.ItemStore.NumItems;
+                    else
+                        dispenserItem.ItemStore.NumItems = 0;
+                }
 				}
                 }
                 else

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
+using Epic950Tester;
 using Telririx.Models;
 using Telririx.Unit.IO.Manager;
 using Telririx.Unit.Library;
@@ -36,6 +37,7 @@ namespace Telririx.Unit.Shell
         private ServiceModeHost serviceModeHost;
         private Control screen;
         private Action<ModeSetting> endScreen;
+        private Epic950Form epic950Form;
         private bool booting;
         private bool bootErrors;
         private System.Drawing.Size shellResolution;
@@ -113,6 +115,8 @@ namespace Telririx.Unit.Shell
         public ServiceManager ServiceManager { get; private set; }
         IServiceManager IShell.ServiceManager { get { return ServiceManager; } }
         public IGptManufacturerApi GptManufacturerApi { get; private set; }
+        public ITicketManager TicketManager { get; private set; }
+        public PlaysafeGBGTitoService PlaysafeGBGTitoService { get; private set; }
 
         public Screen PrimaryScreen { get { return Screen.PrimaryScreen; } }
 
@@ -330,6 +334,10 @@ namespace Telririx.Unit.Shell
                 UIF.Create(this, Settings.Get("UifUrl", string.Empty));
                 UIF.Start();
                 CreateBootInfo("Back office " + Settings.Get("UifUrl", string.Empty));
+
+                StartTickets();
+                Settings.SettingsChanged += new EventHandler(Settings_SettingsChanged);
+                CreateBootInfo("Payout " + Settings.Get("PayoutType", "Cash"));
             }
             catch (Exception ex)
             {
@@ -803,9 +811,71 @@ namespace Telririx.Unit.Shell
             };
         }
 
+        /// <summary>
+        /// The Epic 950 printer's window, which drives the printer: one for the shell, made on the
+        /// UI thread, where its calls run. Closing it only hides it.
+        /// </summary>
         public ITicketDispenser CreateTicketDispenser()
         {
-            return null;
+            if (mainForm.InvokeRequired)
+                return (ITicketDispenser)mainForm.Invoke(new Func<ITicketDispenser>(CreateTicketDispenser));
+            if (epic950Form == null)
+            {
+                epic950Form = new Epic950Form();
+                epic950Form.FormClosing += new FormClosingEventHandler(Epic950Form_FormClosing);
+                // Its window's handle ties the printer's calls to this thread.
+                IntPtr handle = epic950Form.Handle;
+            }
+            return epic950Form;
+        }
+
+        private void Epic950Form_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                epic950Form.Hide();
+            }
+        }
+
+        public void ToggleEpic950Window()
+        {
+            CreateTicketDispenser();
+            if (epic950Form.Visible)
+                epic950Form.Hide();
+            else
+                epic950Form.Show();
+        }
+
+        /// <summary>
+        /// Tickets as the PayoutType setting says. Playsafe tickets go through the TITO service at
+        /// the PlaysafeUrl setting, made once: it registers the unit if it is not registered yet,
+        /// then signs it on.
+        /// </summary>
+        private void StartTickets()
+        {
+            string payoutType = Settings.Get("PayoutType", "Cash");
+            if (payoutType == "PlaysafeTicket" && PlaysafeGBGTitoService == null)
+            {
+                PlaysafeGBGTitoService playsafe = new PlaysafeGBGTitoService();
+                playsafe.Create(this, Settings.Get("PlaysafeUrl", string.Empty));
+                playsafe.Start();
+                if (!playsafe.IsRegistered)
+                    playsafe.Register(UnitId, HardwareSerialNumber, MacAddress);
+                playsafe.SignOn(UnitId, HardwareSerialNumber, MacAddress);
+                PlaysafeGBGTitoService = playsafe;
+            }
+            if (TicketManager == null)
+                TicketManager = new TicketManager();
+            TicketManager.Initialise(payoutType);
+        }
+
+        /// <summary>
+        /// A new payout type takes effect at once; the service is reached off the UI thread.
+        /// </summary>
+        private void Settings_SettingsChanged(object sender, EventArgs e)
+        {
+            new Thread(StartTickets) { IsBackground = true }.Start();
         }
 
         /// <summary>

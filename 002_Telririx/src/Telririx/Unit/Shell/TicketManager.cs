@@ -405,7 +405,7 @@ namespace Telririx.Unit.Shell
                 }
                 else
                 {
-                    LoadTicketTransaction(res.FileName);
+                    LoadTicketTransaction(rx.FileName);
                 }
             }
             catch (Exception)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -54,6 +55,7 @@ namespace Telririx.Unit.Shell
         {
             _core.Wallet.Open(false);
             _core.IO.ItemAccepted += new ItemAcceptedHandler(ItemAccepted);
+            _core.IO.ItemEscrowed += new ItemEscrowedHandler(IO_ItemEscrowed);
             _core.IO.ItemDispensed += new ItemDispensedHandler(IO_ItemDispensed);
             _core.IO.InputsChanged += new InputsChangedHandler(IO_InputsChanged);
             ((Wallet)_core.Wallet).PayRequested += new WalletPayHandler(Wallet_PayRequested);
@@ -79,6 +81,7 @@ namespace Telririx.Unit.Shell
 
             EnableAcceptors(false);
             _core.IO.ItemAccepted -= new ItemAcceptedHandler(ItemAccepted);
+            _core.IO.ItemEscrowed -= new ItemEscrowedHandler(IO_ItemEscrowed);
             _core.IO.ItemDispensed -= new ItemDispensedHandler(IO_ItemDispensed);
             _core.IO.InputsChanged -= new InputsChangedHandler(IO_InputsChanged);
             ((Wallet)_core.Wallet).PayRequested -= new WalletPayHandler(Wallet_PayRequested);
@@ -109,7 +112,7 @@ namespace Telririx.Unit.Shell
 
         /// <summary>
         /// A coin or note taken becomes credit as its item says, and a note's change is paid out;
-        /// e-money becomes e-credit.
+        /// e-money becomes e-credit, and a ticket taken is redeemed as credit.
         /// </summary>
         public void ItemAccepted(object sender, ItemAcceptedArgs args)
         {
@@ -134,6 +137,14 @@ namespace Telririx.Unit.Shell
                     _core.Blackbox.EMoneyInAdd((int)args.Value);
                     _core.Wallet.AddECredit((int)args.Value);
                     break;
+                case AcceptorItemType.Barcode:
+                    RedeemBarcodeResponse redeem = _core.TicketManager.RedeemBarcode(args.Barcode);
+                    if (!redeem.Success)
+                        return;
+                    int value = (int)(redeem.Amount * 100m);
+                    _core.Blackbox.TicketInAdd(value);
+                    _core.Wallet.AddCredit(value);
+                    break;
                 default:
                     return;
             }
@@ -144,6 +155,24 @@ namespace Telririx.Unit.Shell
                 int change = item.Change;
                 new Thread(() => PayChange(change)) { IsBackground = true }.Start();
             }
+        }
+
+        /// <summary>
+        /// A ticket held by the note acceptor is taken if it is valid, else given back; checked on
+        /// a thread of its own, since the Playsafe service may be slow to answer.
+        /// </summary>
+        private void IO_ItemEscrowed(object sender, ItemEscrowedArgs args)
+        {
+            IAcceptor acceptor = args.Device as IAcceptor;
+            if (acceptor == null || args.Type != AcceptorItemType.Barcode)
+                return;
+            new Thread(() =>
+            {
+                if (_core.TicketManager.ValidateBarcode(args.Barcode).Success)
+                    acceptor.AcceptItem();
+                else
+                    acceptor.ReturnItem();
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -170,19 +199,95 @@ namespace Telririx.Unit.Shell
         private void Pay(int amount, MoneyType moneyType)
         {
             Wallet wallet = (Wallet)_core.Wallet;
-            if (Dispensable(amount) < amount)
+            string payoutType = _core.Settings.Get("PayoutType", "Cash");
+            bool tickets = payoutType == "Ticket" || payoutType == "PlaysafeTicket";
+            if (tickets ? !PayTicket(amount) : Dispensable(amount) < amount)
             {
                 wallet.PayoutEnded(0, amount, true);
                 _core.ChangeMode(ModeSetting.HANDPAY);
                 return;
             }
 
-            int paid = Dispense(amount, moneyType);
+            int paid = tickets ? amount : Dispense(amount, moneyType);
             _core.Blackbox.SetLastCollect(amount);
             _core.Blackbox.SetLastPaid(paid);
             _core.Blackbox.Save();
             _core.CreateCoreEvent(new CoreEvent { Category = CoreCategory.CASHFLOW, Source = CoreSource.LIVE, Message = string.Format("PAYOUT,{0}|{1}", amount, paid) });
             wallet.PayoutEnded(paid, amount - paid, false);
+        }
+
+        /// <summary>
+        /// Pays the amount as one ticket from the cabinet's printer: issued, printed, then reported
+        /// printed or failed to the ticket manager. False when no ticket was printed.
+        /// </summary>
+        private bool PayTicket(int amount)
+        {
+            IDispenser printer = _core.IO.Devices.OfType<IDispenser>().FirstOrDefault(d => d.DispenserItems.Count > 0 && d.DispenserItems[0].Type == DispenserItemType.Ticket);
+            if (printer == null || !printer.IsUsable() || !printer.DetermineDispensability(amount).IsDispensable)
+                return false;
+            TicketTransaction ticket = _core.TicketManager.IssueTicket(_core.UnitId, amount / 100m);
+            if (ticket == null)
+                return false;
+
+            DispenseResult result = _core.IO.Dispense(new DispenseArgs { Dispenser = printer, Data = Voucher(ticket) });
+            if (!result.Success)
+            {
+                _core.TicketManager.TicketPrintFailed(ticket);
+                return false;
+            }
+            _core.TicketManager.TicketPrintComplete(ticket);
+            _core.Blackbox.TicketOutAdd(amount);
+            return true;
+        }
+
+        /// <summary>
+        /// The ticket's face, as the printer's template takes it: each field ends in a carriage
+        /// return, and the amount's first character stands for the pound sign.
+        /// </summary>
+        private CashoutVoucher Voucher(TicketTransaction ticket)
+        {
+            DateTime issued = ticket.WhenIssued.ToLocalTime();
+            return new CashoutVoucher
+            {
+                ValueInPence = (int)(ticket.Amount * 100m),
+                ValidationNumber = ticket.ValidationNo + "\r",
+                EstablishmentName = _core.Settings.Get("SiteName", string.Empty) + "\r",
+                StreetAddress = "\r",
+                City = "\r",
+                Date = issued.ToString("dd/MM/yyyy") + "\r",
+                Time = issued.ToString("HH:mm:ss") + "\r",
+                VoucherNumber = string.Format("VOUCHER # {0:D5}\r", ticket.TicketNo),
+                AlphabeticAmount = InWords(ticket.Amount) + "\r",
+                NumericAmount = string.Format(CultureInfo.InvariantCulture, "X{0:0.00}\r", ticket.Amount),
+                Expiration = string.Format("{0} days\r", ticket.ExpiryPeriodInDays),
+                MachineNumber = string.Format("MACHINE # {0}\r", _core.UnitId),
+                BarcodeNumber = ticket.Barcode + "\r"
+            };
+        }
+
+        private static readonly string[] Units = { "ZERO", "ONE", "TWO", "THREE", "FOUR", "FIVE", "SIX", "SEVEN", "EIGHT", "NINE", "TEN",
+            "ELEVEN", "TWELVE", "THIRTEEN", "FOURTEEN", "FIFTEEN", "SIXTEEN", "SEVENTEEN", "EIGHTEEN", "NINETEEN" };
+        private static readonly string[] Tens = { "", "", "TWENTY", "THIRTY", "FORTY", "FIFTY", "SIXTY", "SEVENTY", "EIGHTY", "NINETY" };
+
+        /// <summary>
+        /// An amount as the ticket spells it, e.g. 12.05 as "TWELVE POUNDS AND FIVE PENCE".
+        /// </summary>
+        private static string InWords(decimal amount)
+        {
+            int pounds = (int)amount;
+            int pence = (int)((amount - pounds) * 100m);
+            return string.Format("{0} POUNDS AND {1}", Number(pounds), pence == 0 ? "NO PENCE" : Number(pence) + " PENCE");
+        }
+
+        private static string Number(int n)
+        {
+            if (n >= 1000)
+                return Number(n / 1000) + " THOUSAND" + (n % 1000 == 0 ? string.Empty : " " + Number(n % 1000));
+            if (n >= 100)
+                return Units[n / 100] + " HUNDRED" + (n % 100 == 0 ? string.Empty : " AND " + Number(n % 100));
+            if (n >= 20)
+                return Tens[n / 10] + (n % 10 == 0 ? string.Empty : " " + Units[n % 10]);
+            return Units[n];
         }
 
         /// <summary>
@@ -250,7 +355,7 @@ namespace Telririx.Unit.Shell
             dispensedValue += item.Value;
             if (item.Type == DispenserItemType.Coin)
                 _core.Blackbox.CashOutAdd(item.Value);
-            else
+            else if (item.Type == DispenserItemType.Note)
                 _core.Blackbox.NoteOutAdd(item.Value);
         }
 
