@@ -27,6 +27,11 @@ for output in bin/Debug/net48 tests/Telririx.Tests/bin/Debug/net48; do
     cp -r stubs/paylink "$output/"
 done
 
+# The data file of gpt-mapi.exe's stand-in goes beside it.
+for output in bin/Debug/net48 tests/Telririx.Tests/bin/Debug/net48; do
+    cp stubs/GptMapi/gpt-mapi.xml "$output/"
+done
+
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 log=$(mktemp)

@@ -13,10 +13,19 @@
  *   button test|calibrate press|release    switches 11 and 12
  *   switch <n> on|off                      any switch 0-31
  *   hopper <n> coins <count>               what a hopper physically holds
- *   emoney <pence>                         e-money deposited on the cashless device
+ *   emoney <pence>                         the player deposits e-money from the account
+ *   emoney account <pence>                 what the player's e-money account holds
  *   emoney cashout                         the cashless device asks for a cash-out
  * What the devices do (coins and notes taken, stacked, returned and paid, outputs) goes to
  * devices.out, each line starting "efco:".
+ *
+ * The cashless device (the GPT TP-SLU) is on a port of its own: GetData and PayStatus report its
+ * e-money to the thread that initialised it (EfcoLibInitialise), and the board's coins, notes and
+ * payouts to the other threads. It takes a deposit while e-money is accepted and the account
+ * holds it, and pays a payout into the account at once; once the tester's hooks (AcceptEMoney,
+ * DispenseEMoney) have been used, until it is initialised again, a payout waits for
+ * DispenseEMoney to pay or cancel it.
+ * Lines other than emoney ones act only once the board is in use (DeviceInit).
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -101,14 +110,18 @@ static int notesAccept, holdInEscrow, escrowNote, escrowTicket;
 static int recyclerValue, recyclerMax, recyclerNotes, cashboxNotes;
 static char barcode[64];
 
-/* Cashless device */
+/* Cashless device: what the player's account holds, and the cashless device's own data and payout */
 static int emoneyAccept;
 static EMONEY_STATE emoneyState;
+static int emoneyAccount, emoneyTester, cashlessThreadSet, boardUp;
+static pthread_t cashlessThread;
+static CCTALKDATA edata;
+static PAY_STATUS epay;
 
 /* What GetData reports next */
 static CCTALKDATA data;
 
-/* The payout in progress or last finished: device -1 notes, -2 e-money, else the hopper. */
+/* The board's payout in progress or last finished: device -1 notes, else the hopper. */
 static PAY_STATUS pay;
 static int payDevice, payUnit;
 static long payStarted;
@@ -201,10 +214,25 @@ static void insert_ticket(const char *digits)
     feed_log(DEVICE, "ticket %s held in escrow", barcode);
 }
 
+static void deposit_emoney(int value)
+{
+    if (!emoneyAccept || value <= 0 || value > emoneyAccount) {
+        feed_log(DEVICE, "emoney %d refused (account holds %d)", value, emoneyAccount);
+        return;
+    }
+    emoneyAccount -= value;
+    edata.EMoneyIn += value;
+    edata.EMoneyEventCounter++;
+    edata.Events |= EVENT_ECOIN;
+    feed_log(DEVICE, "emoney %d deposited (account holds %d)", value, emoneyAccount);
+}
+
 static void handle(int argc, char **argv)
 {
     int n, on;
 
+    if (!boardUp && strcmp(argv[0], "emoney") != 0)
+        return;
     if (argc == 2 && strcmp(argv[0], "coin") == 0)
         insert_coin(atoi(argv[1]));
     else if (argc == 2 && strcmp(argv[0], "note") == 0)
@@ -220,17 +248,13 @@ static void handle(int argc, char **argv)
             feed_log(DEVICE, "hopper %d holds %d", h, hoppers[h].coins);
         }
     } else if (argc == 2 && strcmp(argv[0], "emoney") == 0 && strcmp(argv[1], "cashout") == 0) {
-        data.Events |= EVENT_EPAYOUT_REQ;
+        edata.Events |= EVENT_EPAYOUT_REQ;
         feed_log(DEVICE, "emoney cash-out requested");
+    } else if (argc == 3 && strcmp(argv[0], "emoney") == 0 && strcmp(argv[1], "account") == 0) {
+        emoneyAccount = atoi(argv[2]);
+        feed_log(DEVICE, "emoney account holds %d", emoneyAccount);
     } else if (argc == 2 && strcmp(argv[0], "emoney") == 0) {
-        if (emoneyAccept) {
-            data.EMoneyIn += atoi(argv[1]);
-            data.EMoneyEventCounter++;
-            data.Events |= EVENT_ECOIN;
-            feed_log(DEVICE, "emoney %d deposited", atoi(argv[1]));
-        } else {
-            feed_log(DEVICE, "emoney %d refused", atoi(argv[1]));
-        }
+        deposit_emoney(atoi(argv[1]));
     }
 }
 
@@ -313,6 +337,7 @@ EXPORT void DeviceInit(void)
 {
     int n;
     enter();
+    boardUp = 1;
     for (n = 0; n < 32; n++) {
         switchOpens[n] = 0;
         switchCloses[n] = switchOn[n];
@@ -422,6 +447,9 @@ EXPORT int16_t Initialise(CCTALKLIB_INIT *init)
 EXPORT int EfcoLibInitialise(void)
 {
     enter();
+    cashlessThread = pthread_self();
+    cashlessThreadSet = 1;
+    emoneyTester = 0;
     feed_log(DEVICE, "cashless device initialised");
     leave();
     return 0;
@@ -436,20 +464,27 @@ EXPORT int16_t DevicesFound(void)
     return DT_CA | DT_HOPPER_1 | DT_EHOPPER | DT_BNV | DT_REC;
 }
 
+static int on_cashless_port(void)
+{
+    return cashlessThreadSet && pthread_equal(pthread_self(), cashlessThread);
+}
+
 /* Reports what happened since the previous call; the e-money event counter keeps counting. */
 EXPORT void GetData(CCTALKDATA *out)
 {
+    CCTALKDATA *from;
     enter();
-    *out = data;
-    memset(&data, 0, sizeof data);
-    data.EMoneyEventCounter = out->EMoneyEventCounter;
+    from = on_cashless_port() ? &edata : &data;
+    *out = *from;
+    memset(from, 0, sizeof *from);
+    from->EMoneyEventCounter = out->EMoneyEventCounter;
     leave();
 }
 
 EXPORT void PayStatus(PAY_STATUS *status)
 {
     enter();
-    *status = pay;
+    *status = on_cashless_port() ? epay : pay;
     leave();
 }
 
@@ -655,16 +690,46 @@ EXPORT int NoteAcceptorBusy(void) { return 0; }
 
 /* Cashless */
 
-EXPORT void EmoneyAccept(int32_t accept) { enter(); emoneyAccept = accept; leave(); }
+EXPORT void EmoneyAccept(int32_t accept)
+{
+    enter();
+    if (emoneyAccept != (accept != 0))
+        feed_log(DEVICE, "emoney accept %s", accept ? "on" : "off");
+    emoneyAccept = accept != 0;
+    leave();
+}
+
+/* Ends the e-money payout in progress: paid into the account, or cancelled. A payout paid reports
+ * what it paid as its PayoutResult; one cancelled reports 0 with all of it left to pay. */
+static void settle_emoney_payout(int paid)
+{
+    epay.Paid = paid ? epay.ToPay : 0;
+    epay.LeftToPay = epay.ToPay - epay.Paid;
+    epay.Status = paid ? PS_OK : PS_EMPTY;
+    epay.PayoutResult = epay.Paid;
+    epay.PayoutInProgress = 0;
+    if (paid) {
+        emoneyAccount += epay.Paid;
+        edata.EMoneyOut += epay.Paid;
+        feed_log(DEVICE, "emoney %d paid out to the account (account holds %d)", epay.Paid, emoneyAccount);
+    } else {
+        feed_log(DEVICE, "emoney %d payout cancelled", epay.ToPay);
+    }
+}
 
 EXPORT void EMoneyPayout(int32_t amount)
 {
     enter();
-    start_payout(-2, amount, 1, DT_EHOPPER);
-    pay.Paid = amount;
-    data.EMoneyOut += amount;
-    finish_payout(PS_OK, 0);
-    feed_log(DEVICE, "emoney %d paid out", amount);
+    memset(&epay, 0, sizeof epay);
+    epay.ToPay = amount;
+    epay.LeftToPay = amount;
+    epay.Status = PS_PAYING_OUT;
+    epay.PayoutInProgress = 1;
+    epay.Device = DT_EHOPPER;
+    if (emoneyTester)
+        feed_log(DEVICE, "emoney %d payout waits for the tester", amount);
+    else
+        settle_emoney_payout(1);
     leave();
 }
 
@@ -672,6 +737,28 @@ EXPORT void CashlessStateUpdate(const EMONEY_STATE *state)
 {
     enter();
     emoneyState = *state;
+    feed_log(DEVICE, "emoney machine credit %d (credit change %d, pay change %d)", state->Credit, state->CreditChange, state->PayChange);
+    leave();
+}
+
+/* The tester's hooks: the cashless device takes e-money, or answers the payout waiting. */
+
+EXPORT void AcceptEMoney(int32_t amount)
+{
+    enter();
+    emoneyTester = 1;
+    deposit_emoney(amount);
+    leave();
+}
+
+EXPORT void DispenseEMoney(int32_t isSuccessful)
+{
+    enter();
+    emoneyTester = 1;
+    if (epay.PayoutInProgress)
+        settle_emoney_payout(isSuccessful);
+    else
+        feed_log(DEVICE, "emoney no payout to %s", isSuccessful ? "pay" : "cancel");
     leave();
 }
 

@@ -424,13 +424,90 @@ namespace Telririx.Tests
                 Assert.Equal("Change Cabinet Settings", Find<Label>(shell, "labelTitle").Text);
                 Click(shell, "buttonCancel");
 
-                // gpt-mapi.exe is not installed: the download fails and Continue opens the editor.
                 Click(shell, "CashlessButton");
                 Assert.IsType<ConfigureCashless>(Module(shell));
-                Assert.Equal("Failed to launch API", Find<Label>(shell, "apiStatusLabel").Text);
+            }
+        }
+
+        [Fact]
+        public void ConfigureCashlessListsTheApisOperatorsAndMachineTypesAndSavesTheChosenTokens()
+        {
+            using (ShellRun shell = StartService())
+            {
+                Click(shell, "buttonConfig");
+                Click(shell, "CashlessButton");
+                StandIn.WaitFor(() => Find<Panel>(shell, "mainPanel").Visible);
+                Func<string, string[]> titles = name => shell.OnUi(() => Find<ComboBox>(shell, name).Items.Cast<UnitSettingOptionModel>().Select(o => o.Title).ToArray());
+                Assert.Equal(new[] { "AWP Cat C", "Skill With Prizes Cat D", "AWP Cat B3" }, titles("machineTypeComboBox"));
+                Assert.Equal(new[] { "Acme Amusements", "Seaside Arcades", "Northern Leisure" }, titles("operatorComboBox"));
+
+                shell.OnUi(() =>
+                {
+                    Find<ComboBox>(shell, "cashlessDeviceComboBox").SelectedIndex = 1;
+                    Find<ComboBox>(shell, "machineTypeComboBox").SelectedIndex = 2;
+                    Find<ComboBox>(shell, "operatorComboBox").SelectedIndex = 1;
+                    Find<TextBox>(shell, "gptAssetTokenTextBox").Text = "A-2002";
+                });
+                Click(shell, "okButton");
+
+                Assert.IsType<Config>(Module(shell));
+                Settings saved = new Settings(Path.Combine(shell.Core.Paths.ShellVarsRoot, "settings.xml"));
+                saved.Load();
+                Assert.Equal(new[] { "GPT-SSU", "A-2002", "mt-93a5-awp-b3,AWP,B3", "op-2c91-seaside,Seaside Arcades" },
+                    new[] { "CashlessDevice", "GptAssetToken", "GptMachineTypeToken", "GptOperatorToken" }.Select(n => saved.Get(n, string.Empty)));
+                // The cabinet takes the new cashless device at once, with the tokens.
+                StandIn.WaitFor(() => shell.Core.IO.Devices.OfType<IGptSsuCashlessController>().Any());
+                GptSsuConfiguration configuration = shell.Core.IO.Devices.OfType<IGptSsuCashlessController>().Single().GetGptSsuConfiguration();
+                Assert.Equal(new[] { "A-2002", "mt-93a5-awp-b3", "op-2c91-seaside" }, new[] { configuration.AssetToken, configuration.MachineTypeToken, configuration.OperatorToken });
+            }
+        }
+
+        [Fact]
+        public void ConfigureCashlessShowsTheApisFailureAndContinueOpensTheEditor()
+        {
+            string bin = ShellRun.NewInstall();
+            File.Delete(Path.Combine(bin, "gpt-mapi.xml"));
+            using (ShellRun shell = StartService(bin))
+            {
+                Click(shell, "buttonConfig");
+                Click(shell, "CashlessButton");
+                StandIn.WaitFor(() => Find<Button>(shell, "okButton").Visible);
+                Assert.StartsWith("Cannot read gpt-mapi.xml", Find<Label>(shell, "apiStatusLabel").Text);
                 Assert.Equal("Continue", Find<Button>(shell, "okButton").Text);
+                Assert.False(Find<Button>(shell, "cancelButton").Visible);
+
                 Click(shell, "okButton");
                 Assert.True(Find<Panel>(shell, "mainPanel").Visible);
+                Assert.Equal("None", shell.OnUi(() => ((UnitSettingOptionModel)Find<ComboBox>(shell, "cashlessDeviceComboBox").SelectedItem).Title));
+            }
+        }
+
+        /// <summary>
+        /// Register in the Cashless screen registers the GPT SSU with the manufacturer API's
+        /// stand-in, with the tokens as Configure Cashless keeps them; Reset forgets it.
+        /// </summary>
+        [Fact]
+        public void RegisterInTheCashlessScreenRegistersTheSsu()
+        {
+            int mark = StandIn.Log().Length;
+            using (ShellRun shell = StartService(CashlessTests.Install("GPT-SSU")))
+            {
+                IGptSsuCashlessController ssu = shell.Core.IO.Devices.OfType<IGptSsuCashlessController>().Single();
+                StandIn.WaitFor(() => ssu.Status == DeviceStatus.NotRegistered);
+                SelectDevice(shell, d => d == ssu);
+                Click(shell, "TestDispenserButton");
+                Assert.IsType<Cashless>(Module(shell));
+
+                Click(shell, "registerButton");
+                StandIn.WaitFor(() => Find<Label>(shell, "deviceStateLabel").Text == "Registered");
+                Assert.Equal(DeviceStatus.Idle, ssu.Status);
+                Assert.Contains("gpt-mapi: gmRegisterRequest : 0 OK", LogSince(mark));
+                Assert.Contains("gpt: Registered with Acme Amusements", LogSince(mark));
+                Assert.True(File.Exists(Path.Combine(shell.Core.GetGptSsuConfiguration().DynamicDirectory, "gpt-registration")));
+
+                ssu.Reset();
+                StandIn.WaitFor(() => ssu.Status == DeviceStatus.NotRegistered);
+                Assert.False(File.Exists(Path.Combine(shell.Core.GetGptSsuConfiguration().DynamicDirectory, "gpt-registration")));
             }
         }
 

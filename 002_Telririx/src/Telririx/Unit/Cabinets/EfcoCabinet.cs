@@ -222,6 +222,7 @@ namespace Telririx.Unit.Cabinets
 			noteDispenserItemStore = shell.ItemStoreManager.CreateItemStore(CS_NOTEDISPENSER, "NoteRecycler", noteDispenserMaxItems);
             
             ticketItemStore = shell.ItemStoreManager.CreateItemStore(CS_TICKETDISPENSER, "Ticket Stock", 1000);
+            emoneyDispenserItemStore = shell.ItemStoreManager.CreateItemStore(CS_EMONEY_DISPENSER, "E-Money Dispenser", 10000);
 			Trace.WriteLine("Initialising EfcoCabinet.6");           
             //
             // Create interfacer

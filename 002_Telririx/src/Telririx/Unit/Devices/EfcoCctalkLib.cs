@@ -7,9 +7,10 @@ namespace Telririx.Unit.Devices
 {
     /// <summary>
     /// P/Invoke wrapper of Efco's native ccTalk library for the cashless device: one export per
-    /// member, with the same name. The calls it shares with EfcoLib go to the same exports.
+    /// member, with the same name. The calls it shares with EfcoLib go to the same exports. Its
+    /// tester hooks drive the cashless device from the Cashless Tester.
     /// </summary>
-    public class EfcoCctalkLib : IEfcoCctalkLib
+    public class EfcoCctalkLib : IEfcoCctalkLib, IEfcoCctalkLibTester
     {
         private const string Library = "EfcoCctalkLib.dll";
 
@@ -29,6 +30,10 @@ namespace Telririx.Unit.Devices
         private static extern void _EmoneyAccept([MarshalAs(UnmanagedType.Bool)] bool accept);
         [DllImport(Library, EntryPoint = "EfcoLibInitialise")]
         private static extern int _EfcoLibInitialise();
+        [DllImport(Library, EntryPoint = "AcceptEMoney")]
+        private static extern void _AcceptEMoney(int amount);
+        [DllImport(Library, EntryPoint = "DispenseEMoney")]
+        private static extern void _DispenseEMoney([MarshalAs(UnmanagedType.Bool)] bool isSuccessful);
 
         public void LibVersion(ref CCTVERSION cctVersion) { EfcoLib._LibVersion(ref cctVersion); }
         public void CashlessCounterSet(int value) { _CashlessCounterSet(value); }
@@ -42,5 +47,7 @@ namespace Telririx.Unit.Devices
         public void CashlessStateUpdate(ref EMONEY_STATE emoneyState) { _CashlessStateUpdate(ref emoneyState); }
         public void EmoneyAccept(bool accept) { _EmoneyAccept(accept); }
         public int EfcoLibInitialise() { return _EfcoLibInitialise(); }
+        public void AcceptEMoney(int amount) { _AcceptEMoney(amount); }
+        public void DispenseEMoney(bool isSuccessful) { _DispenseEMoney(isSuccessful); }
     }
 }

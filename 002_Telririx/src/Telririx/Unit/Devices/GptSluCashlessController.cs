@@ -109,10 +109,15 @@ namespace Telririx.Unit.Devices
             }
         }
 
+        /// <summary>
+        /// The driver thread ends after its pass in progress, so a device taken away by a rebuild
+        /// no longer polls the library.
+        /// </summary>
         public override void Dispose()
         {
             ItemEscrowed = null;
             ItemAccepted = null;
+            run = false;
         }
 
         /// <summary>

@@ -56,6 +56,7 @@ namespace Telririx.Unit.Devices
 
         private bool isRegistrationRequested = false;
         private bool isRegistering = false;
+        private bool isResetRequested = false;
 
         private string registerCompletionMessage;
         private bool hasSetFundType;
@@ -88,10 +89,15 @@ namespace Telririx.Unit.Devices
             this.driverThread.Start();
         }
 
+        /// <summary>
+        /// The driver thread ends after its pass in progress, so a device taken away by a rebuild
+        /// no longer polls the library.
+        /// </summary>
         public override void Dispose()
         {
             this.ItemEscrowed = null;
             this.ItemAccepted = null;
+            this.run = false;
         }
 
         /// <summary>
@@ -195,20 +201,9 @@ namespace Telririx.Unit.Devices
 
         public override void Stop()
         {
+            // The driver thread reaches Stopped on its next pass, which ends it.
             if (this.Status != DeviceStatus.Stopped)
             {
-                try
-                {
-                    if (this.driverThread != null)
-                    {
-                        this.driverThread.Abort();
-                    }
-                }
-                catch (Exception ex)
-                {
-                    LogMessage(MessageSource.Gpt, ex.Message);
-                }
-
                 this.UpdateStatus(DeviceStatus.Stopping, string.Empty);
             }
         }
@@ -243,8 +238,14 @@ namespace Telririx.Unit.Devices
             return false;
         }
 
+        /// <summary>
+        /// The driver thread has the library forget the registration on its next pass from Idle,
+        /// NotRegistered, Registering or Fatal, and the device waits unregistered for a new one.
+        /// </summary>
         public void Reset()
         {
+            this.isResetRequested = true;
+            this.nextTick = Environment.TickCount;
         }
 
         private void DriveDevice()
@@ -279,6 +280,13 @@ namespace Telririx.Unit.Devices
                 // This is the default delay before the next state step. Branches that need to move
                 // on at once overwrite it with the current tick.
                 this.nextTick = Environment.TickCount + 500;
+
+                if (this.isResetRequested && !this.paying && (this.Status == DeviceStatus.Idle || this.Status == DeviceStatus.NotRegistered
+                    || this.Status == DeviceStatus.Registering || this.Status == DeviceStatus.Fatal))
+                {
+                    this.ResetRegistration();
+                    return;
+                }
 
                 switch (this.Status)
                 {
@@ -617,6 +625,26 @@ namespace Telririx.Unit.Devices
                 this.UpdateStatus(DeviceStatus.Fatal, exception.Message);
                 this.run = false;
             }
+        }
+
+        /// <summary>
+        /// Asks the library to forget the registration, then waits unregistered; a request for a
+        /// registration, and the fund type told to the library, start again.
+        /// </summary>
+        private void ResetRegistration()
+        {
+            this.isResetRequested = false;
+            this.isRegistrationRequested = false;
+            this.hasSetFundType = false;
+
+            GptLib.GPT_GMI_STATUS result = GptLib.gmResetRequest(ref this.gptSystemStatus.PendingRequestType);
+            if (result != GptLib.GPT_GMI_STATUS.GPT_GMI_STATUS_SUCCESS)
+            {
+                this.UpdateStatus(DeviceStatus.Fatal, "Failure from gmResetRequest");
+                return;
+            }
+
+            this.UpdateStatus(DeviceStatus.NotRegistered, string.Empty);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Windows.Forms;
 
+using Telririx.Unit.Devices;
 using Telririx.Unit.Shell.Properties;
 using Telririx.Unit.Shell.Interfaces;
 
@@ -38,13 +39,17 @@ namespace Telririx.Unit.Shell
         /// </summary>
         private void initialiseButton_Click(object sender, EventArgs e)
         {
-            // Takes the first device whose model is GPTCASHLESS_CONTROLLER. If there is none,
-            // cashlessController keeps its previous value.
+            // Takes the first device whose model is GPTCASHLESS_CONTROLLER, with its library's tester
+            // hooks, which enable the EMoney buttons. If there is none, cashlessController keeps its
+            // previous value.
             foreach (IDevice device in core.IO.Devices)
             {
                 if (device.Model == DeviceModel.GPTCASHLESS_CONTROLLER)
                 {
                     cashlessController = (ICashlessController)device;
+                    efcoCctalkLib = ((GptSluCashlessController)device).GetEfcoCctalkLib();
+                    efcoCctalkLibTester = efcoCctalkLib as IEfcoCctalkLibTester;
+                    acceptEMoneyButton.Enabled = dispenseEMoneyButtonSuccess.Enabled = dispenseEMoneyFailed.Enabled = efcoCctalkLibTester != null;
                     break;
                 }
             }

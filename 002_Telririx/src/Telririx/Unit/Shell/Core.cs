@@ -790,8 +790,9 @@ namespace Telririx.Unit.Shell
                 DynamicDirectory = Path.Combine(varsRoot, "dynamic"),
                 TempDirectory = Path.Combine(varsRoot, "temp"),
                 AssetToken = Settings.Get("GptAssetToken", string.Empty),
-                OperatorToken = Settings.Get("GptOperatorToken", string.Empty),
-                MachineTypeToken = Settings.Get("GptMachineTypeToken", string.Empty),
+                // Configure Cashless keeps "token,name" and "token,description,category".
+                OperatorToken = Settings.Get("GptOperatorToken", string.Empty).Split(',')[0],
+                MachineTypeToken = Settings.Get("GptMachineTypeToken", string.Empty).Split(',')[0],
                 GptManufacturerApiConnectionProperties = GptApiConnection()
             };
         }

@@ -12,7 +12,8 @@ namespace Telririx.Unit.Shell
     /// <summary>
     /// Live play: the screen behind the menu's game while the doors are closed. It launches the
     /// game, turns the coins and notes taken into credit (paying a note's change), pays a collect
-    /// out through the cabinet's coin and note dispensers, raising an IOU for what a failed payout
+    /// out through the cabinet's coin and note dispensers (a collect of e-credit through its
+    /// cashless controllers), raising an IOU for what a failed payout
     /// leaves and handing pay what the dispensers cannot pay, and runs the attract and the cabinet
     /// lighting. It leaves when the inputs ask for another mode and no payout is running.
     /// </summary>
@@ -31,6 +32,7 @@ namespace Telririx.Unit.Shell
         private ModeSetting _newMode;
         private System.Threading.Timer killTimer;
         private int dispensedValue;
+        private object cashoutController;
 
         public event ModeEndedHandler ModeEnded;
 
@@ -59,6 +61,8 @@ namespace Telririx.Unit.Shell
             _core.IO.ItemDispensed += new ItemDispensedHandler(IO_ItemDispensed);
             _core.IO.InputsChanged += new InputsChangedHandler(IO_InputsChanged);
             ((Wallet)_core.Wallet).PayRequested += new WalletPayHandler(Wallet_PayRequested);
+            foreach (ICashlessController controller in _core.IO.Devices.OfType<ICashlessController>())
+                controller.CashoutRequested += Cashless_CashoutRequested;
             _core.Content.ContentChanged += new ContentChangedHandler(Content_ContentChanged);
             EnableAcceptors(true);
             lightingController.Start();
@@ -85,6 +89,8 @@ namespace Telririx.Unit.Shell
             _core.IO.ItemDispensed -= new ItemDispensedHandler(IO_ItemDispensed);
             _core.IO.InputsChanged -= new InputsChangedHandler(IO_InputsChanged);
             ((Wallet)_core.Wallet).PayRequested -= new WalletPayHandler(Wallet_PayRequested);
+            foreach (ICashlessController controller in _core.IO.Devices.OfType<ICashlessController>())
+                controller.CashoutRequested -= Cashless_CashoutRequested;
             attractMode.Stop();
             lightingController.Stop();
             _core.Wallet.Close();
@@ -112,7 +118,8 @@ namespace Telririx.Unit.Shell
 
         /// <summary>
         /// A coin or note taken becomes credit as its item says, and a note's change is paid out;
-        /// e-money becomes e-credit, and a ticket taken is redeemed as credit.
+        /// e-money becomes e-credit, which the cashless controller is told of, and a ticket taken is
+        /// redeemed as credit.
         /// </summary>
         public void ItemAccepted(object sender, ItemAcceptedArgs args)
         {
@@ -136,6 +143,7 @@ namespace Telririx.Unit.Shell
                 case AcceptorItemType.EMoney:
                     _core.Blackbox.EMoneyInAdd((int)args.Value);
                     _core.Wallet.AddECredit((int)args.Value);
+                    ((ICashlessController)args.Device).ConfirmDeposit(true, new CashlessMeterState { Credit = _core.Wallet.GetWalletState().Credit, CreditChange = (int)args.Value });
                     break;
                 case AcceptorItemType.Barcode:
                     RedeemBarcodeResponse redeem = _core.TicketManager.RedeemBarcode(args.Barcode);
@@ -189,6 +197,16 @@ namespace Telririx.Unit.Shell
         }
 
         /// <summary>
+        /// A cashless controller asks for a cash-out: the credit is collected, and the payout to
+        /// that controller answers its request (Flags 1).
+        /// </summary>
+        private void Cashless_CashoutRequested(object sender, EventArgs args)
+        {
+            cashoutController = sender;
+            _core.Wallet.Collect();
+        }
+
+        /// <summary>
         /// A collect: paid on a thread of its own, since a dispense blocks until it ends.
         /// </summary>
         private void Wallet_PayRequested(object sender, int amount, MoneyType moneyType)
@@ -200,8 +218,8 @@ namespace Telririx.Unit.Shell
         {
             Wallet wallet = (Wallet)_core.Wallet;
             string payoutType = _core.Settings.Get("PayoutType", "Cash");
-            bool tickets = payoutType == "Ticket" || payoutType == "PlaysafeTicket";
-            if (tickets ? !PayTicket(amount) : Dispensable(amount) < amount)
+            bool tickets = moneyType != MoneyType.EMoney && (payoutType == "Ticket" || payoutType == "PlaysafeTicket");
+            if (tickets ? !PayTicket(amount) : Dispensable(amount, moneyType) < amount)
             {
                 wallet.PayoutEnded(0, amount, true);
                 _core.ChangeMode(ModeSetting.HANDPAY);
@@ -291,20 +309,22 @@ namespace Telririx.Unit.Shell
         }
 
         /// <summary>
-        /// The cabinet's coin and note dispensers, larger items first.
+        /// The cabinet's coin and note dispensers, larger items first; for e-money, its cashless
+        /// controllers.
         /// </summary>
-        private List<IDispenser> CashDispensers()
+        private List<IDispenser> CashDispensers(MoneyType moneyType)
         {
             return _core.IO.Devices.OfType<IDispenser>()
-                .Where(d => d.DispenserItems.Count > 0 && (d.DispenserItems[0].Type == DispenserItemType.Coin || d.DispenserItems[0].Type == DispenserItemType.Note))
+                .Where(d => d.DispenserItems.Count > 0 && (moneyType == MoneyType.EMoney ? d.DispenserItems[0].Type == DispenserItemType.EMoney
+                    : d.DispenserItems[0].Type == DispenserItemType.Coin || d.DispenserItems[0].Type == DispenserItemType.Note))
                 .OrderByDescending(d => d.DispenserItems.Max(i => i.Value))
                 .ToList();
         }
 
-        private int Dispensable(int amount)
+        private int Dispensable(int amount, MoneyType moneyType)
         {
             int remaining = amount;
-            foreach (IDispenser dispenser in CashDispensers())
+            foreach (IDispenser dispenser in CashDispensers(moneyType))
             {
                 remaining -= dispenser.DetermineDispensability(remaining).DispensableValue;
             }
@@ -321,7 +341,7 @@ namespace Telririx.Unit.Shell
             {
                 int remaining = amount;
                 bool failed = false;
-                foreach (IDispenser dispenser in CashDispensers())
+                foreach (IDispenser dispenser in CashDispensers(moneyType))
                 {
                     while (!failed && remaining > 0)
                     {
@@ -329,7 +349,8 @@ namespace Telririx.Unit.Shell
                         if (value <= 0)
                             break;
                         dispensedValue = 0;
-                        DispenseResult result = _core.IO.Dispense(new DispenseArgs { Dispenser = dispenser, Data = value });
+                        int flags = Interlocked.CompareExchange(ref cashoutController, null, dispenser) == dispenser ? 1 : 0;
+                        DispenseResult result = _core.IO.Dispense(new DispenseArgs { Dispenser = dispenser, Data = value, Flags = flags });
                         remaining -= dispensedValue;
                         failed = !result.Success || result.Empty || dispensedValue == 0;
                     }
@@ -352,11 +373,15 @@ namespace Telririx.Unit.Shell
             if (item == null)
                 return;
 
-            dispensedValue += item.Value;
+            // A cashless controller pays out a value of its own.
+            int value = item.Type == DispenserItemType.EMoney ? (int)args.Value : item.Value;
+            dispensedValue += value;
             if (item.Type == DispenserItemType.Coin)
-                _core.Blackbox.CashOutAdd(item.Value);
+                _core.Blackbox.CashOutAdd(value);
+            else if (item.Type == DispenserItemType.EMoney)
+                _core.Blackbox.EMoneyOutAdd(value);
             else if (item.Type == DispenserItemType.Note)
-                _core.Blackbox.NoteOutAdd(item.Value);
+                _core.Blackbox.NoteOutAdd(value);
         }
 
         private void EnableAcceptors(bool enable)
