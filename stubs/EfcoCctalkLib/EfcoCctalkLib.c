@@ -429,6 +429,8 @@ EXPORT int16_t Initialise(CCTALKLIB_INIT *init)
     memset(coinValues, 0, sizeof coinValues);
     memset(noteValues, 0, sizeof noteValues);
     memset(coinPaths, 0, sizeof coinPaths);
+    /* A new start is not told of coins, notes or payouts that the one before left unread. */
+    memset(&data, 0, sizeof data);
     for (i = 0; init->CoinValues && init->CoinValues[i] != 0 && i < MAX_VALUES; i++)
         coinValues[i] = init->CoinValues[i];
     for (i = 0; init->NoteValues && init->NoteValues[i] != 0 && i < MAX_VALUES; i++)
