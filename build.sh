@@ -36,7 +36,8 @@ packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //'
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 log=$(mktemp)
 status=0
-xvfb-run -a mono "$runner" tests/Telririx.Tests/bin/Debug/net48/Telririx.Tests.dll -noappdomain 2>&1 | tee "$log" || status=$?
+# Two screens, so that the shell has a secondary (top) screen.
+xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 800x600x24 +xinerama" mono "$runner" tests/Telririx.Tests/bin/Debug/net48/Telririx.Tests.dll -noappdomain 2>&1 | tee "$log" || status=$?
 
 summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+" "$log" | tail -1)
 rm -f "$log"

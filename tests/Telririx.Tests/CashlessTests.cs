@@ -29,7 +29,7 @@ namespace Telririx.Tests
 
         /// <summary>
         /// A fresh install whose shipped settings name the cashless device, and the tokens as
-        /// Configure Cashless keeps them.
+        /// Configure Cashless keeps them; its control panel shows every button.
         /// </summary>
         public static string Install(string cashlessDevice, string operatorToken = "op-7f3a-acme,Acme Amusements")
         {
@@ -37,7 +37,7 @@ namespace Telririx.Tests
             string file = Path.Combine(bin, "settings.xml");
             string settings = File.ReadAllText(file);
             foreach (var setting in new[] { Tuple.Create("CashlessDevice", cashlessDevice), Tuple.Create("GptAssetToken", "A-1001"),
-                Tuple.Create("GptOperatorToken", operatorToken), Tuple.Create("GptMachineTypeToken", "mt-11e0-awp-c,AWP,C") })
+                Tuple.Create("GptOperatorToken", operatorToken), Tuple.Create("GptMachineTypeToken", "mt-11e0-awp-c,AWP,C"), Tuple.Create("PrivilegeLevel", "4") })
             {
                 settings = Regex.Replace(settings, "(<Setting Name=\"" + setting.Item1 + "\"[^>]*><Value>)[^<]*", "${1}" + setting.Item2);
             }
@@ -209,13 +209,8 @@ namespace Telririx.Tests
         {
             StartSlu();
             StandIn.Feed("emoney account 200");
-            CashlessTesterForm tester = shell.OnUi(() =>
-            {
-                CashlessTesterForm form = new CashlessTesterForm();
-                form.Init(shell.Core);
-                form.Show();
-                return form;
-            });
+            ControlPanelTests.Click(shell, "Test Cashless");
+            CashlessTesterForm tester = shell.OnUi(() => Application.OpenForms.OfType<CashlessTesterForm>().Single());
             Action<string> click = name => shell.OnUi(() => ((Button)tester.Controls.Find(name, false).Single()).PerformClick());
             Assert.False(shell.OnUi(() => tester.Controls.Find("acceptEMoneyButton", false).Single().Enabled));
             click("initialiseButton");

@@ -19,7 +19,7 @@ namespace Telririx.Tests
             StandIn.Feed("key manager off");
         }
 
-        private static void Login(ShellRun shell, string pin)
+        internal static void Login(ShellRun shell, string pin)
         {
             shell.OnUi(() =>
             {

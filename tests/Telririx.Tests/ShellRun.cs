@@ -31,7 +31,7 @@ namespace Telririx.Tests
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
             File.Copy(Path.Combine(shipped, "Telririx.Unit.Shell.exe.config"), Path.Combine(bin, "Telririx.Unit.Shell.exe.config"));
             File.Copy(Path.Combine(shipped, "touchscreen"), Path.Combine(bin, "touchscreen"));
-            foreach (string file in new[] { "res", "menu" }.SelectMany(folder => Directory.GetFiles(Path.Combine(shipped, folder), "*", SearchOption.AllDirectories)).Concat(Directory.GetFiles(shipped, "*.exe")).Concat(Directory.GetFiles(shipped, "Vendor.Stubs.dll")))
+            foreach (string file in new[] { "res", "menu", "Attract" }.SelectMany(folder => Directory.GetFiles(Path.Combine(shipped, folder), "*", SearchOption.AllDirectories)).Concat(Directory.GetFiles(shipped, "*.exe")).Concat(Directory.GetFiles(shipped, "Vendor.Stubs.dll")))
             {
                 string copy = Path.Combine(bin, file.Substring(shipped.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));

@@ -35,6 +35,11 @@ namespace Telririx.Unit.Shell
         private UCBootMode bootMode;
         private UCLogin login;
         private ServiceModeHost serviceModeHost;
+        private CollectorModeHost collectorModeHost;
+        private ModeSetting loginTarget;
+        private FormSecondary secondary;
+        private FormControlPanel controlPanel;
+        private bool cursor = true;
         private Control screen;
         private Action<ModeSetting> endScreen;
         private Epic950Form epic950Form;
@@ -102,6 +107,12 @@ namespace Telririx.Unit.Shell
         public IGameServerHost GameServerHost { get; private set; }
 
         public int AntiShudderTimeInSeconds { get; private set; }
+
+        /// <summary>
+        /// The control panel's buttons up to this level show; -1 shows none.
+        /// </summary>
+        public int PrivilegeLevel { get; private set; }
+        public Watchdog Watchdog { get; private set; }
         public ModeSetting CurrentMode { get; private set; }
         public bool Exiting { get; set; }
 
@@ -192,6 +203,7 @@ namespace Telririx.Unit.Shell
             Settings = LoadSettings(Path.Combine(Paths.ShellVarsRoot, "settings.xml"));
             AntiShudderTimeInSeconds = Settings.Get("AntiShudderTimeInSeconds", 3);
             EventBacklogLimit = Settings.Get("EventBacklogLimit", 100);
+            PrivilegeLevel = Settings.Get("PrivilegeLevel", -1);
 
             string logFolder = Path.Combine(Paths.ShellVarsRoot, "logs");
             Directory.CreateDirectory(logFolder);
@@ -203,6 +215,8 @@ namespace Telririx.Unit.Shell
 
             Registry = new Registry();
             Registry.Init();
+            Watchdog = new Watchdog(Path.Combine(Paths.ShellVarsRoot, "watchdog"));
+            Watchdog.Start();
 
             mainForm = new FormPrimary();
             mainForm.Shown += new EventHandler(mainForm_Shown);
@@ -345,6 +359,9 @@ namespace Telririx.Unit.Shell
             }
 
             booting = false;
+            mainForm.BeginInvoke(new Action(StartSecondary));
+            if (PrivilegeLevel >= 1)
+                mainForm.BeginInvoke(new Action(ShowControlPanel));
             if (bootErrors)
             {
                 bootMode.WaitForOk();
@@ -459,14 +476,31 @@ namespace Telririx.Unit.Shell
                     break;
 
                 case ModeSetting.SERVICEDOOROPEN:
+                // The collector logs in first, as the operator; the login ends in COLLECTOR on the PIN.
+                case ModeSetting.COLLECTOR when previous != ModeSetting.SERVICEDOOROPEN || loginTarget != ModeSetting.COLLECTOR:
+                    loginTarget = mode == ModeSetting.COLLECTOR ? ModeSetting.COLLECTOR : ModeSetting.SERVICE;
                     // One login serves every visit, so its count of wrong PINs is kept.
                     if (login == null)
                     {
                         login = new UCLogin(this);
                         login.ModeEnded += new ModeEndedHandler(ScreenEnded);
                     }
-                    Show(login, mode, login.End);
-                    login.Start(ModeSetting.SERVICE);
+                    Show(login, ModeSetting.SERVICEDOOROPEN, login.End);
+                    login.Start(loginTarget);
+                    break;
+
+                case ModeSetting.COLLECTOR:
+                    // One collector mode serves every visit, made here, on the UI thread.
+                    if (collectorModeHost == null)
+                    {
+                        collectorModeHost = new CollectorModeHost();
+                        collectorModeHost.LoadPlugin(null);
+                        collectorModeHost.Instance.ModeEnded += new ModeEndedHandler(ScreenEnded);
+                        collectorModeHost.Instance.ModeException += new ModeExceptionHandler(ServiceMode_ModeException);
+                    }
+                    IMode collector = collectorModeHost.Instance;
+                    Show((Control)collector, mode, collector.End);
+                    collector.Start();
                     break;
 
                 case ModeSetting.ANTISHUDDER:
@@ -921,12 +955,76 @@ namespace Telririx.Unit.Shell
 
         #region Display
 
+        /// <summary>
+        /// Loops the advert of the first game on the secondary (top) screen, where the display has
+        /// one, while no game runs. May be called from any thread.
+        /// </summary>
         public void StartSecondary()
         {
+            Screen top = SecondaryScreen;
+            if (top == null || Exiting || !mainForm.IsHandleCreated)
+                return;
+            if (mainForm.InvokeRequired)
+            {
+                mainForm.BeginInvoke(new Action(StartSecondary));
+                return;
+            }
+
+            if (secondary == null)
+            {
+                secondary = new FormSecondary();
+                secondary.Start(top.Bounds);
+                secondary.Show();
+            }
+            ContentItem item = Content == null ? null : Content.Find(Content.GetAppIdAt(0)) as ContentItem;
+            secondary.Start(item == null ? null : item.AdvertURL);
         }
 
         public void StopSecondary()
         {
+            if (secondary == null || Exiting || !mainForm.IsHandleCreated)
+                return;
+            if (mainForm.InvokeRequired)
+            {
+                mainForm.BeginInvoke(new Action(StopSecondary));
+                return;
+            }
+
+            secondary.Stop();
+        }
+
+        /// <summary>
+        /// The main window fills the primary screen without a border, or gets its border back.
+        /// </summary>
+        public void ToggleFullScreen()
+        {
+            bool full = mainForm.FormBorderStyle == FormBorderStyle.None;
+            mainForm.FormBorderStyle = full ? FormBorderStyle.Sizable : FormBorderStyle.None;
+            mainForm.Bounds = PrimaryScreen.Bounds;
+        }
+
+        /// <summary>
+        /// Whether the mouse pointer shows over the shell.
+        /// </summary>
+        public bool Cursor
+        {
+            get { return cursor; }
+            set
+            {
+                if (value == cursor)
+                    return;
+                cursor = value;
+                if (value)
+                    System.Windows.Forms.Cursor.Show();
+                else
+                    System.Windows.Forms.Cursor.Hide();
+            }
+        }
+
+        private void ShowControlPanel()
+        {
+            controlPanel = new FormControlPanel(this);
+            controlPanel.Show();
         }
 
         public void SetDisplayResolution(int width, int height)
@@ -976,6 +1074,10 @@ namespace Telririx.Unit.Shell
                 end(ModeSetting.EXIT);
             }
 
+            if (controlPanel != null)
+                controlPanel.Close();
+            if (secondary != null)
+                secondary.Close();
             if (Content != null && Content.ContentItems != null)
                 Content.KillAll();
             if (GameServerHost != null && GameServerHost.Instance != null)
@@ -1001,6 +1103,8 @@ namespace Telririx.Unit.Shell
                     itemStore.Save();
             if (Blackbox != null)
                 Blackbox.Save();
+            if (Watchdog != null)
+                Watchdog.Stop();
             if (Logger != null)
                 Logger.Close();
         }

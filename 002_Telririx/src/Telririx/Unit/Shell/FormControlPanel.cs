@@ -160,6 +160,7 @@ namespace Telririx.Unit.Shell
             {
                 _formGameServerViewer = new FormGamesServerViewer();
                 _formGameServerViewer.Init(_core.GameServerHost);
+                _formGameServerViewer.FormClosed += (s, a) => _formGameServerViewer = null;
                 _formGameServerViewer.Show();
             }
 		}
