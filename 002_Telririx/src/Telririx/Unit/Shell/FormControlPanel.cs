@@ -66,6 +66,13 @@ namespace Telririx.Unit.Shell
 			// initialize dependent fields
 			_moduleMode = ModuleMode.None;
 
+            // The viewers stop following the core's events and stores when the panel closes.
+            FormClosed += (s, a) =>
+            {
+                if (_ucEventViewer != null) _ucEventViewer.End();
+                if (_ucCashStoreViewer != null) _ucCashStoreViewer.End();
+            };
+
 			// get privilege level from core
 			privilegeLevel = _core.PrivilegeLevel;
 
