@@ -113,8 +113,10 @@ static char barcode[64];
 /* Cashless device: what the player's account holds, and the cashless device's own data and payout */
 static int emoneyAccept;
 static EMONEY_STATE emoneyState;
-static int emoneyAccount, emoneyTester, cashlessThreadSet, boardUp;
-static pthread_t cashlessThread;
+static int emoneyAccount, emoneyTester, boardUp;
+/* Set on the thread that initialised the cashless device only; a later thread, even one that
+ * reuses a finished thread's id, starts without it. */
+static __thread int cashlessThread;
 static CCTALKDATA edata;
 static PAY_STATUS epay;
 
@@ -449,8 +451,7 @@ EXPORT int16_t Initialise(CCTALKLIB_INIT *init)
 EXPORT int EfcoLibInitialise(void)
 {
     enter();
-    cashlessThread = pthread_self();
-    cashlessThreadSet = 1;
+    cashlessThread = 1;
     emoneyTester = 0;
     feed_log(DEVICE, "cashless device initialised");
     leave();
@@ -468,7 +469,7 @@ EXPORT int16_t DevicesFound(void)
 
 static int on_cashless_port(void)
 {
-    return cashlessThreadSet && pthread_equal(pthread_self(), cashlessThread);
+    return cashlessThread;
 }
 
 /* Reports what happened since the previous call; the e-money event counter keeps counting. */
