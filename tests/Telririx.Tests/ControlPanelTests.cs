@@ -91,8 +91,8 @@ namespace Telririx.Tests
             using (ShellRun shell = Start(4))
             {
                 Click(shell, "Event Viewer");
-                Click(shell, "Manager Mode");
-                StandIn.WaitFor(() => Rows(shell).Any(r => r.Skip(1).SequenceEqual(new[] { "STATE", "CORE", "MODE|MANAGER" })));
+                Click(shell, "800x600");
+                StandIn.WaitFor(() => Rows(shell).Any(r => r.Skip(1).SequenceEqual(new[] { "WARNING", "CORE", "Display resolution 800x600 not set: Windows only" })));
 
                 Click(shell, "CashStore Viewer");
                 Assert.Equal(shell.Core.ItemStoreManager.ItemStores.Select(s => s.Name), Rows(shell).Select(r => r[0]));

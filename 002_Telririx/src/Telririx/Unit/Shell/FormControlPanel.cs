@@ -454,7 +454,8 @@ namespace Telririx.Unit.Shell
         /// </summary>
         private void set800x600(object sender, EventArgs e)
         {
-            Windows.SetDisplayResolution( _core.PrimaryScreen.DeviceName, 800, 600, 0 );
+            if (!Windows.SetDisplayResolution( _core.PrimaryScreen.DeviceName, 800, 600, 0 ))
+                ReportResolutionNotSet(800, 600);
 
             if (_core.SecondaryScreen != null)
             {
@@ -464,7 +465,8 @@ namespace Telririx.Unit.Shell
 
         private void set1024x768(object sender, EventArgs e)
         {
-            Windows.SetDisplayResolution(_core.PrimaryScreen.DeviceName, 1024, 768, 0);
+            if (!Windows.SetDisplayResolution(_core.PrimaryScreen.DeviceName, 1024, 768, 0))
+                ReportResolutionNotSet(1024, 768);
 
             if (_core.SecondaryScreen != null)
             {
@@ -474,7 +476,8 @@ namespace Telririx.Unit.Shell
 
         private void set1280x1024(object sender, EventArgs e)
         {
-            Windows.SetDisplayResolution(_core.PrimaryScreen.DeviceName, 1280, 1024, 0);
+            if (!Windows.SetDisplayResolution(_core.PrimaryScreen.DeviceName, 1280, 1024, 0))
+                ReportResolutionNotSet(1280, 1024);
 
             if (_core.SecondaryScreen != null)
             {
@@ -484,12 +487,22 @@ namespace Telririx.Unit.Shell
 
         private void set1920x1080(object sender, EventArgs e)
         {
-            Windows.SetDisplayResolution(_core.PrimaryScreen.DeviceName, 1920, 1080, 0);
+            if (!Windows.SetDisplayResolution(_core.PrimaryScreen.DeviceName, 1920, 1080, 0))
+                ReportResolutionNotSet(1920, 1080);
 
             if (_core.SecondaryScreen != null)
             {
                 Windows.SetDisplayResolution(_core.SecondaryScreen.DeviceName, 1920, 1080, 0);
             }
+        }
+
+        /// <summary>
+        /// The display's resolution is set through the Windows API only.
+        /// </summary>
+        private void ReportResolutionNotSet(int width, int height)
+        {
+            _core.CreateCoreEvent(new CoreEvent { Category = CoreCategory.WARNING, Source = CoreSource.CORE,
+                Message = string.Format("Display resolution {0}x{1} not set{2}", width, height, Environment.OSVersion.Platform == PlatformID.Win32NT ? string.Empty : ": Windows only") });
         }
 
         /// <summary>
