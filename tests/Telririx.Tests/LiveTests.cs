@@ -50,7 +50,6 @@ namespace Telririx.Tests
         private void FillHopper(int coins)
         {
             IItemStore hopper = shell.Core.ItemStoreManager.ItemStores.First(s => s.Name == "£1.00 Hopper");
-            hopper.ValItems = coins * 100;
             shell.Core.ItemStoreManager.SetItemStore(hopper, coins, coins * 100);
             StandIn.WaitFor(() => Since().Contains("efco: hopper 0 float " + coins));
         }

@@ -202,30 +202,12 @@ namespace Telririx.Tests
                 new[] { pound.DispenserItemStore.NumItems, fifty.CashboxItemStore.NumItems, tenner.DispenserItemStore.NumItems });
         }
 
-        /// <summary>
-        /// £3 from a hopper the shell counts 5 coins in, and two £10 notes from the recycler,
-        /// which are fed first.
-        /// </summary>
         [Fact]
-        public void ACollectPaysCoinsFromTheHopperAndEveryNoteAskedForFromTheRecycler()
+        public void InPlayTheHopperFillsAndPaysChangeAndACollectIsPaidFromTheRecyclerAndTheHopper()
         {
-            cabinet.EnableAll();
-            IDispenser hopper = cabinet.Hopper;
-            IDispenser recycler = (IDispenser)cabinet.NoteRecycler;
-            hopper.SetNumItems(7, 5);
-            cabinet.Insert("note 1000");
-            cabinet.Insert("note 1000");
-            int notes = recycler.DispenserItems[0].ItemStore.NumItems;
-            Assert.Equal(2000, recycler.DetermineDispensability(2000).DispensableValue);
-            int before = cabinet.Dispensed.Count;
-
-            DispenseResult coins = cabinet.IO.Dispense(new DispenseArgs { Dispenser = hopper, itemId = 7, Data = 300 });
-            DispenseResult tenners = cabinet.IO.Dispense(new DispenseArgs { Dispenser = recycler, itemId = 2, Data = 2000 });
-
-            Assert.True(coins.Success, coins.ResultText);
-            Assert.True(tenners.Success, tenners.ResultText);
-            Assert.Equal(new[] { 7, 7, 7, 2, 2 }, cabinet.Dispensed.Skip(before).Select(d => d.ItemId));
-            Assert.Equal(new[] { 2, notes - 2 }, new[] { hopper.GetNumItems(7), recycler.DispenserItems[0].ItemStore.NumItems });
+            StandIn.Feed("key manager off");
+            cabinet.Shell.WaitForMode(ModeSetting.LIVE);
+            PlayPayouts.Check(cabinet.Shell, cabinet.Hopper, (IDispenser)cabinet.NoteRecycler, "hopper 0 coins 0", "hopper 0 coins 100");
         }
     }
 

@@ -28,8 +28,10 @@ namespace Telririx.Tests
         {
             string bin = ShellRun.NewInstall();
             string settings = Path.Combine(bin, "settings.xml");
+            // A £10 note credited £5, so that its change is paid.
             File.WriteAllText(settings, File.ReadAllText(settings).Replace(
-                "Section=\"Cabinet\"><Value>Efco</Value>", "Section=\"Cabinet\"><Value>Quixant</Value>"));
+                "Section=\"Cabinet\"><Value>Efco</Value>", "Section=\"Cabinet\"><Value>Quixant</Value>").Replace(
+                "Credit\" Section=\"Notes\"><Value>1000</Value>", "Credit\" Section=\"Notes\"><Value>500</Value>"));
 
             Shell = new ShellRun(bin);
             Shell.WaitForMode(ModeSetting.LIVE);
@@ -84,6 +86,7 @@ namespace Telririx.Tests
             StandIn.Feed("door service close");
             StandIn.Feed("door cash close");
             StandIn.Feed("key manager off");
+            quixant.Shell.WaitForMode(ModeSetting.LIVE);
         }
 
         [Fact]
@@ -110,25 +113,33 @@ namespace Telririx.Tests
         }
 
         [Fact]
-        public void ACoinIsAcceptedWithItsValueToTheCashboxOrTheHopperPathItsPositionIsSetTo()
+        public void InPlayAPoundCoinGoesToTheHopperWhileItsStoreHasRoomThenToTheCashbox()
         {
             quixant.EnableItems();
             AcceptorItem pound = quixant.CoinAcceptor.AcceptorItems.Single(i => i.Value == 100);
-            int before = quixant.Accepted.Count;
-            int inHopper = pound.DispenserItemStore.NumItems;
+            IItemStore hopper = pound.DispenserItemStore;
+            int max = hopper.MaxItems;
+            hopper.MaxItems = hopper.NumItems + 1;
+            try
+            {
+                int before = quixant.Accepted.Count;
+                StandIn.Feed("coin 100");
+                ItemAcceptedArgs toHopper = QuixantShell.Next(quixant.Accepted, before + 1);
+                Thread.Sleep(600);
+                StandIn.Feed("coin 100");
+                ItemAcceptedArgs toCashbox = QuixantShell.Next(quixant.Accepted, before + 2);
 
-            StandIn.Feed("coin 100");
-            ItemAcceptedArgs toCashbox = QuixantShell.Next(quixant.Accepted, before + 1);
-            quixant.CoinAcceptor.ConfigureAcceptorItemPath(pound, pound.DispenserPath);
-            Thread.Sleep(300);
-            StandIn.Feed("coin 100");
-            ItemAcceptedArgs toHopper = QuixantShell.Next(quixant.Accepted, before + 2);
-            quixant.CoinAcceptor.ConfigureAcceptorItemPath(pound, pound.CashboxPath);
-
-            Assert.Equal(new object[] { 100m, AcceptorItemType.Coin, 2, false }, new object[] { toCashbox.Value, toCashbox.Type, toCashbox.Path, toCashbox.WentToDispenserFloat });
-            Assert.Equal(new object[] { 100m, 1, true }, new object[] { toHopper.Value, toHopper.Path, toHopper.WentToDispenserFloat });
-            Assert.Equal(inHopper + 1, pound.DispenserItemStore.NumItems);
-            Assert.Contains("sr5i: coin 100 accepted to path 1, the hopper", StandIn.Log());
+                Assert.Equal(new object[] { 100m, AcceptorItemType.Coin, 1, true }, new object[] { toHopper.Value, toHopper.Type, toHopper.Path, toHopper.WentToDispenserFloat });
+                Assert.Equal(new object[] { 2, false }, new object[] { toCashbox.Path, toCashbox.WentToDispenserFloat });
+                Assert.Equal(hopper.MaxItems, hopper.NumItems);
+                Assert.Contains("sr5i: coin 100 accepted to path 1, the hopper", StandIn.Log());
+            }
+            finally
+            {
+                hopper.MaxItems = max;
+                quixant.CoinAcceptor.ConfigureAcceptorItemPath(pound, pound.DispenserPath);
+                Thread.Sleep(600);
+            }
         }
 
         [Fact]
@@ -151,23 +162,9 @@ namespace Telririx.Tests
         }
 
         [Fact]
-        public void TheHopperPaysWholeCoinsOneEventEachAndReportsEmptyWhenItRunsDry()
+        public void InPlayTheHopperFillsAndPaysChangeAndACollectIsPaidFromTheRecyclerAndTheHopper()
         {
-            quixant.Hopper.SetNumItems(7, 10);
-            StandIn.Feed("hopper 3 coins 3");
-            StandIn.WaitFor(() => StandIn.Log().Contains("sch3: holds 3"));
-            int before = quixant.Dispensed.Count;
-
-            DispenseResult two = quixant.IO.Dispense(new DispenseArgs { Dispenser = quixant.Hopper, Data = 250 });
-            Assert.True(two.Success, two.ResultText);
-            Assert.Equal(before + 2, quixant.Dispensed.Count);
-            Assert.Equal(8, quixant.Hopper.GetNumItems(7));
-
-            DispenseResult three = quixant.IO.Dispense(new DispenseArgs { Dispenser = quixant.Hopper, Data = 300 });
-            Assert.False(three.Success);
-            Assert.True(three.Empty, three.ResultText);
-            Assert.Equal(before + 3, quixant.Dispensed.Count);
-            Assert.Equal(7, quixant.Hopper.GetNumItems(7));
+            PlayPayouts.Check(quixant.Shell, quixant.Hopper, (IDispenser)quixant.NoteAcceptor, "hopper 3 coins 0", "hopper 3 coins 100");
         }
 
         [Fact]
@@ -181,8 +178,10 @@ namespace Telririx.Tests
             try
             {
                 int accepted = quixant.Accepted.Count;
-                int dispensed = quixant.Dispensed.Count;
+                // In play the note's change is paid from the hopper: only the recycler's count.
                 IDispenser recycler = (IDispenser)quixant.NoteAcceptor;
+                Func<int> notesPaid = () => { lock (quixant.Dispensed) return quixant.Dispensed.Count(d => d.Device == recycler); };
+                int dispensed = notesPaid();
 
                 StandIn.Feed("note 1000");
                 Assert.Equal(1000m, QuixantShell.Next(escrowed, 1).Value);
@@ -198,7 +197,7 @@ namespace Telririx.Tests
 
                 DispenseResult paid = quixant.IO.Dispense(new DispenseArgs { Dispenser = recycler, itemId = 2, Data = 1000 });
                 Assert.True(paid.Success, paid.ResultText);
-                Assert.Equal(dispensed + 1, quixant.Dispensed.Count);
+                Assert.Equal(dispensed + 1, notesPaid());
                 Assert.Equal(held - 1, recycler.GetNumItems(2));
                 Assert.Equal(accepted + 1, quixant.Accepted.Count);
                 Assert.Contains("nv11: note 1000 paid from recycler", StandIn.Log());

@@ -271,11 +271,11 @@ namespace Telririx.Unit.Devices
                                         int itemValue = coinChannels[i].itemId;
                                         int path = coinChannels[i].pathRequired;
                                         coinChannels[i].path = path;
-                                        // Routes other than Cashbox divert, but divertMask only
-                                        // collects channels whose path changed on this pass.
-                                        if (path != 1) // 1 is the cashbox path
-                                            divertMask |= (1 << i);
                                     }
+                                    // Routes other than Cashbox divert; divertMask collects every
+                                    // channel's route, not only those changed on this pass.
+                                    if (coinChannels[i].path != 1) // 1 is the cashbox path
+                                        divertMask |= (1 << i);
                                 }
                             }
                             if (masterAcceptMask != masterAcceptRequired)

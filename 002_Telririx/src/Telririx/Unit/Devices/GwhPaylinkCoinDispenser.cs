@@ -430,7 +430,7 @@ namespace Telririx.Unit.Devices
                 // Rounds the request down to whole coins, for example 130 with a coin value of 50
                 // gives 100.
                 requestedValue = (requestedValue / dispenserItem.Value) * dispenserItem.Value;
-                int dispensableValue = Math.Max(dispenserItem.ItemStore.ValItems, requestedValue);
+                int dispensableValue = Math.Min(dispenserItem.ItemStore.NumItems * dispenserItem.Value, requestedValue);
 
                 return new DispensabilityResult() { IsDispensable = dispensableValue > 0, DispensableValue = dispensableValue };
             }

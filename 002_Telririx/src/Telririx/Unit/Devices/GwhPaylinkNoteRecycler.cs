@@ -867,8 +867,8 @@ namespace Telririx.Unit.Devices
             {
                 int coinsToDispense = (int)dispensabilityObject;
 
-                // What the notes in the recycler's store cover, up to the value asked for.
-                int coinsAvailable = DispenserItems.Count == 0 ? 0 : Math.Min(DispenserItems[0].Value * DispenserItems[0].ItemStore.NumItems, coinsToDispense);
+                // What the notes in the recycler's store cover, up to the value asked for in whole notes.
+                int coinsAvailable = DispenserItems.Count == 0 ? 0 : Math.Min(DispenserItems[0].Value * DispenserItems[0].ItemStore.NumItems, coinsToDispense / DispenserItems[0].Value * DispenserItems[0].Value);
 
                 return new DispensabilityResult() { IsDispensable = (coinsAvailable > 0), DispensableValue = coinsAvailable};
             }

@@ -1491,9 +1491,9 @@ namespace Telririx.Unit.Devices
 
                 int value = (int)dispensabilityObject;
  
-                // Max in NV Recycler
+                // What the notes in the NV Recycler cover, up to the request in whole notes.
 
-                maxvalue = Math.Max(DispenserItems[0].Value * this.rc_num_bills_in_recycler, value);
+                maxvalue = Math.Min(DispenserItems[0].Value * this.rc_num_bills_in_recycler, value / DispenserItems[0].Value * DispenserItems[0].Value);
 
                 return new DispensabilityResult
                 {

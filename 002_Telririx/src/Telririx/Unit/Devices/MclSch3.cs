@@ -667,7 +667,7 @@ namespace Telririx.Unit.Devices
 
                 dispenseValue = (dispenseValue / item.Value) * item.Value;
 
-                int dispensableValue = Math.Min(item.ItemStore.ValItems, dispenseValue);
+                int dispensableValue = Math.Min(item.ItemStore.NumItems * item.Value, dispenseValue);
 
                 return new DispensabilityResult
                 {

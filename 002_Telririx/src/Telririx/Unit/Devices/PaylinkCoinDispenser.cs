@@ -526,9 +526,8 @@ namespace Telririx.Unit.Devices
                 // 20 gives 240.
                 paidValue = (paidValue / item.Value) * item.Value;
 
-                // The larger of the stored value and the rounded request is reported, so the
-                // request alone can make a result dispensable.
-                Int32 valueAvailable = Math.Max(item.ItemStore.ValItems, paidValue);
+                // What the coins in the store cover, up to the rounded request.
+                Int32 valueAvailable = Math.Min(item.ItemStore.NumItems * item.Value, paidValue);
 
                 // only one item!
                 return new DispensabilityResult()

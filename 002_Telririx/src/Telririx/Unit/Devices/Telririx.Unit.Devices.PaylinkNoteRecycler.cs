@@ -962,10 +962,10 @@ namespace Telririx.Unit.Devices
             if (dispensabilityObject is int)
             {
                 int requiredValue = (int)dispensabilityObject;
-                // The payable value is capped at the request, using only the first dispenser
-                // item's value: with 500 per note, 3 notes and a request of 2000, the result is
-                // 1500.
-                int dispensableValue = Math.Min(this.DispenserItems[0].Value * this.DispenserItems[0].ItemStore.NumItems, requiredValue);
+                // The payable value is capped at the request in whole notes, using only the first
+                // dispenser item's value: with 500 per note, 3 notes and a request of 2000, the
+                // result is 1500; a request of 1200 gives 1000.
+                int dispensableValue = Math.Min(this.DispenserItems[0].Value * this.DispenserItems[0].ItemStore.NumItems, requiredValue / this.DispenserItems[0].Value * this.DispenserItems[0].Value);
 
                 return new DispensabilityResult()
                 {

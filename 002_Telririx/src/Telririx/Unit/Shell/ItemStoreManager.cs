@@ -49,10 +49,11 @@ namespace Telririx.Unit.Shell
         }
 
         /// <summary>
-        /// valItems is ignored. The event is raised even when the count did not change.
+        /// The event is raised even when the count did not change.
         /// </summary>
         public void SetItemStore(IItemStore itemStore, int numItems, int valItems)
         {
+            itemStore.ValItems = valItems;
             itemStore.NumItems = numItems;
             RaiseItemStoreChanged(itemStore);
         }

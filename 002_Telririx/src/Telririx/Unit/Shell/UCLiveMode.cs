@@ -127,6 +127,7 @@ namespace Telririx.Unit.Shell
             AcceptorItem item = acceptor == null ? null : acceptor.AcceptorItems.Find(i => i.Id == args.ItemId);
             if (item == null)
                 return;
+            RouteItem(acceptor, item);
 
             switch (item.Type)
             {
@@ -184,13 +185,15 @@ namespace Telririx.Unit.Shell
         }
 
         /// <summary>
-        /// Change the dispensers cannot pay stays with the player as credit.
+        /// Change the dispensers cannot pay stays with the player as credit; what a payout that
+        /// fails leaves of the rest is an IOU.
         /// </summary>
         private void PayChange(int change)
         {
-            int paid = Dispense(change, MoneyType.Cash);
-            if (paid < change)
-                _core.Wallet.AddCredit(change - paid);
+            int payable = Dispensable(change, MoneyType.Cash);
+            int paid = Dispense(payable, MoneyType.Cash);
+            if (payable < change)
+                _core.Wallet.AddCredit(change - payable);
             _core.Blackbox.ChangeAdd(paid);
             _core.Blackbox.SetLastChange(paid);
             _core.Blackbox.Save();
@@ -350,9 +353,9 @@ namespace Telririx.Unit.Shell
                             break;
                         dispensedValue = 0;
                         int flags = Interlocked.CompareExchange(ref cashoutController, null, dispenser) == dispenser ? 1 : 0;
-                        DispenseResult result = _core.IO.Dispense(new DispenseArgs { Dispenser = dispenser, Data = value, Flags = flags });
+                        DispenseResult result = _core.IO.Dispense(new DispenseArgs { Dispenser = dispenser, itemId = dispenser.DispenserItems[0].Id, Data = value, Flags = flags });
                         remaining -= dispensedValue;
-                        failed = !result.Success || result.Empty || dispensedValue == 0;
+                        failed = !result.Success || dispensedValue < value;
                     }
                 }
 
@@ -391,9 +394,20 @@ namespace Telririx.Unit.Shell
                 foreach (AcceptorItem item in acceptor.AcceptorItems)
                 {
                     acceptor.ConfigureAcceptorItemEnable(item, enable && !item.Disabled);
+                    RouteItem(acceptor, item);
                 }
                 acceptor.ConfigureMasterEnable(enable);
             }
+        }
+
+        /// <summary>
+        /// A coin or note that a dispenser pays out goes to it while its store has room, else to
+        /// the cashbox; routed again after each one taken, so the route runs one item behind.
+        /// </summary>
+        private static void RouteItem(IAcceptor acceptor, AcceptorItem item)
+        {
+            if (item.DispenserItemStore != null)
+                acceptor.ConfigureAcceptorItemPath(item, item.DispenserItemStore.NumItems < item.DispenserItemStore.MaxItems ? item.DispenserPath : item.CashboxPath);
         }
 
         /// <summary>
