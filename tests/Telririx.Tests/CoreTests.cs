@@ -81,7 +81,9 @@ namespace Telririx.Tests
                 Assert.Equal("Incorrect password - Please try again", shell.Find<Label>("messageLabel").Text);
                 shell.OnUi(() => shell.Find<Button>("cancelButton").PerformClick());
                 Assert.Equal(ModeSetting.SERVICEDOOROPEN, shell.Core.CurrentMode);
-                Login(shell, "1234");
+                foreach (string key in new[] { "0", "CLR", "1", "2", "3", "4" })
+                    shell.OnUi(() => shell.Find<Button>("button" + key).PerformClick());
+                shell.OnUi(() => shell.Find<Button>("loginButton").PerformClick());
                 shell.WaitForMode(ModeSetting.SERVICE);
 
                 StandIn.Feed("door service close");
@@ -115,6 +117,9 @@ namespace Telririx.Tests
             }
         }
 
+        /// <summary>
+        /// The game launched after the restart is sent the wallet it starts with.
+        /// </summary>
         [Fact]
         public void MetersStoreCountsEventIdsAndTheWalletSurviveARestart()
         {
@@ -130,9 +135,11 @@ namespace Telririx.Tests
                 nextEventId = shell.Core.CoreEventLog.NextEventId;
             }
 
+            int logStart = StandIn.Log().Length;
             using (ShellRun shell = new ShellRun(bin))
             {
                 shell.WaitForMode(ModeSetting.LIVE);
+                StandIn.WaitFor(() => StandIn.Log().Substring(logStart).Split('\n').Any(l => l.StartsWith("game: received /wallet?") && l.Contains("&credit=500&")));
                 Assert.Equal(500, shell.Core.Wallet.GetWalletState().Credit);
                 Assert.Equal(100, shell.Core.Blackbox.GetCashIn(Telririx.Unit.Shell.Interfaces.Blackbox.Term.Long));
                 Assert.Equal(7, shell.Core.ItemStoreManager.ItemStores[0].NumItems);

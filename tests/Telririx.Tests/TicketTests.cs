@@ -132,21 +132,25 @@ namespace Telririx.Tests
         }
 
         /// <summary>
-        /// Out of paper, the ticket does not print: the collect is hand paid, and no ticket is
-        /// counted out or taken from the stock.
+        /// Out of paper after a ticket has printed and been taken, the next ticket does not print:
+        /// the collect is hand paid, and that ticket is neither kept, counted out nor taken from
+        /// the stock.
         /// </summary>
         [Fact]
         public void ATicketThatDoesNotPrintIsHandPaidAndNotCounted()
         {
             using (ShellRun shell = Start(ShellRun.NewInstall(), "Ticket"))
             {
+                string printed = Collect(shell, 100);
+                StandIn.WaitFor(() => shell.Core.Wallet.GetWalletState().Paying == 0);
                 StandIn.Feed("printer paper out");
                 StandIn.WaitFor(() => Since().Contains("printer: paper out"));
                 shell.Core.Wallet.AddCredit(300);
                 StandIn.Feed("game collect");
                 // The printer is given 20 seconds to print.
                 StandIn.WaitFor(() => shell.Core.CurrentMode == ModeSetting.HANDPAY, 40000);
-                Assert.Equal(new long[] { 0, 10 }, new long[] { shell.Core.Blackbox.GetTicketOut(Term.Long), TicketStock(shell).NumItems });
+                Assert.Equal(new long[] { 100, 9 }, new long[] { shell.Core.Blackbox.GetTicketOut(Term.Long), TicketStock(shell).NumItems });
+                Assert.Equal(new[] { printed }, ((TicketManager)shell.Core.TicketManager).GetLastTickets(10).Select(t => t.Barcode));
             }
         }
 

@@ -3,7 +3,8 @@
 // shell sends: GS y asks for the combined status (answered as GS y, the status byte and the
 // hardware status byte), GS C n loads template field n, GS O N prints the template as a ticket,
 // and other text is printed when a form feed (0x0C) ejects it. A ticket printed sets "barcode
-// completed" and leaves the ticket in the path until a person takes it. Each ticket printed is
+// completed" (a print that fails clears it) and leaves the ticket in the path until a person
+// takes it. Each ticket printed is
 // written to devices.out ("printer: ticket ..."); fed lines (devices.in): "printer take" takes
 // the ticket from the path, "printer paper out" and "printer paper in" empty and load the paper.
 using System.Collections.Generic;
@@ -111,12 +112,12 @@ namespace POSPRINTERLib
 
         private static void Print(string ticket)
         {
+            printed = !paperOut;
             if (paperOut)
             {
                 DeviceFeed.Log("printer", "out of paper: nothing printed");
                 return;
             }
-            printed = true;
             ticketInPath = true;
             DeviceFeed.Log("printer", "ticket {0}", ticket);
         }

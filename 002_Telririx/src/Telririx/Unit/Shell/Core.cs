@@ -58,9 +58,17 @@ namespace Telririx.Unit.Shell
 
         /// <summary>
         /// The company of the unit's registration, which a smartcard licence exclusive to a company
-        /// must match; null while the unit holds no registration, as the shell does not keep one yet.
+        /// must match; null while the unit holds no registration.
         /// </summary>
-        public static int? CompanyID { get { return null; } }
+        public static int? CompanyID
+        {
+            get
+            {
+                if (Instance == null || Instance.RegistrationManager == null || Instance.RegistrationManager.CurrentRegistration == null)
+                    return null;
+                return Instance.RegistrationManager.CurrentRegistration.CompanyID;
+            }
+        }
 
         public IShell Shell { get { return this; } }
 
@@ -343,7 +351,8 @@ namespace Telririx.Unit.Shell
                     Thread.Sleep(100);
                 }
                 Thread.Sleep(500);
-                CreateBootInfo(string.Format("Cabinet {0} started", Settings.Get("Cabinet", string.Empty)));
+                if (Cabinet.Instance != null)
+                    CreateBootInfo(string.Format("Cabinet {0} started", Settings.Get("Cabinet", string.Empty)));
 
                 UIF.Create(this, Settings.Get("UifUrl", string.Empty));
                 UIF.Start();

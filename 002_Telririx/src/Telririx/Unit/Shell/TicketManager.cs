@@ -77,6 +77,8 @@ namespace Telririx.Unit.Shell
             {
                 return core.PlaysafeGBGTitoService.TicketPrintFailed(ticketTransaction.Barcode);
             }
+            // A local ticket that did not print is voided: its file goes, so it never redeems.
+            File.Delete(ValidateLocalBarcode(ticketTransaction.Barcode).FileName);
             return true;
         }
 

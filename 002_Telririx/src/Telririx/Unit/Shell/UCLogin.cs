@@ -93,7 +93,11 @@ namespace Telririx.Unit.Shell
                 // Delete on an empty entry does nothing.
                 if (inputTextBox.Text.Length > 0) inputTextBox.Text = inputTextBox.Text.Substring(0, inputTextBox.Text.Length - 1);
             }
-            else if (keyPressed.Length == 1)
+            else if (keyPressed == Telririx.Unit.UserControls.Keypad.ClearKey)
+            {
+                inputTextBox.Text = string.Empty;
+            }
+            else
             {
                 inputTextBox.Text += keyPressed;
             }

@@ -160,6 +160,8 @@ namespace Telririx.Unit.GameServer.FSA
                         StringBuilder sbIni = new StringBuilder();
                         sbIni.AppendFormat("{0}/ini?ver={1}", gameMessage.Id, _interfaceId);
                         sbIni.AppendFormat("&{0}", shell.GetAppSettings(socketConnection.clientNo));
+                        // The game opening its session is sent the wallet as it stands.
+                        _wallet_WalletChanged(_wallet, 0, 0, 0, 0);
 
                         response = sbIni.ToString();
                         break;

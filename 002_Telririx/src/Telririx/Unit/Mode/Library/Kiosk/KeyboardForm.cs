@@ -8,7 +8,8 @@ namespace Telririx.Unit.Mode.Library.Kiosk
     /// An on-screen keyboard, hosted inside a screen (TopLevel false). Start shows it for a value
     /// of the given format; OK with a value the format allows, or Cancel, sets DialogResult, hides
     /// it and raises OnComplete, and the host then reads InputTextBox. A "Numeric" value takes
-    /// digits only: any other is refused, with a message, and the keyboard stays open.
+    /// digits only: any other is refused, with a message, and the keyboard stays open. Shift turns
+    /// the letters from capitals to lower case and back.
     /// </summary>
     public class KeyboardForm : Form
     {
@@ -51,6 +52,7 @@ namespace Telririx.Unit.Mode.Library.Kiosk
                 }
                 keys.SetFlowBreak(keys.Controls[keys.Controls.Count - 1], true);
             }
+            AddKey("Shift", "Shift", ShiftClicked);
             AddKey("Space", " ", KeyClicked);
             AddKey("DEL", "DEL", KeyClicked);
             AddKey("CLR", "CLR", KeyClicked);
@@ -123,6 +125,19 @@ namespace Telririx.Unit.Mode.Library.Kiosk
                 inputTextBox.Text += key;
             }
             messageLabel.Text = string.Empty;
+        }
+
+        private void ShiftClicked(object sender, EventArgs e)
+        {
+            foreach (Control key in keys.Controls)
+            {
+                string value = (string)key.Tag;
+                if (value.Length == 1 && char.IsLetter(value[0]))
+                {
+                    key.Text = char.IsUpper(value[0]) ? value.ToLowerInvariant() : value.ToUpperInvariant();
+                    key.Tag = key.Text;
+                }
+            }
         }
 
         private void Complete(DialogResult result)
