@@ -209,6 +209,7 @@ namespace Telririx.Tests
         {
             StartSlu();
             StandIn.Feed("emoney account 200");
+            StandIn.WaitFor(() => Since().Contains("efco: emoney account holds 200"));
             ControlPanelTests.Click(shell, "Test Cashless");
             CashlessTesterForm tester = shell.OnUi(() => Application.OpenForms.OfType<CashlessTesterForm>().Single());
             Action<string> click = name => shell.OnUi(() => ((Button)tester.Controls.Find(name, false).Single()).PerformClick());
