@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace Stubs
@@ -104,21 +105,34 @@ namespace Stubs
             }
         }
 
+        [DllImport("libc", EntryPoint = "open")]
+        private static extern int Open(string path, int flags, int mode);
+
+        [DllImport("libc", EntryPoint = "write")]
+        private static extern IntPtr Write(int file, byte[] buffer, IntPtr count);
+
+        [DllImport("libc", EntryPoint = "close")]
+        private static extern int Close(int file);
+
         /// <summary>
-        /// Appends one line, "device: text", to devices.out.
+        /// Appends one line, "device: text", to devices.out, opened with O_APPEND as the C
+        /// stand-ins' fopen "a" does: Mono's FileMode.Append seeks to the end before it writes, so
+        /// it wrote over a line that another stand-in appended in between.
         /// </summary>
         public static void Log(string device, string format, params object[] args)
         {
+            byte[] line = Encoding.UTF8.GetBytes(device + ": " + string.Format(format, args) + "\n");
             lock (typeof(DeviceFeed))
             {
-                try
-                {
-                    File.AppendAllText(FilePath("devices.out"), device + ": " + string.Format(format, args) + "\n");
-                }
-                catch (IOException)
+                // O_WRONLY | O_CREAT | O_APPEND, mode 0644
+                int file = Open(FilePath("devices.out"), 0x1 | 0x40 | 0x400, 420);
+                if (file < 0)
                 {
                     // As the C stand-ins do, a line that cannot be written is dropped.
+                    return;
                 }
+                Write(file, line, (IntPtr)line.Length);
+                Close(file);
             }
         }
     }

@@ -111,6 +111,7 @@ namespace Telririx.Tests
         {
             StartRegisteredSsu();
             StandIn.Feed("gpt account 1000");
+            StandIn.WaitFor(() => Since().Contains("gpt: account holds 1000"));
             StandIn.Feed("gpt deposit 300");
 
             StandIn.WaitFor(() => Since().Contains("gpt: deposit 300 credited (account holds 700, machine credit 300)"));
