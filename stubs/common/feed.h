@@ -60,12 +60,14 @@ static void feed_poll(feed_handler handler)
         size_t n = strlen(line);
         char *argv[FEED_MAX_ARGS];
         int argc = 0;
-        char *token;
+        char *token, *rest;
 
         if (n == 0 || line[n - 1] != '\n')
             break;
         feed_offset += (long)n;
-        for (token = strtok(line, " \t\r\n"); token && argc < FEED_MAX_ARGS; token = strtok(NULL, " \t\r\n"))
+        /* strtok_r: strtok's place is one for the whole process, and the stand-ins poll on
+           several threads at once. */
+        for (token = strtok_r(line, " \t\r\n", &rest); token && argc < FEED_MAX_ARGS; token = strtok_r(NULL, " \t\r\n", &rest))
             argv[argc++] = token;
         if (argc > 0)
             handler(argc, argv);
