@@ -35,12 +35,31 @@ done
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 log=$(mktemp)
-status=0
+pattern="Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+"
 # Two screens, so that the shell has a secondary (top) screen.
-xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 800x600x24 +xinerama" mono "$runner" tests/Telririx.Tests/bin/Debug/net48/Telririx.Tests.dll -noappdomain 2>&1 | tee "$log" || status=$?
+xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 800x600x24 +xinerama" mono "$runner" tests/Telririx.Tests/bin/Debug/net48/Telririx.Tests.dll -noappdomain > "$log" 2>&1 &
+xvfb=$!
+tail -n +1 -f --pid=$xvfb "$log" &
+# Mono now and then crashes in libgdiplus at the runner's exit, after its summary, or hangs in its
+# crash reporter (README): a runner that has not ended a minute after its summary is stopped.
+while kill -0 $xvfb 2>/dev/null && ! grep -qE "$pattern" "$log"; do sleep 1; done
+for second in $(seq 60); do kill -0 $xvfb 2>/dev/null && sleep 1; done
+hung=0
+if kill -0 $xvfb 2>/dev/null; then hung=1; pkill -KILL -x -P $xvfb mono || true; fi
+status=0
+wait $xvfb || status=$?
+wait
 
-summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+" "$log" | tail -1)
+summary=$(grep -E "$pattern" "$log" | tail -1)
 rm -f "$log"
+if [ -n "$summary" ] && [ "$status" -gt 128 ]; then
+    if [ "$hung" -eq 1 ]; then
+        echo "The test runner did not end a minute after its summary and was stopped; the summary is the result"
+    else
+        echo "The test runner crashed after its summary (SIG$(kill -l $((status - 128)))); the summary is the result"
+    fi
+    status=0
+fi
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<< "$summary")
 errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "$summary")
 failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<< "$summary")
