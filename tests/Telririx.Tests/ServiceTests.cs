@@ -702,7 +702,7 @@ namespace Telririx.Tests
         }
 
         [Fact]
-        public void AScreenWhoseEndThrowsIsLeftAndReported()
+        public void TheAcceptorScreenOpenedWithNoDeviceIsLeftWithNoError()
         {
             using (ShellRun shell = StartService())
             {
@@ -711,7 +711,7 @@ namespace Telririx.Tests
                 Assert.IsType<MainMenu>(Module(shell));
                 Open(shell, "Info");
                 Assert.IsType<Info>(Module(shell));
-                Assert.Contains(shell.Core.CoreEventLog.GetEventsForErrorLog(10), e => e.category == "EXCEPTION" && e.data.StartsWith("End of CoinAcceptor"));
+                Assert.DoesNotContain(shell.Core.CoreEventLog.GetEventsForErrorLog(10), e => e.category == "EXCEPTION" && e.data.StartsWith("End of CoinAcceptor"));
             }
         }
     }

@@ -155,13 +155,15 @@ namespace Telririx.Unit.Mode.Service
             acceptRejectTimer.Tick -= new EventHandler(AcceptRejectTimer_Tick);
 
             // Inhibit everything before leaving escrow mode so no item is taken while the screen
-            // is closing. End assumes Start was given an IAcceptor; acceptor is dereferenced
-            // without a null check.
+            // is closing. When Start was given no IAcceptor there is no device to release.
             SetAllInhibits(true);
-            acceptor.SetEscrowMode(false);
-            acceptor.DeviceStatusChanged -= new DeviceStatusChangedHandler(acceptor_DeviceStatusChanged);
-            acceptor.ItemAccepted -= new ItemAcceptedHandler(acceptor_ItemAccepted);
-            acceptor.ItemEscrowed -= new ItemEscrowedHandler(acceptor_ItemEscrowed);
+            if (acceptor != null)
+            {
+                acceptor.SetEscrowMode(false);
+                acceptor.DeviceStatusChanged -= new DeviceStatusChangedHandler(acceptor_DeviceStatusChanged);
+                acceptor.ItemAccepted -= new ItemAcceptedHandler(acceptor_ItemAccepted);
+                acceptor.ItemEscrowed -= new ItemEscrowedHandler(acceptor_ItemEscrowed);
+            }
 
             contentPanel.Controls.Clear();
         }
