@@ -35,13 +35,18 @@ namespace Telririx.Tests
                 before(shell.Core);
             StandIn.Feed("door service open");
             shell.WaitForMode(ModeSetting.SERVICEDOOROPEN);
+            LogIn(shell);
+            return shell;
+        }
+
+        private static void LogIn(ShellRun shell)
+        {
             shell.OnUi(() =>
             {
                 shell.Core.MainForm.ModeScreen.Controls.Find("inputTextBox", true).First().Text = "1234";
                 ((Button)shell.Core.MainForm.ModeScreen.Controls.Find("loginButton", true).First()).PerformClick();
             });
             shell.WaitForMode(ModeSetting.SERVICE);
-            return shell;
         }
 
         private static Control Module(ShellRun shell)
@@ -137,8 +142,14 @@ namespace Telririx.Tests
         {
             using (ShellRun shell = StartService())
             {
+                Control menu = Module(shell);
                 Click(shell, "buttonExit");
                 shell.WaitForMode(ModeSetting.SERVICEDOOROPEN);
+
+                // Coming back opens a new menu.
+                LogIn(shell);
+                Assert.IsType<MainMenu>(Module(shell));
+                Assert.NotSame(menu, Module(shell));
             }
         }
 

@@ -105,6 +105,7 @@ namespace Telririx.Unit.Mode.Service
             // Ends the current screen before ModeEnded is raised, so listeners never see a live
             // screen.
             LeaveModuleMode();
+            _ModuleMode = ModuleMode.None;
 
             if (ModeEnded != null) ModeEnded(this, newMode);
         }

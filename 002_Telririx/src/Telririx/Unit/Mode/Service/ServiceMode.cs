@@ -91,9 +91,9 @@ namespace Telririx.Unit.Mode.Service
         public void End(ModeSetting newMode)
         {
             // The current module is shut down before the host is told the mode ended. The mode
-            // fields keep their last values, so a later Start that asks for Menu while Menu is
-            // current would not rebuild it.
+            // goes back to None, so a later Start rebuilds the menu.
             LeaveModuleMode();
+            this._ModuleMode = ModuleMode.None;
 
             // The event is only raised when the host has subscribed to it.
             if (ModeEnded != null)
