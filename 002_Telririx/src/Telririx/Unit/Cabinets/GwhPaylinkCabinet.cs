@@ -261,6 +261,7 @@ namespace Telririx.Unit.Cabinets {
                 // it before calling LoadMappings.
                 LoadInputMappings(cabinetNode, (IPaylink)paylinkInterfacer);
                 LoadOutputMappings(cabinetNode, (IPaylink)paylinkInterfacer);
+                LoadCoinMappings(cabinetNode);
 
                 LoadTouchscreenConfigurationMappings(cabinetNode);
                 LoadBasicTouchscreenMappings(cabinetNode);
