@@ -98,9 +98,9 @@ namespace Telririx.Unit.Devices
         /// </summary>
         public override void Pump()
         {
-            // TickCount wraps about every 24.9 days, and around that wrap this comparison can hold
-            // Pump back until the counter catches up.
-            if (Environment.TickCount >= nextTick)
+            // TickCount wraps about every 24.9 days, so the difference is compared rather than the
+            // raw values.
+            if (unchecked(Environment.TickCount - nextTick) >= 0)
             {
                 nextTick = Environment.TickCount + 10000;
                 switch (Status)
