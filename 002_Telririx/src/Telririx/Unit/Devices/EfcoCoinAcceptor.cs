@@ -238,7 +238,7 @@ namespace Telririx.Unit.Devices
                     lastStatus = Status;
                     LogMessage(MessageSource.EfcoCoinAcceptor, String.Format("Status changed to {0}", Status.ToString()));
                 }
-                if (Environment.TickCount >= nextTick)
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     nextTick = Environment.TickCount + 5000;
                     switch (Status)
