@@ -179,7 +179,7 @@ namespace Telririx.Unit.Devices
 
             try
             {
-                if (Environment.TickCount >= this.nextTick)
+                if (unchecked(Environment.TickCount - this.nextTick) >= 0)
                 {
                     // Default back-off of five seconds. Each state below that wants a faster next
                     // poll overwrites it.
@@ -430,6 +430,7 @@ namespace Telririx.Unit.Devices
         public override DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult dispenseResult = new DispenseResult();
+            bool claimed = false;
 
             try
             {
@@ -437,6 +438,8 @@ namespace Telririx.Unit.Devices
                 {
                     throw new Exception("Already paying");
                 }
+
+                claimed = true;
 
                 if (!this.IsUsable())
                 {
@@ -508,7 +511,7 @@ namespace Telririx.Unit.Devices
 
                 int dispenseStarted = Environment.TickCount;
 
-                while (paying)
+                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped)
                 {
                     System.Threading.Thread.Sleep(100);
                 }
@@ -535,9 +538,12 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                // The finally block always clears paying, including after the early "Already
-                // paying" and "Device not ready" throws.
-                this.paying = false;
+                // The finally block clears paying once this call has claimed it, including after
+                // the early "Device not ready" throw.
+                if (claimed)
+                {
+                    this.paying = false;
+                }
             }
 
             return dispenseResult;
