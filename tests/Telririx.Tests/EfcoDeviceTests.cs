@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Telririx.Unit.Cabinets;
 using Telririx.Unit.IO.Manager;
@@ -174,6 +175,19 @@ namespace Telririx.Tests
             Assert.True(result.Success, result.ResultText);
             Assert.Equal(before + 1, board.Dispensed.Count);
             Assert.Contains("note 1000 paid from recycler", StandIn.Log());
+
+            // Two notes are asked for in one Dispense, and both are paid.
+            int mark = StandIn.Log().Length;
+            StandIn.Feed("note 1000");
+            StandIn.Feed("note 1000");
+            StandIn.WaitFor(() => Regex.Matches(StandIn.Log().Substring(mark), "note 1000 stacked to recycler").Count == 2);
+            Thread.Sleep(1500);
+
+            result = board.IO.Dispense(new DispenseArgs { Dispenser = board.NoteRecycler, Data = 2000 });
+
+            Assert.True(result.Success, result.ResultText);
+            Assert.Equal(before + 3, board.Dispensed.Count);
+            Assert.Equal(2, Regex.Matches(StandIn.Log().Substring(mark), "note 1000 paid from recycler").Count);
         }
 
         [Fact]

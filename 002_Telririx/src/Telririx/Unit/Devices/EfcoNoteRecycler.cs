@@ -249,6 +249,7 @@ namespace Telririx.Unit.Devices
         public DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult result = new DispenseResult();
+            bool payoutStarted = false;
 
             try
             {
@@ -300,6 +301,7 @@ namespace Telririx.Unit.Devices
                 // moves to Dispense or Dump. This call then blocks, polling every 100 ms, until a
                 // pump state clears paying. It must therefore never run on the thread that calls
                 // Pump, or it would wait forever.
+                payoutStarted = true;
                 paying = true;
                 
                 nextTick = Environment.TickCount;
@@ -307,11 +309,16 @@ namespace Telririx.Unit.Devices
                 do
                 {
                     System.Threading.Thread.Sleep(100);
-                } while (paying);
+                } while (paying && Status != DeviceStatus.Fatal && Status != DeviceStatus.Stopping && Status != DeviceStatus.Stopped);
+
+                if (paying)
+                {
+                    throw new Exception("Payout interrupted");
+                }
 
                 result.Empty = empty;
-                // For a dump, paid is never incremented by the pump, so it stays 0 and never
-                // equals 9999. A dump result is therefore always reported with Success false.
+                // For a dump, the pump sets paid to 9999 once the notes have been moved to the
+                // cashbox, so a completed dump is reported with Success true.
                 if (itemsToPay == 9999)
                 {
                     /* Dump */
@@ -339,9 +346,12 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                // Clearing paying here also covers the exception paths, so a failed argument check
-                // cannot leave the pump thinking a payout is pending.
-                paying = false;
+                // Only the call that set paying clears it here, which also covers its exception
+                // paths, so the pump is not left thinking a payout is pending.
+                if (payoutStarted)
+                {
+                    paying = false;
+                }
             }
 
             return result;
@@ -744,7 +754,7 @@ namespace Telririx.Unit.Devices
                                                 // is booked to the cashbox. Example: float rose at
                                                 // tick 50000 and TotalNoteIn rose at tick 50400, so
                                                 // 400 < 1000 and the dispenser store is credited.
-                                                if (Environment.TickCount - whenNoteFloatIncremented < 1000)
+                                                if (whenNoteFloatIncremented != 0 && Environment.TickCount - whenNoteFloatIncremented < 1000)
                                                 {
                                                     path = acceptorItem.DispenserPath;
 
@@ -889,7 +899,7 @@ namespace Telririx.Unit.Devices
                                 // If no payout is available, the request ends at once with paid
                                 // left at 0, and Dispense returns Success true with "Paid 0
                                 // items".
-                                if (efco.EfcoLib.NotePayoutAvailable() == 0)
+                                if (itemstopay == 0 || efco.EfcoLib.NotePayoutAvailable() == 0)
                                 {
                                     result = -1;
 
@@ -938,13 +948,10 @@ namespace Telririx.Unit.Devices
                                         }
                                     }
 
-                                    // The local count is lowered by one note ahead of the payout
-                                    // command. Counts are refreshed from NoteFloat again only on
-                                    // the next Dispense or Dump, or on reinitialization.
-                                    if (rc_num_bills_in_recycler > 0)
-                                    {
-                                        rc_num_bills_in_recycler--;
-                                    }
+                                    // The local count is lowered by the notes asked for ahead of
+                                    // the payout command. Counts are refreshed from NoteFloat again
+                                    // only on the next Dispense or Dump, or on reinitialization.
+                                    rc_num_bills_in_recycler = Math.Max(0, rc_num_bills_in_recycler - itemstopay);
 
                                     DispenserItem activeDispenserItem = null;
                                     foreach (DispenserItem item in DispenserItems)
@@ -962,12 +969,12 @@ namespace Telririx.Unit.Devices
                                         activeDispenserItem.ItemStore.ValItems = activeDispenserItem.Value * rc_num_bills_in_recycler;
                                     }
 
-                                    LogMessage(MessageSource.EfcoNoteRecycler, string.Format("EfocLib.Payout: {0}", payoutValue));
-                                    // The request sent to the hardware is one note of payoutValue,
-                                    // whatever itemstopay holds. The Dispensing state keeps
+                                    LogMessage(MessageSource.EfcoNoteRecycler, string.Format("EfocLib.Payout: {0}", valuetopay));
+                                    // The request sent to the hardware is the value of itemstopay
+                                    // notes. The Dispensing state keeps
                                     // polling while PayoutInProgress is set and paid is short of
                                     // itemstopay.
-                                    efco.EfcoLib.NotePayout(payoutValue);
+                                    efco.EfcoLib.NotePayout(valuetopay);
                                     result = 0;
                                 }
 
@@ -1089,6 +1096,7 @@ namespace Telririx.Unit.Devices
                                 DispenserItems[0].ItemStore.NumItems = rc_num_bills_in_recycler;
                                 DispenserItems[0].ItemStore.ValItems = rc_num_bills_in_recycler * DispenserItems[0].Value;
 
+                                paid = itemstopay;
                                 paying = false;
 
                                 nextTick = Environment.TickCount;
