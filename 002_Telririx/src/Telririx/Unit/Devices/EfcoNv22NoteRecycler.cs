@@ -254,6 +254,7 @@ namespace Telririx.Unit.Devices
         {
             LogMessage(MessageSource.EfcoNoteRecycler, "Dispense");
             DispenseResult result = new DispenseResult();
+            bool started = false;
 
             try
             {
@@ -310,21 +311,27 @@ namespace Telririx.Unit.Devices
             totalValueToPay = value;
             totalValuePaid = 0;
             empty = false;
+            payoutUnavailable = false;
             dumping = (dispenseArgs.Flags == 1);
             
             //Set our flag to trigger dispensing
 	    dispensing = true;
+            started = true;
 			nextTick = Environment.TickCount;// just do it now !
             //Wait until dispensing has finished
             do
             {
                 System.Threading.Thread.Sleep(100);
             }
-            while (dispensing);
+            while (dispensing && Status != DeviceStatus.Fatal && Status != DeviceStatus.Stopping && Status != DeviceStatus.Stopped);
+            if (dispensing)
+            {
+                throw new Exception("Device stopped");
+            }
 		
             //Return a result
             result.Empty = empty;
-            result.Success = true;
+            result.Success = !payoutUnavailable;
             result.ResultText = "Paid " + totalValuePaid;
             }
             catch (Exception ex)
@@ -334,9 +341,10 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                // Clearing the flag in finally means a thrown check or an exception can never
-                // leave the pump believing a dispense is still wanted.
-                dispensing = false; //Failsafe
+                // Clearing the flag in finally, for the call that set it, means a thrown check or
+                // an exception can never leave the pump believing a dispense is still wanted.
+                if (started)
+                    dispensing = false; //Failsafe
             }
             return result;
         }
@@ -423,6 +431,7 @@ namespace Telririx.Unit.Devices
         private int totalValueToPay;
         private int totalValuePaid;
         private bool empty;
+        private bool payoutUnavailable;
         private EfcoCctalkLibTypes.PAY_STATUS payStatus;
         
 
@@ -463,9 +472,9 @@ namespace Telririx.Unit.Devices
 
         /// <summary>
         /// One step of the device state machine. The device is polled only once nextTick is
-        /// reached, and each state sets when the next poll is due. TickCount is compared directly,
-        /// so after about 24.9 days of uptime, when it wraps negative, the timing checks can fire
-        /// early or stall. An uncaught exception in any state moves the device to Fatal.
+        /// reached, and each state sets when the next poll is due. The poll check uses the
+        /// difference from TickCount, so it keeps working when TickCount wraps negative after
+        /// about 24.9 days of uptime. An uncaught exception in any state moves the device to Fatal.
         /// </summary>
         private void PumpOne()
         {
@@ -481,7 +490,7 @@ namespace Telririx.Unit.Devices
                 }
 
                 //Is it time to poll the device yet?
-                if (Environment.TickCount >= nextTick)
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     // A default of five seconds between polls. Each state below overrides it for
                     // its own pace.
@@ -921,7 +930,8 @@ namespace Telririx.Unit.Devices
                                     //Something went wrong
                                     LogMessage(MessageSource.EfcoNoteRecycler, "Note payout not available");
                                     // A failed availability check drops the request and goes back
-                                    // to Idle. Dispense then reports success with zero paid.
+                                    // to Idle. Dispense then reports failure.
+                                    payoutUnavailable = true;
                                     retVal = -1;
                                 }
                                 else
