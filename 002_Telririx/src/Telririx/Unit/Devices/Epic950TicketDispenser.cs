@@ -168,6 +168,10 @@ namespace Telririx.Unit.Devices
 						openAttempts = 0;
 						break;
 
+					case DeviceStatus.Stopping:
+						UpdateStatus(DeviceStatus.Stopped, null);
+						break;
+
 					case DeviceStatus.Starting:
 						{
 							// Open returns 1 on success. After three failed polls, about 1.5 s at
@@ -281,13 +285,15 @@ namespace Telririx.Unit.Devices
 		public override DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult result = new DispenseResult();
+            bool accepted = false;
             
 			try
 			{
 				// Rejects overlapping calls while one print is in flight. The finally block clears
-				// printing on every path, including a timeout.
+				// printing on every path of an accepted call, including a timeout.
 				if (printing)
 					throw new Exception("Already printing");
+				accepted = true;
 
 				// Resetting printed and the signal before Print stops a result or a signal left
 				// over from an earlier ticket from ending this wait early.
@@ -347,7 +353,8 @@ namespace Telririx.Unit.Devices
 			}
 	        finally
 	        {
-		        printing = false;
+		        if (accepted)
+			        printing = false;
 	        }
 
 			return result;
