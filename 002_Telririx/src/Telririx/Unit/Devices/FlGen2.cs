@@ -189,6 +189,20 @@ namespace Telririx.Unit.Devices
                     case DeviceStatus.Stopped:
                         openAttempts = 0;
                         break;
+                    case DeviceStatus.Stopping:
+                        try
+                        {
+                            if (serialPort.IsOpen)
+                            {
+                                serialPort.Close();
+                            }
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        sentCmd = Cmd.None;
+                        UpdateStatus(DeviceStatus.Stopped, string.Empty);
+                        break;
                     case DeviceStatus.Starting:
                         try
                         {
@@ -250,6 +264,7 @@ namespace Telririx.Unit.Devices
                     case DeviceStatus.Busy:
                     case DeviceStatus.PaperOut:
                     case DeviceStatus.PlatenUp:
+                    case DeviceStatus.Jammed:
                     case DeviceStatus.PleaseTake:
                         // Only one command is outstanding at a time. A new poll is sent only after
                         // the previous one is answered or has timed out, 1 s after sending.
@@ -406,7 +421,9 @@ namespace Telririx.Unit.Devices
             {
                 case Cmd.Poll:
                 case Cmd.PrintTicket:
-                    if (tokens.Length >= 9 && tokens[0] == "*S")
+                    if (tokens.Length >= 9 && tokens[0] == "*S" &&
+                        tokens[3].Length > 0 && tokens[4].Length > 0 && tokens[5].Length > 0 &&
+                        tokens[6].Length > 0 && tokens[7].Length > 0 && tokens[8].Length > 1)
                     {
                         slaveStatus.unit_addr = tokens[1];
                         slaveStatus.soft_ver = tokens[2];
