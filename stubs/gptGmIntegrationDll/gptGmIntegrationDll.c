@@ -395,7 +395,7 @@ EXPORT int32_t gmGetGptDepositRequest(int32_t *depositAmount, int32_t *pending)
 }
 
 /* The machine credited the deposit, or failed to: a failed one goes back to the account. */
-EXPORT int32_t gmReportGptDepositRequest(int32_t depositAmount, METER_VALUES meters, int32_t balance, int32_t depositStatus, int32_t *pending)
+EXPORT int32_t gmReportGptDepositRequest(int32_t depositAmount, const METER_VALUES *meters, int32_t balance, int32_t depositStatus, int32_t *pending)
 {
     enter();
     if (depositAmount <= 0 || depositAmount > depositHeld) {
@@ -413,7 +413,7 @@ EXPORT int32_t gmReportGptDepositRequest(int32_t depositAmount, METER_VALUES met
 }
 
 /* The machine pays out to the player's account. */
-EXPORT int32_t gmPayoutRequest(int32_t payoutAmount, METER_VALUES meters, int32_t balance, int32_t *pending)
+EXPORT int32_t gmPayoutRequest(int32_t payoutAmount, const METER_VALUES *meters, int32_t balance, int32_t *pending)
 {
     int32_t status = STATUS_FAIL;
     enter();
@@ -463,13 +463,13 @@ EXPORT int32_t gmReportGptSecureStorage16Request(int32_t itemIdentifier, int32_t
 
 EXPORT int32_t gmGetGptSecureRetrieval16Request(int32_t *itemIdentifier, int32_t *pending) { return answer(REQUEST_RETRIEVE, pending); }
 
-EXPORT int32_t gmReportGptSecureRetrieval16Request(SECURE_STORE_ITEM16 item, int32_t retrievalStatus, int32_t *pending) { return answer(REQUEST_RETRIEVE, pending); }
+EXPORT int32_t gmReportGptSecureRetrieval16Request(const SECURE_STORE_ITEM16 *item, int32_t retrievalStatus, int32_t *pending) { return answer(REQUEST_RETRIEVE, pending); }
 
 EXPORT int32_t gmAcknowledgePlayerConnected(int32_t *pending) { return answer(REQUEST_PLAYER_CONNECTED, pending); }
 
 EXPORT int32_t gmAcknowledgePlayerDisconnected(int32_t *pending) { return answer(REQUEST_PLAYER_DISCONNECTED, pending); }
 
-EXPORT int32_t gmReportElectronicFundsMeterValues(METER_VALUES meters, int32_t meterStatus, int32_t *pending) { return answer(REQUEST_METER_VALUES, pending); }
+EXPORT int32_t gmReportElectronicFundsMeterValues(const METER_VALUES *meters, int32_t meterStatus, int32_t *pending) { return answer(REQUEST_METER_VALUES, pending); }
 
 EXPORT int32_t gmReportElectronicFundsBalance(int32_t balance, uint8_t playInProgress, int32_t balanceStatus, int32_t *pending) { return answer(REQUEST_BALANCE, pending); }
 

@@ -97,7 +97,7 @@ namespace Telririx.Unit.Devices
             /// Marshalled inline as 16 elements; SizeConst must stay equal to the array length made
             /// in the constructor and the loop bounds used when logging.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16, ArraySubType = UnmanagedType.Bool)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16, ArraySubType = UnmanagedType.U1)]
             public Byte[] ItemBuffer;
 
             public SecureStoreItem16(Int32 itemIdentifier, Byte[] itemBuffer)
@@ -212,7 +212,7 @@ namespace Telririx.Unit.Devices
 
         [DllImport("gptGmIntegrationDll.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern GPT_GMI_STATUS gmReportGptSecureRetrieval16Request(
-            SecureStoreItem16 itemDetails, // SecureStoreItem16* itemDetails,
+            in SecureStoreItem16 itemDetails, // SecureStoreItem16* itemDetails,
             GPT_GMI_STATUS retrievalRequestStatus, // GPT_GMI_STATUS retrievalRequestStatus,
             ref GPT_GMI_REQUEST_TYPE pendingRequestType);
 
@@ -222,7 +222,7 @@ namespace Telririx.Unit.Devices
 
         [DllImport("gptGmIntegrationDll.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern GPT_GMI_STATUS gmReportElectronicFundsMeterValues(
-            ElectronicFundsMeterValues electronicFundsMeterValues, // ElectronicFundsMeterValues* electronicFundsMeterValues,
+            in ElectronicFundsMeterValues electronicFundsMeterValues, // ElectronicFundsMeterValues* electronicFundsMeterValues,
             GPT_GMI_STATUS meterValueRequestStatus, // GPT_GMI_STATUS meterValueRequestStatus,
             ref GPT_GMI_REQUEST_TYPE pendingRequestType);
 
@@ -241,7 +241,7 @@ namespace Telririx.Unit.Devices
         [DllImport("gptGmIntegrationDll.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern GPT_GMI_STATUS gmReportGptDepositRequest(
             Int32 depositAmount, // Int32 depositAmount,
-            ElectronicFundsMeterValues electronicFundsMeterValues, // ElectronicFundsMeterValues* electronicFundsMeterValues,
+            in ElectronicFundsMeterValues electronicFundsMeterValues, // ElectronicFundsMeterValues* electronicFundsMeterValues,
             Int32 electronicFundsBalanceAmount, // Int32 electronicFundsBalanceAmount,
             GPT_GMI_STATUS depositRequestStatus, // GPT_GMI_STATUS depositRequestStatus,
             ref GPT_GMI_REQUEST_TYPE pendingRequestType);
@@ -259,7 +259,7 @@ namespace Telririx.Unit.Devices
         [DllImport("gptGmIntegrationDll.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern GPT_GMI_STATUS gmPayoutRequest(
             Int32 payoutAmount, // Int32 payoutAmount,
-            ElectronicFundsMeterValues electronicFundsMeterValues, // ElectronicFundsMeterValues* electronicFundsMeterValues,
+            in ElectronicFundsMeterValues electronicFundsMeterValues, // ElectronicFundsMeterValues* electronicFundsMeterValues,
             Int32 electronicFundsBalanceAmount, // Int32 electronicFundsBalanceAmount,
             ref GPT_GMI_REQUEST_TYPE pendingRequestType);
 
