@@ -20,7 +20,7 @@ namespace Telririx.Unit.Devices
         public event EventHandler CashoutRequested;
 
         private Thread driverThread;
-        private Boolean run;
+        private volatile Boolean run;
 
         private Int32 lastTick;
 
@@ -74,7 +74,7 @@ namespace Telririx.Unit.Devices
 
         private Boolean ready;
 
-        private Boolean paying;
+        private volatile Boolean paying;
         private Int32 paid;
         private Int32 valuetopay;
         private EfcoCctalkLibTypes.PAY_STATUS payStatus;
@@ -236,6 +236,18 @@ namespace Telririx.Unit.Devices
             {
                 this.nextTick = System.Environment.TickCount;
                 UpdateStatus(DeviceStatus.Starting, String.Empty);
+
+                if (!run)
+                {
+                    if (driverThread != null)
+                    {
+                        driverThread.Join();
+                    }
+
+                    run = true;
+                    driverThread = new Thread(DriveDevice);
+                    driverThread.Start();
+                }
             }
         }
 
@@ -363,6 +375,7 @@ namespace Telririx.Unit.Devices
                                 catch (Exception ex)
                                 {
                                     LogMessage(MessageSource.Gpt, ex.Message);
+                                    wResult = -1;
                                 }
 
                                 LogMessage(MessageSource.Gpt, String.Format("Initialise result: {0}", wResult));
@@ -734,7 +747,7 @@ namespace Telririx.Unit.Devices
             try
             {
                 // Dispense blocks the caller. It is accepted only while Idle and returns only
-                // after the driver thread clears paying.
+                // after the driver thread clears paying or stops running.
                 if (paying)
                 {
                     throw new Exception("Already paying");
@@ -752,7 +765,7 @@ namespace Telririx.Unit.Devices
                 this.paying = true;
                 nextTick = System.Environment.TickCount;
 
-                while (this.paying)
+                while (this.paying && this.run)
                 {
                     Thread.Sleep(100);
                 }
