@@ -37,12 +37,12 @@ namespace Telririx.Unit.Devices
 
 			[MarshalAs( UnmanagedType.ByValArray,
 					    SizeConst = 5,
-						ArraySubType = UnmanagedType.Bool )]
+						ArraySubType = UnmanagedType.U1 )]
 			public byte[] resulttype;
 
 			[MarshalAs( UnmanagedType.ByValArray,
 					    SizeConst = 5,
-						ArraySubType = UnmanagedType.Bool )]
+						ArraySubType = UnmanagedType.U1 )]
 			public byte[] result;
 		}
 
@@ -260,9 +260,9 @@ namespace Telririx.Unit.Devices
 
             try
             {
-                // Environment.TickCount wraps to negative after about 24.9 days. Around that
-                // point, this comparison can delay or hurry the next step.
-                if (Environment.TickCount >= nextTick)
+                // Environment.TickCount wraps to negative after about 24.9 days. The difference
+                // is compared so that the wrap does not delay or hurry the next step.
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     // This default five-second delay applies to every state that does not set
                     // nextTick itself, including the busy states that just break.
@@ -441,10 +441,10 @@ namespace Telririx.Unit.Devices
                         case DeviceStatus.Idle:
                             {
                                 cctalk_events events = new cctalk_events();
-                                // The return code is not checked. After a failed read, the events
-                                // struct holds default values, and the counter comparison below
-                                // then decides what happens.
+                                // After a failed read, the events struct holds default values and
+                                // no coins are processed on this poll.
                                 r = cctalk_ReadBufferedCreditOrErrorCode(ref bus, slave, ref events, enc);
+                                bool readOk = (r == 0);
 
                                 int mask=0;
                                 bool needneugrippe=false;
@@ -496,23 +496,27 @@ namespace Telririx.Unit.Devices
                                 }
 
                                 // A coin is counted only when the event counter differs from the
-                                // last one seen. Only the first result slot is examined, so if
-                                // several coins arrive between polls, only one is reported and
-                                // counted.
-                                if (events.eventcount != last_eventcount)
+                                // last one seen. Every new result slot is examined, oldest first,
+                                // so several coins arriving between polls are each counted.
+                                if (readOk && events.eventcount != last_eventcount)
                                 {
+                                    int newEvents = events.eventcount - last_eventcount;
+                                    if (newEvents < 0)
+                                        newEvents += 255;
+                                    if (newEvents > events.resulttype.Length)
+                                        newEvents = events.resulttype.Length;
                                     last_eventcount = events.eventcount;
 
-                                    if (ItemAccepted != null)
+                                    for (int k = newEvents - 1; k >= 0 && ItemAccepted != null; k--)
                                     {
                                         // The result type holds a 1-based channel number. Zero or
                                         // anything above sixteen is treated as no coin and nothing
                                         // is counted.
-                                        int chan = events.resulttype[0];
+                                        int chan = events.resulttype[k];
                                         if (chan > 0 && chan <= coinChannels.Length)
                                         {
                                             int id = coinChannels[chan - 1].itemId;
-                                            int path = events.result[0];
+                                            int path = events.result[k];
                                             AcceptorItem item = null;
                                             foreach (AcceptorItem acceptorItem in AcceptorItems)
                                                 if (acceptorItem.Id == id)
