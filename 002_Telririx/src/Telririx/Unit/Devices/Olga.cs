@@ -6,6 +6,7 @@ using System.Text;
 using System.Collections;
 using System.IO.Ports;
 using System.Diagnostics;
+using System.Threading;
 
 using Telririx.Unit.Shell.Interfaces;
 
@@ -118,6 +119,11 @@ namespace Telririx.Unit.Devices
         int _doorTickCount = 0;
 
         byte[] nulResponse = new byte[] { NUL };
+
+        /// <summary>
+        /// Reply received on the serial event thread, waiting to be attached by ProcessQueue.
+        /// </summary>
+        byte[] pendingResponse;
         #endregion
 
         /// <summary>
@@ -1261,7 +1267,7 @@ namespace Telririx.Unit.Devices
         public override void Pump()
         {
             // Wait for signal
-            if (Environment.TickCount < nextTick) return;
+            if (Environment.TickCount - nextTick < 0) return;
 
             // Every state step, including a queue send, runs at most once per PollInterval (100
             // ms), unless a branch overrides nextTick, as the Missing transition does.
@@ -1271,8 +1277,16 @@ namespace Telririx.Unit.Devices
             {
                 #region Stopping
 
-                // Stopping and other states with no case here make no progress. Only Stopped
+                // States with no case here make no progress. Only Stopped
                 // resets the open counter.
+                case DeviceStatus.Stopping:
+                    if (serialPort.IsOpen)
+                    {
+                        serialPort.Close();
+                    }
+                    UpdateStatus(DeviceStatus.Stopped, string.Empty);
+                    break;
+
                 case DeviceStatus.Stopped:
                     // Prepare to start
                     openAttempts = 0;
@@ -1378,6 +1392,12 @@ namespace Telririx.Unit.Devices
             {
                 DataportMessage dpm = messageQueue.Peek();
 
+                byte[] response = Interlocked.Exchange(ref pendingResponse, null);
+                if (response != null)
+                {
+                    dpm.Response = response;
+                }
+
                 // Have we tried to send it too many times?
                 if (dpm.SendCount >= 10)
                 {
@@ -1455,6 +1475,8 @@ namespace Telririx.Unit.Devices
             }
             else
             {
+                Interlocked.Exchange(ref pendingResponse, null);
+
                 // See if we're ready to send an idle request.
                 if (Environment.TickCount >= idleTickCount)
                 {
@@ -1559,14 +1581,12 @@ namespace Telririx.Unit.Devices
         {
             if (messageQueue.Count > 0)
             {
-                DataportMessage dpm = messageQueue.Peek();
                 if (responseMessage != null)
                 {
-                    // A response is attached only to the message at the head of the queue, so a
-                    // reply arriving when the queue is empty is discarded. This runs on the serial
-                    // port's event thread, while ProcessQueue reads and dequeues the same queue
-                    // from Pump.
-                    dpm.Response = responseMessage;
+                    // A reply arriving when the queue is empty is discarded. This runs on the
+                    // serial port's event thread, so the reply is handed to ProcessQueue, which
+                    // attaches it to the message at the head of the queue from Pump.
+                    Interlocked.Exchange(ref pendingResponse, responseMessage);
                 }
             }
         }
