@@ -233,7 +233,7 @@ namespace Telririx.Unit.Devices
                     lastStatus = Status;
                 }
 
-                if (System.Environment.TickCount >= this.nextTick)
+                if (unchecked(System.Environment.TickCount - this.nextTick) >= 0)
                 {
                     this.nextTick = System.Environment.TickCount + 5000;
 
@@ -287,6 +287,7 @@ namespace Telririx.Unit.Devices
                                 // Up and running
                                 this.pollInterval = 500;
 
+                                bool found = false;
                                 Paylink paylink = (Paylink)ParentDevice;
                                 this.acceptorIndex = paylink.FindAcceptor(this, "GB");
                                 if (this.acceptorIndex >= 0)
@@ -295,6 +296,7 @@ namespace Telririx.Unit.Devices
                                     Int32 result = paylink.ReadAcceptor(this.acceptorIndex);
                                     if (result >= 0)
                                     {
+                                        found = true;
                                         Version = paylink.GetAcceptorVersion(this.acceptorIndex);
 
                                         // Channels are matched to acceptor items by coin value.
@@ -329,11 +331,13 @@ namespace Telririx.Unit.Devices
                                     }
                                 }
 
-                                // Initialized is reached even if the acceptor was not found or
-                                // read, leaving every channel unmatched so the acceptor polls but
-                                // reports nothing.
+                                // Initialized is reached only if the acceptor was found and
+                                // read. Otherwise the device goes Missing and retries.
                                 this.nextTick = System.Environment.TickCount + 500;
-                                UpdateStatus(DeviceStatus.Initialized, String.Empty);
+                                if (found)
+                                    UpdateStatus(DeviceStatus.Initialized, String.Empty);
+                                else
+                                    UpdateStatus(DeviceStatus.Missing, "Acceptor not found");
                             }
                             break;
 
@@ -369,10 +373,9 @@ namespace Telririx.Unit.Devices
                                         if (this.coinChannels[ctIndex].enable != this.coinChannels[ctIndex].enableRequired)
                                         {
                                             change = true;
-                                            // Wanted state is copied into enable and path before
+                                            // Wanted state is copied into enable and path only after
                                             // the device read below succeeds, so if that read
-                                            // fails the change is not retried on the next poll.
-                                            this.coinChannels[ctIndex].enable = this.coinChannels[ctIndex].enableRequired;
+                                            // fails the change is retried on the next poll.
                                         }
 
                                         // enablemask is built but never sent. Each channel's
@@ -383,9 +386,6 @@ namespace Telririx.Unit.Devices
                                         if (this.coinChannels[ctIndex].path != this.coinChannels[ctIndex].pathRequired)
                                         {
                                             pathChange = true;
-
-                                            int xpath = this.coinChannels[ctIndex].pathRequired;
-                                            this.coinChannels[ctIndex].path = xpath;
                                         }
                                     }
                                 }
@@ -405,6 +405,8 @@ namespace Telririx.Unit.Devices
                                         {
                                             if (this.coinChannels[ctIndex].itemId > 0)
                                             {
+                                                this.coinChannels[ctIndex].enable = this.coinChannels[ctIndex].enableRequired;
+                                                this.coinChannels[ctIndex].path = this.coinChannels[ctIndex].pathRequired;
                                                 paylink.ConfigureAcceptorItem(this.acceptorIndex, ctIndex, this.coinChannels[ctIndex].enable, this.coinChannels[ctIndex].path);
                                             }
                                         }
@@ -421,10 +423,10 @@ namespace Telririx.Unit.Devices
 
                                             if (newCount != this.coinChannels[ctIndex].count)
                                             {
-                                                // The absolute difference is taken, so a count that
+                                                // Only an increase is counted, so a count that
                                                 // goes down, for example after the controller resets
-                                                // it, is still counted as accepted coins.
-                                                int delta = Math.Abs(newCount - this.coinChannels[ctIndex].count);
+                                                // it, is not counted as accepted coins.
+                                                int delta = Math.Max(0, newCount - this.coinChannels[ctIndex].count);
                                                 // The new count is stored even when no handler is
                                                 // attached, so coins accepted while nobody listens
                                                 // are neither added to stores nor announced later.
