@@ -286,7 +286,7 @@ namespace Telririx.Unit.Devices
                            
             In effect this inverts the signalso that a positive input is when it is low.
             */
-            dinputA = (dinputA & 0x0FFFFFFF) | ((uint)((~intrusionState[0] & 0x3C) << 26)); // Keep only the base value and then or the inverted intrusion state so that it is cumulative.
+            uint dinput = (dinputA & 0x0FFFFFFF) | ((uint)((~intrusionState[0] & 0x3C) << 26)); // Keep only the base value and then or the inverted intrusion state so that it is cumulative.
 
             // A raw bit of 1 is Open and leaves the reported bit at 0. A raw bit of 0 is Closed
             // and sets the reported bit to 1, so the reported state is the inverse of the raw
@@ -298,7 +298,7 @@ namespace Telririx.Unit.Devices
             uint one = 0x00000001;
             for (int ii = 0; ii < MaxInputs; ii++)
             {
-                if ((dinputA & (one)) != 0)
+                if ((dinput & (one)) != 0)
                 {
                     if (lastInputStatus[ii] != InputStatus.Open)
                     {
@@ -464,7 +464,13 @@ namespace Telririx.Unit.Devices
                 return (0);
             }
 
-            return ((byte)((_OutputStates[mappedOutputNumber] & 7)));
+            int outputNo = GetMappedOutput(mappedOutputNumber);
+            if (outputNo < 0)
+            {
+                return (0);
+            }
+
+            return ((byte)((_OutputStates[outputNo] & 7)));
         }
 
         //==========================================================================
@@ -549,7 +555,7 @@ namespace Telririx.Unit.Devices
             {
                 // Every flash clock is advanced before the outputs are built, so all outputs
                 // sharing a rate switch in the same pump.
-                if (TickCount >= _FlashRates[i].TickCount)
+                if (unchecked((uint)(TickCount - (_FlashRates[i].TickCount - _FlashRates[i].Period))) >= (uint)_FlashRates[i].Period)
                 {
                     _FlashRates[i].On = !_FlashRates[i].On;
                     _FlashRates[i].TickCount = TickCount + _FlashRates[i].Period;
