@@ -46,7 +46,8 @@ namespace Telririx.Unit.Internet
         {
             if (!_Started)
             {
-                GsmModem = new GsmModem(GsmConnectionName);
+                if (GsmModem == null)
+                    GsmModem = new GsmModem(GsmConnectionName);
                 ProcessTimerEnabled = true;
                 ProcessTimer.Start();
                 _Started = true;
@@ -57,6 +58,7 @@ namespace Telririx.Unit.Internet
         {
             ProcessTimerEnabled = false;
             ProcessTimer.Stop();
+            _Started = false;
         }
 
         public void RefreshNetworkInterfaces()
