@@ -189,6 +189,12 @@ namespace Telririx.Unit.Internet
 
                 // Watcher events are turned on only once the dialer exists, because
                 // UpdateRasConnection needs RasDialer.EntryName.
+                if (_RasConnectionWatcher == null)
+                {
+                    _RasConnectionWatcher = new DotRas.RasConnectionWatcher();
+                    _RasConnectionWatcher.Connected += _RasConnectionWatcher_Connected;
+                    _RasConnectionWatcher.Disconnected += _RasConnectionWatcher_Disconnected;
+                }
                 _RasConnectionWatcher.EnableRaisingEvents = true;
             }
 
@@ -200,7 +206,7 @@ namespace Telririx.Unit.Internet
 
         /// <summary>
         /// Tears down in order: the watcher, then the dialer, then the serial modem. The watcher is
-        /// set to null, so a later Open on this instance runs without connection events.
+        /// set to null, and a later Open on this instance creates a new one.
         /// </summary>
         public void Close()
         {
@@ -448,7 +454,7 @@ namespace Telririx.Unit.Internet
                 {
                     // We found the ras connection, so now lets try and get
                     // the device information
-                    DeviceName = rasEntry.Device.Name;
+                    DeviceName = rasEntry.Device != null ? rasEntry.Device.Name : null;
 
                     // Find the modem and the serial port name
                     string comName = "SELECT Name,AttachedTo FROM Win32_POTSModem WHERE Name=\"{0}\"";
