@@ -147,6 +147,36 @@ namespace Telririx.Tests
             }
         }
 
+        /// <summary>
+        /// The newest copy is corrupt and the slot before it empty: an older copy is loaded.
+        /// </summary>
+        [Fact]
+        public void MetersComeFromAnOlderCopyWhenTheNewestIsCorrupt()
+        {
+            string bin = ShellRun.NewInstall();
+            string folder;
+            using (ShellRun shell = new ShellRun(bin))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                folder = Path.Combine(shell.Core.Paths.VarsRoot, "blackbox");
+                shell.Core.Blackbox.CashInAdd(100);
+                for (int i = 0; i < 3; i++)
+                    shell.Core.Blackbox.Save();
+            }
+
+            string newest = new DirectoryInfo(folder).GetFiles("*.bb").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+            int slot = int.Parse(Path.GetFileNameWithoutExtension(newest));
+            File.WriteAllBytes(newest, new byte[] { 1, 2, 3 });
+            File.SetLastWriteTimeUtc(newest, DateTime.UtcNow.AddMinutes(1));
+            File.Delete(Path.Combine(folder, (slot + 4) % 5 + ".bb"));
+
+            using (ShellRun shell = new ShellRun(bin))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                Assert.Equal(100, shell.Core.Blackbox.GetCashIn(Telririx.Unit.Shell.Interfaces.Blackbox.Term.Long));
+            }
+        }
+
         [Fact]
         public void SavedSettingsOverTheShippedOnesExceptReadOnly()
         {

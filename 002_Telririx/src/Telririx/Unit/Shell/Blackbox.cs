@@ -557,6 +557,8 @@ namespace Telririx.Unit.Shell
                             this.BBFileNo = BBMaxFileNo - 1;
                     }
                 }
+                else if (--this.BBFileNo < 0)
+                    this.BBFileNo = BBMaxFileNo - 1;
             }
 
             // No files at all is treated as a fresh install: new meters, and the ring starts at
