@@ -139,7 +139,7 @@ namespace Telririx.Unit.Shell
 					string title = null;
 					string defaultConfigIdString = null;
 					string enabledString = null;
-					string rootName = null;
+					string rootName = "";
 					string fileName = null;
 					string commandArguments = null;
 					string resolution = "";
