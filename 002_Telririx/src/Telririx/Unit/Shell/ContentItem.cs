@@ -205,6 +205,10 @@ namespace Telririx.Unit.Shell
                         CompBreak[i++] = double.Parse(s);
                     }
                 }
+                else
+                {
+                    CompBreak = new double[0];
+                }
 
                 IsCompensated = true;
             }
