@@ -39,16 +39,18 @@ namespace Telririx.Unit.Shell
                 if((content.Category != null) && (content.Category != categoryAttributeValue))
                     return;
 
-                // A missing whenChanged attribute throws and stops the load, and no items are
-                // applied.
-                var whenChanged = DateTime.Parse(contentSettingsElement.SelectSingleNode("@whenChanged").Value);
-                content.WhenChanged = whenChanged;
+                // A missing whenChanged attribute leaves the content without a change time.
+                var whenChangedNode = contentSettingsElement.SelectSingleNode("@whenChanged");
+                content.WhenChanged = whenChangedNode != null ? DateTime.Parse(whenChangedNode.Value) : (DateTime?)null;
 
                 var contentSettingsItems = contentSettingsElement.SelectSingleNode("items");
                 if(contentSettingsItems != null) {
                     foreach(XmlNode contentSettingsItem in contentSettingsItems) {
                         var itemId = contentSettingsItem.SelectSingleNode("@id").Value;
-                        var itemActiveConfigId = int.Parse(contentSettingsItem.SelectSingleNode("@activeConfigItemId").Value);
+                        var itemActiveConfigIdValue = contentSettingsItem.SelectSingleNode("@activeConfigItemId").Value;
+                        if(string.IsNullOrEmpty(itemActiveConfigIdValue))
+                            continue;
+                        var itemActiveConfigId = int.Parse(itemActiveConfigIdValue);
 
                         // Ids with no matching item are skipped without error.
                         var item = content.Find(itemId);
@@ -73,7 +75,7 @@ namespace Telririx.Unit.Shell
             contentSettingsNodeCategoryAttribute.InnerText = content.Category;
             contentSettingsNode.Attributes.Append(contentSettingsNodeCategoryAttribute);
 
-            // whenChanged is written only when set, yet ApplyToContent requires it.
+            // whenChanged is written only when set; ApplyToContent treats it as optional.
             if(content.WhenChanged != null) {
                 contentSettingsNodeCategoryAttribute = xmlDocument.CreateAttribute("whenChanged");
                 // Written with both a 24-hour hour and an AM/PM marker, in the current culture;
@@ -95,7 +97,7 @@ namespace Telririx.Unit.Shell
 
                 var itemActiveConfigIdAttribute = xmlDocument.CreateAttribute("activeConfigItemId");
                 // With no active config, InnerText receives null and the attribute is written
-                // empty; reading that back fails in int.Parse.
+                // empty; reading that back skips the item.
                 itemActiveConfigIdAttribute.InnerText = contentItem.ActiveConfigItem?.Id.ToString();
                 contentSettingsItemNode.Attributes.Append(itemActiveConfigIdAttribute);
             }
