@@ -31,9 +31,10 @@ namespace Telririx.Unit.Shell
 
         public bool EnsureInstalled(string ssuStaticDirectory)
         {
+            string installDirectory = @"C:\drivers\ssu";
+            bool created = false;
             try
             {
-                string installDirectory = @"C:\drivers\ssu";
                 LogMessage(MessageSource.GptDriverInstaller, "Installing SSU drivers from " + ssuStaticDirectory);
                 // The directory's existence alone marks the install as done, so later calls return
                 // false without checking what it contains.
@@ -48,6 +49,7 @@ namespace Telririx.Unit.Shell
                 Status = "Running";
 
                 Directory.CreateDirectory(installDirectory);
+                created = true;
                 // File.Copy does not overwrite, so an existing target file throws. The catch below
                 // turns that into false.
                 File.Copy(Path.Combine(ssuStaticDirectory, "wdi-simple.bat"), Path.Combine(installDirectory, "wdi-simple.bat"));
@@ -64,6 +66,8 @@ namespace Telririx.Unit.Shell
                 {
                     LogMessage(MessageSource.GptDriverInstaller, "Failed to launch " + fileName + " from " + rootName);
                     Status = "Failed to launch wdi installer";
+                    created = false;
+                    Directory.Delete(installDirectory, true);
                     return false;
                 }
 
@@ -74,6 +78,16 @@ namespace Telririx.Unit.Shell
             catch (Exception e)
             {
                 LogMessage(MessageSource.GptDriverInstaller, e.Message);
+                if (created)
+                {
+                    try
+                    {
+                        Directory.Delete(installDirectory, true);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
                 return false;
             }
         }
