@@ -250,6 +250,8 @@ namespace Telririx.Unit.Shell
             {
                 // Clearing process here is what allows the next StartManufacturerApiRequest to
                 // run.
+                // Waits until the asynchronous stdout reader has delivered every line.
+                process.WaitForExit();
                 process.Exited -= new EventHandler(process_Exited);
                 process.OutputDataReceived -= new DataReceivedEventHandler(process_OutputDataReceived);
                 process.Close();
