@@ -14,7 +14,7 @@ namespace Telririx.Unit.Shell.Interfaces
     {
       _id = id;
       _name = name;
-      _limit = 0;
+      _limit = limit;
       _value = 0;
     }
 
