@@ -176,6 +176,33 @@ namespace Telririx.Tests
         }
 
         /// <summary>
+        /// A ticket file cut short, as by a power loss while it was written, is passed over at
+        /// start: the shell boots and numbers tickets on from the last one it can read.
+        /// </summary>
+        [Fact]
+        public void ATicketFileCutShortDoesNotStopTheBoot()
+        {
+            string bin = ShellRun.NewInstall();
+            int number;
+            using (ShellRun shell = new ShellRun(bin))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                TicketManager tickets = (TicketManager)shell.Core.TicketManager;
+                number = tickets.IssueLocalTicket("0", 5m).TicketNo;
+                tickets.IssueLocalTicket("0", 5m);
+                string file = tickets.GetTicketTransactionFilePathName(tickets.GetLastTicketTransactionId());
+                File.WriteAllText(file, File.ReadAllText(file).Substring(0, 40));
+            }
+
+            using (ShellRun shell = new ShellRun(bin))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                Assert.DoesNotContain(shell.Core.CoreEventLog.GetEventsForErrorLog(10), e => e.category == "EXCEPTION" && e.data.StartsWith("Boot"));
+                Assert.Equal(number + 1, ((TicketManager)shell.Core.TicketManager).IssueLocalTicket("0", 5m).TicketNo);
+            }
+        }
+
+        /// <summary>
         /// A ticket whose file was changed fails its checksum, one past its 30 days has expired,
         /// and the Playsafe service takes only its own barcodes.
         /// </summary>

@@ -301,12 +301,20 @@ namespace Telririx.Unit.Shell
                 for (int i=ticketTransactionFileNames.Length-1;i>=0;i--)
                 {
                     string fileName = ticketTransactionFileNames[i];
-                    TicketTransaction ticketTransaction = LoadTicketTransaction(fileName);
-                    // Skips entries with ticket number 0, which are the remote tickets recorded
-                    // during validation, so they never reset the counter.
-                    if (ticketTransaction.TicketNo > 0)
+                    try
                     {
-                        return ticketTransaction.TicketNo;
+                        TicketTransaction ticketTransaction = LoadTicketTransaction(fileName);
+                        // Skips entries with ticket number 0, which are the remote tickets recorded
+                        // during validation, so they never reset the counter.
+                        if (ticketTransaction.TicketNo > 0)
+                        {
+                            return ticketTransaction.TicketNo;
+                        }
+                    }
+                    catch
+                    {
+                        // unreadable files are skipped; they are removed by DeleteOldTicketTransactions
+                        continue;
                     }
                 }
             }
