@@ -46,9 +46,9 @@ namespace Telririx.Unit.Shell
         /// <summary>
         /// Order matters: the action settles CurrentRegistration, then the serial numbers are
         /// brought up to date, and only then is the backup taken, so the backup module gets the
-        /// refreshed record. The backup is skipped after a restore so that the data just restored
-        /// is not overwritten. All failures are only traced, and CurrentRegistration may then stay
-        /// null.
+        /// refreshed record. The backup is skipped after a restore, or an attempted restore, so that
+        /// the backed-up data is not overwritten. All failures are only traced, and
+        /// CurrentRegistration may then stay null.
         /// </summary>
         public void InitialiseRegistration()
         {
@@ -67,7 +67,7 @@ namespace Telririx.Unit.Shell
 
                     this.EnsureSerialNumbersAreUpToDate();
 
-                    if (!core.HasRestoreOperationRun)
+                    if (!core.HasRestoreOperationRun && registrationAction != RegistrationAction.RestoreFromBbmVars)
                     {
                         this.BackupToBbmVars();
                     }
