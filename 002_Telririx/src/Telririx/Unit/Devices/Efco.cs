@@ -64,7 +64,7 @@ namespace Telririx.Unit.Devices
 
         public override void Pump()
         {
-            if (Environment.TickCount < nextTick)
+            if (unchecked(Environment.TickCount - nextTick) < 0)
             {
                 return;
             }

@@ -455,7 +455,7 @@ namespace Telririx.Unit.Devices
                 {
                     lastStatus = Status;
                 }
-                if (Environment.TickCount >= nextTick)
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     nextTick = Environment.TickCount + 5000;
                     switch (Status)

@@ -799,7 +799,7 @@ namespace Telririx.Unit.Devices
 
 				    // Also runs on the fixed schedule with no notes pending. In that case it only
 				    // refreshes the recycler baselines.
-				    if (Environment.TickCount >= whenToProcessLastNoteCounts)
+				    if (unchecked(Environment.TickCount - whenToProcessLastNoteCounts) >= 0)
 				    {
 					    ProcessLastNoteCounts(efco);
 					    whenToProcessLastNoteCounts = Environment.TickCount + LastNoteCountProcessDelayInMilliseconds;

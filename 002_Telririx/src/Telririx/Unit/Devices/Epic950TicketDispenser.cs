@@ -137,7 +137,7 @@ namespace Telririx.Unit.Devices
         {
 			// Poll runs at most every PollInterval ms. Start sets nextTick to now, so the first
 			// poll after Start runs at once.
-			if (Environment.TickCount >= nextTick)
+			if (unchecked(Environment.TickCount - nextTick) >= 0)
 			{
 				nextTick = Environment.TickCount + PollInterval;
 				switch (Status)

@@ -170,7 +170,7 @@ namespace Telririx.Unit.Devices
         /// </summary>
         public override void Pump()
         {
-            if (Environment.TickCount >= nextTick)
+            if (unchecked(Environment.TickCount - nextTick) >= 0)
             {
                 nextTick = Environment.TickCount + PollInterval;
                 switch (Status)
@@ -241,7 +241,7 @@ namespace Telririx.Unit.Devices
                                 Version = string.Format("{0}", slaveStatus.soft_ver);
                                 UpdateStatus(DeviceStatus.Initialized, string.Empty);
                             }
-                            else if (Environment.TickCount >= rxTimeoutTick)
+                            else if (unchecked(Environment.TickCount - rxTimeoutTick) >= 0)
                             {
                                 CommsFailure();
                             }
@@ -280,7 +280,7 @@ namespace Telririx.Unit.Devices
                                 UpdateDeviceStatusFromSlaveStatus();
                                 HandlePollResponse();
                             }
-                            else if (Environment.TickCount >= rxTimeoutTick)
+                            else if (unchecked(Environment.TickCount - rxTimeoutTick) >= 0)
                             {
                                 CommsFailure();
                             }
@@ -547,7 +547,7 @@ namespace Telririx.Unit.Devices
                     do
                     {
                         Thread.Sleep(100);
-                    } while ((slaveStatus.status3 & 0x08) != 0 && Environment.TickCount < ticks);
+                    } while ((slaveStatus.status3 & 0x08) != 0 && unchecked(Environment.TickCount - ticks) < 0);
                 }
                 // This is raised whether or not the print was confirmed, and always with the first
                 // dispenser item. CreateDispenserItem must have been called at least once or the

@@ -308,7 +308,7 @@ namespace Telririx.Unit.Devices
                 // Each pass runs at most one state step, and only once nextTick is reached. States
                 // that set nextTick to the current tick count get their next step on the next 100
                 // ms loop instead of waiting out the default 500 ms.
-                if (System.Environment.TickCount >= nextTick)
+                if (unchecked(System.Environment.TickCount - nextTick) >= 0)
                 {
                     // This is the default spacing between steps. A state can override it below,
                     // for example Idle sets pollInterval and Initializing sets 1000.

@@ -272,7 +272,7 @@ namespace Telririx.Unit.Devices
                     this.printf(string.Format("Status: {0}", this.Status));
                 }
 
-                if (Environment.TickCount < this.nextTick)
+                if (unchecked(Environment.TickCount - this.nextTick) < 0)
                 {
                     return;
                 }

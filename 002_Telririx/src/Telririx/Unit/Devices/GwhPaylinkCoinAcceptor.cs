@@ -183,7 +183,7 @@ namespace Telririx.Unit.Devices
                     lastStatus = Status;
                 }
 
-                if (Environment.TickCount >= nextTick)
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     // Default
                     nextTick = Environment.TickCount + 5000;

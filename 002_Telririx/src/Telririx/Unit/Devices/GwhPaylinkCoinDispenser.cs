@@ -119,7 +119,7 @@ namespace Telririx.Unit.Devices
             {
                 // Each pass acts only once nextTick is reached, and every state resets nextTick,
                 // so 5000 ms is the fallback gap when a state sets none.
-                if (Environment.TickCount >= nextTick)
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     // Default
                     nextTick = Environment.TickCount + 5000;

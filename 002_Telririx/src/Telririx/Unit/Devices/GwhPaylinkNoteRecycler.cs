@@ -382,7 +382,7 @@ namespace Telririx.Unit.Devices
 
 				// Every state runs at most once per tick window. Each branch sets nextTick to
 				// choose its own delay, overriding the default of 5 s set just below.
-				if (System.Environment.TickCount >= nextTick)
+				if (unchecked(System.Environment.TickCount - nextTick) >= 0)
 				{
 					// Default delay, used by states that do not set their own.
 					nextTick = System.Environment.TickCount + 5000;
@@ -698,7 +698,7 @@ namespace Telririx.Unit.Devices
                                 logger.Write(string.Format("Dispensing: payStatus {0}, paid {1}, itemstopay {2}", payStatus, paid, itemstopay));
                                 // Leaves Dispensing once the requested count is reached, or about
                                 // 20 s after PayOut was issued, whichever comes first.
-                                if (paid == itemstopay || System.Environment.TickCount >= dispenseTick)
+                                if (paid == itemstopay || unchecked(System.Environment.TickCount - dispenseTick) >= 0)
                                 {
                                     logger.Write(string.Format("Dispensing: ending"));
                                     UpdateStatus(DeviceStatus.PleaseTake, "Please Take");

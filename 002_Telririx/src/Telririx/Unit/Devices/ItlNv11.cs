@@ -442,7 +442,7 @@ namespace Telririx.Unit.Devices
 
             try
             {
-                if (Environment.TickCount >= nextTick)
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     // Default pacing of 2 s between steps. Each state that wants to move faster
                     // overwrites this value.

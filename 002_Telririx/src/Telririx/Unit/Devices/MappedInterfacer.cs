@@ -185,7 +185,7 @@ namespace Telririx.Unit.Devices
             int tickCount = Environment.TickCount;
             for (int i = 0; i < flashRates.Length; i++)
             {
-                if (tickCount >= flashRates[i].TickCount)
+                if (unchecked(tickCount - flashRates[i].TickCount) >= 0)
                 {
                     flashRates[i].On = !flashRates[i].On;
                     flashRates[i].TickCount = tickCount + flashRates[i].Period;

@@ -189,7 +189,7 @@ namespace Telririx.Unit.Devices
 
             try
             {
-                if (Environment.TickCount >= nextTick)
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     // Default back-off of five seconds; a state that wants a faster next poll
                     // overwrites it.

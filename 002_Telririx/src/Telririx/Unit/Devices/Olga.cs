@@ -376,7 +376,7 @@ namespace Telririx.Unit.Devices
         public int GetConfirmDoorStatesTimeRemaining()
         {
             // Already elapsed?
-            if (Environment.TickCount >= _doorTickCount)
+            if (unchecked(Environment.TickCount - _doorTickCount) >= 0)
             {
                 return 0;
             }
@@ -1410,7 +1410,7 @@ namespace Telririx.Unit.Devices
                 if (dpm.Response == null)
                 {
                     // Also need to check send time - don't want to send immediately
-                    if (Environment.TickCount >= dpm.SendTick)
+                    if (unchecked(Environment.TickCount - dpm.SendTick) >= 0)
                     {
                         // If its a retry, set extension bit
                         if (dpm.SendCount > 0)
@@ -1478,7 +1478,7 @@ namespace Telririx.Unit.Devices
                 Interlocked.Exchange(ref pendingResponse, null);
 
                 // See if we're ready to send an idle request.
-                if (Environment.TickCount >= idleTickCount)
+                if (unchecked(Environment.TickCount - idleTickCount) >= 0)
                 {
                     SendIdle();
                 }

@@ -112,7 +112,7 @@ namespace Telririx.Unit.Devices
                 switch (Status)
                 {
                     case DeviceStatus.Starting:
-                        if (Environment.TickCount >= nextTick)
+                        if (unchecked(Environment.TickCount - nextTick) >= 0)
                         {
                             Open();
                         }

@@ -140,7 +140,7 @@ namespace Telririx.Unit.Devices
 
             try
             {
-                if (System.Environment.TickCount >= this.nextTick)
+                if (unchecked(System.Environment.TickCount - this.nextTick) >= 0)
                 {
                     // A 5 second default next tick applies unless the state handled below sets a
                     // shorter one, so states that do not reschedule are polled slowly.

@@ -165,7 +165,7 @@ namespace Telririx.Unit.Devices
                     this.lastStatus = this.Status;
                 }
 
-                if (Environment.TickCount >= this.nextTick)
+                if (unchecked(Environment.TickCount - this.nextTick) >= 0)
                 {
                     this.nextTick = Environment.TickCount + 5000;
 

@@ -346,9 +346,9 @@ namespace Telririx.Unit.Devices
                     lastStatus = Status;
                 }
                 // Each state sets nextTick for its own delay; this 5000 ms default applies only to
-                // states that do not set it. TickCount wraps after about 24.9 days, and the signed
-                // comparison can then hold the pump until the counter catches up.
-                if (Environment.TickCount >= nextTick)
+                // states that do not set it. TickCount wraps after about 24.9 days, so the
+                // difference is compared rather than the raw values.
+                if (unchecked(Environment.TickCount - nextTick) >= 0)
                 {
                     nextTick = unchecked(Environment.TickCount + 5000);
 

@@ -272,9 +272,9 @@ namespace Telririx.Unit.Internet
             {
                 if (ConnectionState == ConnectionState.Error)
                 {
-                    // TickCount wraps around after about 24.9 days. Near the wrap, the target can
-                    // overflow to a negative value and end the wait early.
-                    if (Environment.TickCount >= InterDialTicks)
+                    // TickCount wraps around after about 24.9 days. The difference is compared, so
+                    // a target that overflows to a negative value does not end the wait early.
+                    if (unchecked(Environment.TickCount - InterDialTicks) >= 0)
                     {
                         UpdateRasConnection();
                     }

@@ -346,7 +346,7 @@ namespace Telririx.Unit.Shell
 
                 // The doors and keys are known once the boards are up.
                 int end = Environment.TickCount + 10000;
-                while (Environment.TickCount < end && !IO.Devices.Where(d => d is IInterfacer).All(d => d.IsFunctional()))
+                while (unchecked(Environment.TickCount - end) < 0 && !IO.Devices.Where(d => d is IInterfacer).All(d => d.IsFunctional()))
                 {
                     Thread.Sleep(100);
                 }
