@@ -48,7 +48,7 @@ typedef struct {
 } CCTALKLIB_INIT;
 #pragma pack(pop)
 
-/* Mono lays COIN_PATH's Path out as four bytes: it ignores the Bool array subtype. */
+/* Mono lays COIN_PATH's Path out as four bytes. */
 typedef struct { int16_t Coin; uint8_t Path[4]; } COIN_PATH;
 
 typedef struct {

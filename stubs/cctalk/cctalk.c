@@ -47,8 +47,7 @@
 #define RECYCLER_NOTE_MS 300
 #define QUEUE 32
 
-/* As Mono lays out the shell's structures (Pack = 1; a byte[] with ArraySubType Bool keeps one
- * byte an element). */
+/* As Mono lays out the shell's structures (Pack = 1; a byte[] keeps one byte an element). */
 #pragma pack(push, 1)
 typedef struct {
     int32_t eventcount;

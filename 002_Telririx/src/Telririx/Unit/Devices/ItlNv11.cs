@@ -108,7 +108,7 @@ namespace Telririx.Unit.Devices
             public byte command_key_size;
             public byte command_block_size;
             public byte trusted_mode;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.Bool)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.U1)]
             public byte[] bnv_key;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8, ArraySubType = UnmanagedType.I1)]
             public byte[] des_key;
@@ -123,9 +123,9 @@ namespace Telririx.Unit.Devices
         public struct cctalk_events
         {
             public int eventcount;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5, ArraySubType = UnmanagedType.Bool)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5, ArraySubType = UnmanagedType.U1)]
             public byte[] resulttype;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5, ArraySubType = UnmanagedType.Bool)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5, ArraySubType = UnmanagedType.U1)]
             public byte[] result;
         }
 

@@ -21,7 +21,7 @@ namespace Telririx.Unit.Shell.Interfaces
     public struct COIN_PATH
     {
       public Int16 Coin;
-      [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4, ArraySubType = UnmanagedType.Bool)]
+      [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4, ArraySubType = UnmanagedType.U1)]
       public Byte[] Path;
     };
 
