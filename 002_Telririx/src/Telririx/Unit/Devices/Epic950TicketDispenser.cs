@@ -225,6 +225,7 @@ namespace Telririx.Unit.Devices
 					case DeviceStatus.Busy:
 					case DeviceStatus.PlatenUp:
 					case DeviceStatus.PaperOut:
+					case DeviceStatus.Jammed:
 					case DeviceStatus.PleaseTake:
 						{
 							// Dispense sets printing and clears printed before it blocks, so the
@@ -237,9 +238,8 @@ namespace Telririx.Unit.Devices
 							else
 							{
 								DebugDispenserStatus(ticketDispenserStatus);
-								// Ticket in path outranks a jam. Jammed is not among the polled
-								// states, so polling stops until something else changes the
-								// status.
+								// Ticket in path outranks a jam. Jammed is among the polled states,
+								// so polling goes on and the status clears once the jam does.
 								if (ticketDispenserStatus.IsTicketInPath)
 									UpdateStatus(DeviceStatus.PleaseTake, null);
 								else if (ticketDispenserStatus.IsPaperJammed)
