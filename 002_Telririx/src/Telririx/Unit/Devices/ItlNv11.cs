@@ -1207,9 +1207,9 @@ namespace Telririx.Unit.Devices
                                 if (remaincnt != 0)
                                     break;
                                                                 
-                                // For a dump, paid takes the number of stored notes the unit
-                                // reports rather than counting events one by one.
-                                this.paid = storedcnt;
+                                // For a dump, paid takes itemstopay once no notes remain, so
+                                // Dispense reports the completed dump as done.
+                                this.paid = this.itemstopay;
 
                                 DispenserItem item = null;
                                 foreach (DispenserItem i in this.DispenserItems)
