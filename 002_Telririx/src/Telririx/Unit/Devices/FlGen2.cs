@@ -521,6 +521,7 @@ namespace Telririx.Unit.Devices
         public override DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult result = new DispenseResult();
+            bool accepted = false;
             try
             {
                 // Only one print may run at a time. A second call gets a failed result with
@@ -529,6 +530,7 @@ namespace Telririx.Unit.Devices
                 {
                     throw new Exception("Already printing");
                 }
+                accepted = true;
                 // The signal and the sentinel are reset before printing is set, so a poll reply
                 // handled in between cannot complete a new job with stale state.
                 printerSignal.Reset();
@@ -577,7 +579,10 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                printing = false;
+                if (accepted)
+                {
+                    printing = false;
+                }
             }
             return result;
         }

@@ -743,6 +743,7 @@ namespace Telririx.Unit.Devices
         public DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             var result = new DispenseResult();
+            bool claimed = false;
 
             try
             {
@@ -752,6 +753,8 @@ namespace Telririx.Unit.Devices
                 {
                     throw new Exception("Already paying");
                 }
+
+                claimed = true;
 
                 if (!IsUsable())
                 {
@@ -792,7 +795,10 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                paying = false;
+                if (claimed)
+                {
+                    paying = false;
+                }
             }
 
             return result;

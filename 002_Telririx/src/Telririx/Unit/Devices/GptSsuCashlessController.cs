@@ -1243,6 +1243,7 @@ namespace Telririx.Unit.Devices
         public DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult dispenseResult = new DispenseResult();
+            bool claimed = false;
 
             try
             {
@@ -1252,6 +1253,8 @@ namespace Telririx.Unit.Devices
                 {
                     throw new Exception("Already paying");
                 }
+
+                claimed = true;
 
                 if (!this.IsUsable())
                 {
@@ -1296,9 +1299,12 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                // paying is cleared on every exit, including the "Already paying" and "Device not
-                // ready" throws. The next Dispense call can therefore always start.
-                this.paying = false;
+                // paying is cleared on every exit once this call has claimed it, including the
+                // "Device not ready" throw. The next Dispense call can therefore always start.
+                if (claimed)
+                {
+                    this.paying = false;
+                }
             }
 
             return dispenseResult;

@@ -307,11 +307,14 @@ namespace Telririx.Unit.Devices
         public override DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult dispenseResult = new DispenseResult();
+            bool claimed = false;
 
             try
             {
                 if (paying)
                     throw new Exception("Already paying");
+
+                claimed = true;
 
                 if (!this.IsUsable())
                     throw new Exception("Device not ready");
@@ -377,9 +380,10 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                // Always clears paying, so a throw before or after the wait cannot leave the
-                // device stuck in the paying state.
-                paying = false;
+                // Clears paying once this call has claimed it, so a throw before or after the wait
+                // cannot leave the device stuck in the paying state.
+                if (claimed)
+                    paying = false;
             }
 
             return dispenseResult;

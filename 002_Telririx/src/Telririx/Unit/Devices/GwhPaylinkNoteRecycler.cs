@@ -206,6 +206,7 @@ namespace Telririx.Unit.Devices
             logger.Write(string.Format("Dispense arg: {0}", dispenseArgs.itemId));
 
             DispenseResult result = new DispenseResult();
+            bool claimed = false;
 
             try
 			{
@@ -214,6 +215,7 @@ namespace Telririx.Unit.Devices
 					logger.Write("already paying");
 					throw new Exception("Already paying");
 				}
+				claimed = true;
 				if (!IsUsable())
 				{
 					logger.Write("device not ready");
@@ -321,7 +323,10 @@ namespace Telririx.Unit.Devices
 			{
 				// Clearing the flag here also releases the device after a rejected request, such
 				// as unknown item, bad count or not ready, which never reached the pump.
-				paying = false;
+				if (claimed)
+				{
+					paying = false;
+				}
 			}
 			return result;
 		}

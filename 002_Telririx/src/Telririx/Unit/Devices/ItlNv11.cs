@@ -1368,12 +1368,15 @@ namespace Telririx.Unit.Devices
         public DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult dispenseResult = new DispenseResult();
+            bool claimed = false;
 
             try
             {
                 // This check does not stop two callers from passing it at the same moment.
                 if (this.paying)
                     throw new Exception("Already paying");
+
+                claimed = true;
 
                 if (!this.IsUsable())
                     throw new Exception("Device not ready");
@@ -1454,9 +1457,10 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                // Clears paying even when an exception was thrown, so the next request is not
-                // refused as already paying.
-                this.paying = false;
+                // Clears paying, once this call has claimed it, even when an exception was thrown,
+                // so the next request is not refused as already paying.
+                if (claimed)
+                    this.paying = false;
             }
           
 

@@ -377,11 +377,14 @@ namespace Telririx.Unit.Devices
         public override DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult result = new DispenseResult();
+            bool claimed = false;
             try
             {
                 // Only one payout runs at a time. A second call while paying fails at once.
                 if (this.paying)
                     throw new Exception("Already paying");
+
+                claimed = true;
 
                 if (!IsUsable())
                     throw new Exception("Device not ready");
@@ -464,9 +467,10 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                // paying is cleared on every exit, including after an exception, so the next
-                // Dispense is not refused.
-                this.paying = false;
+                // paying is cleared on every exit once this call has claimed it, including after
+                // an exception, so the next Dispense is not refused.
+                if (claimed)
+                    this.paying = false;
             }
 
             return result;

@@ -189,11 +189,14 @@ namespace Telririx.Unit.Devices
         public DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
             DispenseResult result = new DispenseResult();
+            bool claimed = false;
 
             try
             {
                 if (paying)
                     throw new Exception("Already paying");
+
+                claimed = true;
 
                 if (!IsUsable())
                     throw new Exception("Device not ready");
@@ -281,9 +284,10 @@ namespace Telririx.Unit.Devices
             }
             finally
             {
-                // Clears the flag on every exit, including the early throws, so a failed request
-                // does not leave Idle trying to start a payout.
-                paying = false;
+                // Clears the flag on every exit once this call has claimed it, including the early
+                // throws, so a failed request does not leave Idle trying to start a payout.
+                if (claimed)
+                    paying = false;
             }
 
             return result;
