@@ -1268,13 +1268,14 @@ namespace Telririx.Unit.Devices
                 this.nextTick = Environment.TickCount;
 
                 // This blocks the calling thread and polls every 100 ms until the driver thread
-                // clears paying in the Dispensing state. Setting nextTick to now makes the driver
-                // act on the next pump instead of waiting out the poll interval.
+                // clears paying in the Dispensing state, stops running or goes Fatal. Setting
+                // nextTick to now makes the driver act on the next pump instead of waiting out the
+                // poll interval.
                 do
                 {
                     Thread.Sleep(100);
                 }
-                while (paying);
+                while (paying && this.run && this.Status != DeviceStatus.Fatal);
 
                 dispenseResult.Empty = false;
 

@@ -354,10 +354,11 @@ namespace Telririx.Unit.Devices
                 nextTick = Environment.TickCount;
 
                 int startTick = Environment.TickCount;
-                // There is no timeout: this waits for as long as the pump keeps paying set.
+                // There is no timeout: this waits for as long as the pump keeps paying set, unless
+                // the device goes Fatal or is stopped.
                 do
                     System.Threading.Thread.Sleep(100);
-                while (paying);
+                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped);
 
                 dispenseResult.Empty = empty;
 

@@ -279,15 +279,21 @@ namespace Telririx.Unit.Devices
                 // waiting out the Idle poll interval.
                 nextTick = System.Environment.TickCount;
 
-                // The calling thread blocks until the pump thread clears paying. Dispense must
-                // therefore never be called from the thread that calls Pump, or it never returns.
+                // The calling thread blocks until the pump thread clears paying or the device goes
+                // Fatal or is stopped. Dispense must therefore never be called from the thread that
+                // calls Pump, or it never returns.
                 do
                 {
                     System.Threading.Thread.Sleep(100);                    
                 }
-                while (paying);
+                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped);
 
                 logger.Write(string.Format("Dropping out of loop: paying {0}, paid {1}", paying, paid));
+
+                if (paying)
+                {
+                    throw new Exception("Payout interrupted");
+                }
 
                 result.Empty = empty;
 

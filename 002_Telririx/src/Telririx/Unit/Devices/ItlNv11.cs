@@ -1362,8 +1362,8 @@ namespace Telririx.Unit.Devices
         }
 
         /// <summary>
-        /// Blocks until the pump thread clears paying. It must not be called on the thread that
-        /// calls Pump, or it never returns.
+        /// Blocks until the pump thread clears paying, or the device goes Fatal or is stopped. It
+        /// must not be called on the thread that calls Pump, or it never returns.
         /// </summary>
         public DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
@@ -1423,10 +1423,13 @@ namespace Telririx.Unit.Devices
                 int t1 = Environment.TickCount;
 
                 // wait
-                while (paying)
+                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped)
                 {
                     Thread.Sleep(100);
                 }
+
+                if (paying)
+                    throw new Exception("Payout interrupted");
 
                 dispenseResult.Empty = empty;
 

@@ -371,8 +371,9 @@ namespace Telririx.Unit.Devices
             }
         }
         /// <summary>
-        /// Dispense blocks the calling thread until the pump thread ends the payout. Another thread
-        /// must keep calling Pump while it waits, or the loop below never ends.
+        /// Dispense blocks the calling thread until the pump thread ends the payout or the device
+        /// goes Fatal or is stopped. Another thread must keep calling Pump while it waits, or the
+        /// loop below ends only on Stop.
         /// </summary>
         public override DispenseResult Dispense(DispenseArgs dispenseArgs)
         {
@@ -443,7 +444,7 @@ namespace Telririx.Unit.Devices
                 {
                     Thread.Sleep(100);
                 }
-                while (this.paying);
+                while (this.paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped);
 
                 result.Empty = this.empty;
 

@@ -245,14 +245,17 @@ namespace Telririx.Unit.Devices
 
                 nextTick = Environment.TickCount;
 
-                // Blocks the calling thread until the pump clears the flag, so Pump must run on
-                // another thread or this never returns. There is no timeout.
-                while (paying)
+                // Blocks the calling thread until the pump clears the flag or the device goes Fatal
+                // or is stopped, so Pump must run on another thread or this never returns. There is
+                // no timeout.
+                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped)
                 {
 
                     System.Threading.Thread.Sleep(100);
                 }
 
+                if (paying)
+                    throw new Exception("Payout interrupted");
 
                 result.Empty = empty;
 
@@ -933,7 +936,7 @@ namespace Telririx.Unit.Devices
             catch (Exception ex)
             {
                 // Any exception in a state leaves the device in Fatal, which only sleeps; nothing
-                // shown leaves Fatal, and a Dispense caller waiting on paying is not released.
+                // shown leaves Fatal, and a Dispense caller waiting on paying gives up.
                 this.UpdateStatus(DeviceStatus.Fatal, ex.Message);
             }
         }
