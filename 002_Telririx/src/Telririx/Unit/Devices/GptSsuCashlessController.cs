@@ -24,7 +24,7 @@ namespace Telririx.Unit.Devices
 
         private DefaultContractResolver contractResolver = new DefaultContractResolver() { NamingStrategy = new CamelCaseNamingStrategy() };
         private Thread driverThread;
-        private bool run;
+        private volatile bool run;
         private GptLib gptLib;
 
         private GptSsuConfiguration configuration;
@@ -45,7 +45,7 @@ namespace Telririx.Unit.Devices
         private GptLib.GptSystemStatus gptSystemStatus = new GptLib.GptSystemStatus();
         private DeviceStatus lastStatus;
         private bool ready;
-        private bool paying;
+        private volatile bool paying;
         private int payFlags;
         private int paid;
         private int valuetopay;
@@ -196,6 +196,18 @@ namespace Telririx.Unit.Devices
             {
                 this.nextTick = Environment.TickCount;
                 this.UpdateStatus(DeviceStatus.Starting, string.Empty);
+
+                if (!this.run)
+                {
+                    if (this.driverThread != null)
+                    {
+                        this.driverThread.Join();
+                    }
+
+                    this.run = true;
+                    this.driverThread = new Thread(this.DriveDevice);
+                    this.driverThread.Start();
+                }
             }
         }
 
@@ -1529,6 +1541,8 @@ namespace Telririx.Unit.Devices
             {
                 if (this.process != null)
                 {
+                    // Waits until the asynchronous stdout reader has delivered every line.
+                    this.process.WaitForExit();
                     this.process.Exited -= new EventHandler(process_Exited);
                     this.process.OutputDataReceived -= new System.Diagnostics.DataReceivedEventHandler(this.process_OutputDataReceived);
 

@@ -174,6 +174,8 @@ namespace Telririx.Unit.Shell
         {
             if (process != null)
             {
+                // Waits until the asynchronous stdout reader has delivered every line.
+                process.WaitForExit();
                 process.Exited -= new EventHandler(process_Exited);
                 process.OutputDataReceived -= new DataReceivedEventHandler(process_OutputDataReceived);
                 process.Close();
