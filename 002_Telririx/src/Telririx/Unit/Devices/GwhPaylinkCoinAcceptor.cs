@@ -301,9 +301,9 @@ namespace Telririx.Unit.Devices
                                     int count = paylink.GetAcceptorItemCount(coinChannels[i].itemId);
                                     if (count != coinChannels[i].count)
                                     {
-                                        // Math.Abs turns a drop in the count, such as a counter
-                                        // reset, into positive new coins.
-                                        int newCount = Math.Abs(count - coinChannels[i].count);
+                                        // Only an increase is counted, so a drop in the count, such
+                                        // as a counter reset, is not counted as new coins.
+                                        int newCount = Math.Max(0, count - coinChannels[i].count);
                                         coinChannels[i].count = count;
 
                                         if (ItemAccepted != null)

@@ -545,9 +545,9 @@ namespace Telririx.Unit.Devices
 									int count = parentx2.GetAcceptorItemCount(coinChannels[n].itemId);
 									if(count != coinChannels[n].count)
 									{
-										// Any change in the acceptor count, up or down, is treated
-										// as that many newly accepted notes.
-										int coinDelta = Math.Abs(count - coinChannels[n].count);
+										// Only a rise in the acceptor count is treated as that
+										// many newly accepted notes; a drop counts none.
+										int coinDelta = Math.Max(0, count - coinChannels[n].count);
 										coinChannels[n].count = count;
 										if(ItemAccepted != null)
 										{

@@ -394,12 +394,14 @@ namespace Telririx.Unit.Devices
                         case DeviceStatus.Initializing:
                             {
                                 pollInterval = 500;
+                                bool found = false;
                                 Paylink paylink = (Paylink)this.ParentDevice;
                                 acceptorIndex = paylink.FindAcceptor(this, "GB");
                                 if (acceptorIndex >= 0)
                                 {
                                     if (paylink.ReadAcceptor(acceptorIndex) >= 0)
                                     {
+                                        found = true;
                                         Version = paylink.GetAcceptorVersion(acceptorIndex);
 
                                         for (int i = 0; i < 16; i++)
@@ -485,7 +487,10 @@ namespace Telririx.Unit.Devices
                                     }
                                 }
                                 nextTick = Environment.TickCount + 500;
-                                UpdateStatus(DeviceStatus.Initialized);
+                                if (found)
+                                    UpdateStatus(DeviceStatus.Initialized);
+                                else
+                                    UpdateStatus(DeviceStatus.Missing, "Acceptor not found");
                                 break;
                             }
                         case DeviceStatus.Initialized:
@@ -515,16 +520,13 @@ namespace Telririx.Unit.Devices
                                         if (coinChannels[i].enable != coinChannels[i].enableRequired)
                                         {
                                             needsEnable = true;
-                                            coinChannels[i].enable = coinChannels[i].enableRequired;
                                         }
-                                        if (coinChannels[i].enable > 0)
+                                        if (coinChannels[i].enableRequired > 0)
                                             newMask |= (1 << i);
 
                                         if (coinChannels[i].path != coinChannels[i].pathRequired)
                                         {
                                             needsPath = true;
-                                            int path = coinChannels[i].pathRequired;
-                                            coinChannels[i].path = path;
                                         }
                                     }
                                 }
@@ -551,6 +553,8 @@ namespace Telririx.Unit.Devices
                                         {
                                             if (coinChannels[i].itemId > 0)
                                             {
+                                                coinChannels[i].enable = coinChannels[i].enableRequired;
+                                                coinChannels[i].path = coinChannels[i].pathRequired;
                                                 paylink.ConfigureAcceptorItem(acceptorIndex, i, coinChannels[i].enable, coinChannels[i].path);
                                             }
                                         }
@@ -567,10 +571,9 @@ namespace Telririx.Unit.Devices
                                             int newCount = paylink.GetAcceptorItemCount(acceptorIndex, i);
                                             if (newCount != coinChannels[i].count)
                                             {
-                                                // The absolute difference is taken, so a counter
-                                                // that goes down is still reported as that many
-                                                // accepted notes.
-                                                int iValOfAccepted = Math.Abs(newCount - coinChannels[i].count);
+                                                // Only an increase is counted, so a counter that
+                                                // goes down is not reported as accepted notes.
+                                                int iValOfAccepted = Math.Max(0, newCount - coinChannels[i].count);
 
                                                 coinChannels[i].count = newCount;
 
