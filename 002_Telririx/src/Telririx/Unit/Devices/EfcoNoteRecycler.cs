@@ -237,6 +237,7 @@ namespace Telririx.Unit.Devices
         int itemstopay = 0;
         int valuetopay = 0;
         bool empty = false;
+        bool payoutUnavailable = false;
         PAY_STATUS payStatus = new PAY_STATUS();
         int lastTick = 0;
         bool enabled;
@@ -293,6 +294,7 @@ namespace Telririx.Unit.Devices
 
                 paid = 0;
                 empty = false;
+                payoutUnavailable = false;
 
                 itemstopay = itemsToPay;
                 valuetopay = itemsToPay * dispenserItem.Value;
@@ -335,7 +337,7 @@ namespace Telririx.Unit.Devices
                 }
                 else
                 {
-                    result.Success = true; 
+                    result.Success = !payoutUnavailable; 
                     result.ResultText = string.Format("Paid {0} items", paid);
                 }
             }
@@ -897,10 +899,14 @@ namespace Telririx.Unit.Devices
                             {
                                 Efco efco = (Efco)this.ParentDevice;
                                 // If no payout is available, the request ends at once with paid
-                                // left at 0, and Dispense returns Success true with "Paid 0
-                                // items".
+                                // left at 0, and Dispense returns Success false with "Paid 0
+                                // items". A request for no notes ends here with Success true.
                                 if (itemstopay == 0 || efco.EfcoLib.NotePayoutAvailable() == 0)
                                 {
+                                    if (itemstopay != 0)
+                                    {
+                                        payoutUnavailable = true;
+                                    }
                                     result = -1;
 
                                 }
