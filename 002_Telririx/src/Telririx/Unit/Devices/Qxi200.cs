@@ -265,11 +265,11 @@ namespace Telririx.Unit.Devices
             UpdateIntrusionState();
         }
 
-        void HandleDinInterrupt(intHandler IntData)
+        void HandleDinInterrupt(intHandler intData)
         {  
             // Runs on the native interrupt callback and only stores the raw input word. The events
             // are raised later, from Pump.
-            dinputA = (uint)(new intHandler { value = IntData.value, actual1 = IntData.actual1 }).actual1;  // Get them from the 4096 board directly.
+            dinputA = (uint)intData.actual1;  // Get them from the 4096 board directly.
         }
 
         /// <summary>
@@ -507,13 +507,13 @@ namespace Telririx.Unit.Devices
         /// Converts a mapped number to a board output number. It returns -1 when mappings exist but
         /// none matches.
         /// </summary>
-        private int GetMappedOutput(int outputNumber)
+        private int GetMappedOutput(int mappedOutputNumber)
         {
             if (outputMappings == null)
             {
-                return outputNumber;
+                return mappedOutputNumber;
             }
-            OutputMapping outputMapping = outputMappings.Find(om => om.MappedOutputNumber == outputNumber);
+            OutputMapping outputMapping = outputMappings.Find(om => om.MappedOutputNumber == mappedOutputNumber);
             if (outputMapping == null) 
             {
                 return -1;
@@ -525,14 +525,14 @@ namespace Telririx.Unit.Devices
         /// The reverse of GetMappedOutput: it converts a board output number to its mapped number,
         /// or returns -1.
         /// </summary>
-        private int GetUnmappedOutput(int mappedOutputNumber)
+        private int GetUnmappedOutput(int outputNumber)
         {
             if (outputMappings == null)
             {
-                return mappedOutputNumber;
+                return outputNumber;
             }
 
-            OutputMapping outputMapping = outputMappings.Find(om => om.OutputNumber == mappedOutputNumber);
+            OutputMapping outputMapping = outputMappings.Find(om => om.OutputNumber == outputNumber);
             if (outputMapping == null)
             {
                 return -1;
@@ -597,13 +597,13 @@ namespace Telririx.Unit.Devices
             NativeFunctions.qxt_dio_writedword(0, (int)outputState);
         }
 
-        public void SetOutputState(short unmappedOutputNo, byte state)
+        public void SetOutputState(short mappedOutputNo, byte state)
         {
             // The range check is made on the number passed in. The state is then stored at the
             // mapped index, and the call does nothing when there is no mapping.
-            if (unmappedOutputNo >= 0 && unmappedOutputNo < _OutputStates.Length)
+            if (mappedOutputNo >= 0 && mappedOutputNo < _OutputStates.Length)
             {
-                int outputNo = GetMappedOutput(unmappedOutputNo);
+                int outputNo = GetMappedOutput(mappedOutputNo);
                 if (outputNo < 0)
                 {
                     return;
