@@ -447,7 +447,7 @@ namespace Telririx.Unit.Devices
                                 bool readOk = (r == 0);
 
                                 int mask=0;
-                                bool needneugrippe=false;
+                                bool inhibitChanged=false;
                                 for (int i = 0; i < 16; i++)
                                 {
                                     if (coinChannels[i].itemId > 0)
@@ -455,7 +455,7 @@ namespace Telririx.Unit.Devices
                                         // INHIBIT BIT HANDLING
                                         if (coinChannels[i].enable != coinChannels[i].enableRequired)
                                         {
-                                            needneugrippe = true;
+                                            inhibitChanged = true;
 
                                             // MARK IT
                                             coinChannels[i].enable = coinChannels[i].enableRequired;
@@ -477,7 +477,7 @@ namespace Telririx.Unit.Devices
                                     }
                                 }
 
-                                if (needneugrippe)
+                                if (inhibitChanged)
                                 {
                                     // Inhibit bits set for channels that had no coin ID matched at
                                     // initialisation are cleared, so only recognised channels can
