@@ -48,9 +48,9 @@ namespace Telririx.Unit.Cabinets
             // from inputs 13 and 14, but drive outputs 8 and 9.
             _cabinetSwitches = new List<CabinetSwitch>();
             CabinetSwitch cs;
-            cs = new CabinetSwitch("SDOR", 9, "Service Door");                                  // Optic 0x0200
+            cs = new CabinetSwitch("SDOR", InputSDOR, "Service Door");                          // Optic 0x0200
             this._cabinetSwitches.Add(cs);
-            cs = new CabinetSwitch("CDOR", 8, "Cash Door");                                     // Optic 0x0100
+            cs = new CabinetSwitch("CDOR", InputCDOR, "Cash Door");                             // Optic 0x0100
             this._cabinetSwitches.Add(cs);
             cs = new CabinetSwitch("MKEY", InputMKEY, "Manager's Key");                         // Optic 0x0400
             this._cabinetSwitches.Add(cs);
