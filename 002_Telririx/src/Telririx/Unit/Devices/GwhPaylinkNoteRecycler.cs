@@ -440,7 +440,6 @@ namespace Telririx.Unit.Devices
 							break;
 						case DeviceStatus.Initializing:
 							pollInterval = 500;
-							GwhPaylink parentx1 = (GwhPaylink)ParentDevice;
 							// Master accept is reset on every initialization.
 							// ConfigureMasterEnable must be called again afterwards.
 							masterAcceptMask = masterAcceptRequired = 0;
@@ -537,12 +536,12 @@ namespace Telririx.Unit.Devices
                                 GwhImhei.NotesAccept(active ? 1 : 0);
 							}
 
-							GwhPaylink parentx2 = (GwhPaylink)ParentDevice;
+							GwhPaylink gwhPaylink = (GwhPaylink)ParentDevice;
 							for (int n = 0; n < coinChannels.Length; n++)
 							{
 								if (coinChannels[n].itemId > 0)
 								{
-									int count = parentx2.GetAcceptorItemCount(coinChannels[n].itemId);
+									int count = gwhPaylink.GetAcceptorItemCount(coinChannels[n].itemId);
 									if(count != coinChannels[n].count)
 									{
 										// Only a rise in the acceptor count is treated as that
@@ -619,7 +618,6 @@ namespace Telririx.Unit.Devices
                         case DeviceStatus.Dispense:
                             {
                                 logger.Write(string.Format("Dispense: itemstopay {0}", itemstopay));
-                                GwhPaylink parentPayout = (GwhPaylink)ParentDevice;
                                 if (DispenserItems.Count < 1)
                                 {
                                     logger.Write("Dispense: No items defined");
@@ -652,7 +650,6 @@ namespace Telririx.Unit.Devices
                                 logger.Write(string.Format("Dispensing"));
 
                                 nextTick = System.Environment.TickCount + 500;
-                                GwhPaylink parentx3 = (GwhPaylink)ParentDevice;
                                 int rc_itemValue = (int)GwhImhei.NotePayoutValue();
                                 logger.Write(string.Format("Dispensing: rc_itemValue {0}", rc_itemValue));
                                 DispenserItem dispenserItem = null;
@@ -721,7 +718,6 @@ namespace Telririx.Unit.Devices
                                 logger.Write(string.Format("PleaseTake"));
 
                                 nextTick = System.Environment.TickCount + 500;
-                                GwhPaylink parentx4 = (GwhPaylink)ParentDevice;
                                 PayStatus rc_payStatus = (PayStatus)GwhImhei.LastPayStatus();
                                 logger.Write(string.Format("PleaseTake: payStatus {0}", rc_payStatus));
 
@@ -750,8 +746,6 @@ namespace Telririx.Unit.Devices
                             break;
                         case DeviceStatus.Dump:
                             {
-                                GwhPaylink parentx5 = (GwhPaylink)ParentDevice;
-
                                 if (DispenserItems.Count < 1)
                                 {
                                     logger.Write("Dump: No items defined");
@@ -775,7 +769,6 @@ namespace Telririx.Unit.Devices
                         case DeviceStatus.Dumping:
                             {
                                 nextTick = System.Environment.TickCount + 500;
-                                GwhPaylink parentx6 = (GwhPaylink)ParentDevice;
 
                                 int rc_itemValue = (int)GwhImhei.NotePayoutValue();
                                 int count = (int)GwhImhei.CurrentPaidNotes();
