@@ -91,22 +91,22 @@ namespace Telririx.Unit.Mode.Service
 		private void toggleMasterControlButton_Click(object sender, System.EventArgs e)
 		{
 			
-			ToggleLightingLamp(21);
+			ToggleLightingLamp(Telririx.Unit.Shell.LightingRank.LightingRanks);
 		}
 
 		private void toggleRedButton_Click(object sender, System.EventArgs e)
 		{
-			ToggleLightingLamp(24);
+			ToggleLightingLamp(CabinetConfigurationEnumeration.CabinetOutputsEnum.Lamp1Red);
 		}
 
 		private void toggleGreenButton_Click(object sender, System.EventArgs e)
 		{
-			ToggleLightingLamp(25);
+			ToggleLightingLamp(CabinetConfigurationEnumeration.CabinetOutputsEnum.Lamp1Green);
 		}
 
 		private void toggleBlueButton_Click(object sender, System.EventArgs e)
 		{
-			ToggleLightingLamp(26);
+			ToggleLightingLamp(CabinetConfigurationEnumeration.CabinetOutputsEnum.Lamp1Blue);
 		}
 
 		/// <summary>
