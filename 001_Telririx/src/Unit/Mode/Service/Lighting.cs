@@ -54,7 +54,7 @@ namespace Telririx.Unit.Mode.Service
 			this.panelMain.Controls.Clear();
 		}
 
-		private void UCCabinetOutputs_Resize(object sender, System.EventArgs e)
+		private void Lighting_Resize(object sender, System.EventArgs e)
 		{
 		
 		}
@@ -259,7 +259,7 @@ namespace Telririx.Unit.Mode.Service
 			this.Controls.Add(this.panelHeader);
 			this.Name = "Lighting";
 			this.Size = new System.Drawing.Size(700, 599);
-			this.Resize += new System.EventHandler(this.UCCabinetOutputs_Resize);
+			this.Resize += new System.EventHandler(this.Lighting_Resize);
 			this.panelHeader.ResumeLayout(false);
 			this.panelHeader.PerformLayout();
 			this.panelMain.ResumeLayout(false);
