@@ -305,11 +305,11 @@ namespace Telririx.Unit.Mode.Service
             // they were picked.
             foreach (Control control in mainPanel.Controls)
             {
-                UnitSettingModel module = (UnitSettingModel)control.Tag;
+                UnitSettingModel setting = (UnitSettingModel)control.Tag;
 
                 if (control is TextBox)
                 {
-                    module.Value = ((TextBox)control).Text;
+                    setting.Value = ((TextBox)control).Text;
                 }
             }
 
@@ -523,16 +523,16 @@ namespace Telririx.Unit.Mode.Service
             System.Diagnostics.Trace.WriteLine("textboxControl_Enter");
 
             TextBox textEditControl = (TextBox)sender;
-            UnitSettingModel settingsModule = (UnitSettingModel)textEditControl.Tag;
+            UnitSettingModel setting = (UnitSettingModel)textEditControl.Tag;
 
             // The prompt and the input format come from the setting model kept in the text box
             // Tag, and the current text is shown for editing.
-            keyboardForm.Title = "Enter " + settingsModule.Title;
-            keyboardForm.Caption = settingsModule.Title;
+            keyboardForm.Title = "Enter " + setting.Title;
+            keyboardForm.Caption = setting.Title;
             keyboardForm.InputTextBox.Text = textEditControl.Text;
             activeControl = textEditControl;
 
-            keyboardForm.Start(settingsModule.Format, false, false);
+            keyboardForm.Start(setting.Format, false, false);
             keyboardForm.BringToFront();
             keyboardForm.Visible = true;
         }
@@ -544,18 +544,18 @@ namespace Telririx.Unit.Mode.Service
         private void control_SelectedIndexChanged(object sender, EventArgs e)
         {
             ComboBox comboEditControl = (ComboBox)sender;
-            UnitSettingModel moduleSettings = comboEditControl.Tag as UnitSettingModel;
+            UnitSettingModel setting = comboEditControl.Tag as UnitSettingModel;
 
-            if (moduleSettings != null)
+            if (setting != null)
             {
-                moduleSettings.Value = ((UnitSettingOptionModel)comboEditControl.SelectedItem).Value;
+                setting.Value = ((UnitSettingOptionModel)comboEditControl.SelectedItem).Value;
             }
         }
 
         /// <summary>
         /// Keeps the hosted keyboard covering the whole control when the screen is resized.
         /// </summary>
-        private void ChangeSettings_Resize(object sender, EventArgs e)
+        private void ConfigureCashless_Resize(object sender, EventArgs e)
         {
             if (keyboardForm != null)
             {
@@ -791,7 +791,7 @@ namespace Telririx.Unit.Mode.Service
             this.Controls.Add(this.panelHeader);
             this.Name = "ConfigureCashless";
             this.Size = new Size(800, 600);
-            this.Resize += new EventHandler(this.ChangeSettings_Resize);
+            this.Resize += new EventHandler(this.ConfigureCashless_Resize);
             this.panelHeader.ResumeLayout(false);
             this.panelHeader.PerformLayout();
             this.loadingPanel.ResumeLayout(false);
