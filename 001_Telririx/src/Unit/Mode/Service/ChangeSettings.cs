@@ -327,16 +327,16 @@ namespace Telririx.Unit.Mode.Service
         void textboxControl_Enter(object sender, EventArgs e)
         {
             Trace.WriteLine("textboxControl_Enter");
-            TextBox settineTextbox = (TextBox)sender;
-            UnitSettingModel setting = (UnitSettingModel)settineTextbox.Tag;
+            TextBox settingTextBox = (TextBox)sender;
+            UnitSettingModel setting = (UnitSettingModel)settingTextBox.Tag;
 
             keyboardForm.Title              = "Enter " + setting.Title;
             keyboardForm.Caption            = setting.Title;
-            keyboardForm.InputTextBox.Text  = settineTextbox.Text;
+            keyboardForm.InputTextBox.Text  = settingTextBox.Text;
 
             // The field is remembered here so the keyboard's completion event knows which text box
             // to update.
-            activeControl = settineTextbox;
+            activeControl = settingTextBox;
 
             keyboardForm.Start(setting.Format, false, false);
 
