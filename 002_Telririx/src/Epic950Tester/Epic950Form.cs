@@ -101,7 +101,7 @@ namespace Epic950Tester
             // field makes GetBytes throw.
             byte[] sendBuffer = new byte[103];
 
-            sendBuffer[0] = 0x1D; // GS
+            sendBuffer[0] = GS;
             sendBuffer[1] = 0x43; // C
             sendBuffer[2] = 0x01;
             // Send length is the character count plus 3, not the encoded byte count, so a field
@@ -175,7 +175,7 @@ namespace Epic950Tester
             logTextBox.Text += String.Format("Send First Barcode Number Result: {0}", result) + Environment.NewLine;
 
             // Hexadecimal command for execute template
-            byte[] hexArr2 = { 0x1D, 0x4F, 0x4E };
+            byte[] hexArr2 = { GS, 0x4F, 0x4E };
 
             // Convert hex to string
             string hexStr2 = Encoding.Default.GetString(hexArr2);
