@@ -73,7 +73,7 @@ namespace Telririx.Unit.Shell
             this.Controls.Add(this.fullWindowPictureBox);
             this.Name = "UCAntiShudderMode";
             this.Size = new System.Drawing.Size(800, 600);
-            this.Resize += new System.EventHandler(this.UCErrorMode_Resize);
+            this.Resize += new System.EventHandler(this.UCAntiShudderMode_Resize);
             this.panelStatus.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.fullWindowPictureBox)).EndInit();
             this.ResumeLayout(false);

@@ -95,7 +95,7 @@ namespace Telririx.Unit.Shell
             }
         }
 
-        private void UCErrorMode_Resize(object sender, EventArgs e)
+        private void UCAntiShudderMode_Resize(object sender, EventArgs e)
         {
         }
         #endregion

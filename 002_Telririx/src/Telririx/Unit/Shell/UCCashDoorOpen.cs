@@ -25,7 +25,7 @@ namespace Telririx.Unit.Shell
             this.Dock = DockStyle.Fill;
         }
 
-        private void UCServiceDoorOpen_Resize(object sender, EventArgs e)
+        private void UCCashDoorOpen_Resize(object sender, EventArgs e)
         {
             labelTitle.Location = new Point((this.Width - labelTitle.Width) / 2, this.Height / 2);
         }
