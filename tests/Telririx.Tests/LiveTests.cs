@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
+using Telririx.Unit.Servers;
 using Telririx.Unit.Shell;
 using Telririx.Unit.Shell.Interfaces;
 using Xunit;
@@ -180,7 +181,7 @@ namespace Telririx.Tests
                 string received = string.Empty;
                 Action<string> send = request =>
                 {
-                    byte[] data = Encoding.UTF8.GetBytes("\u0002" + request + "\u0003");
+                    byte[] data = Encoding.UTF8.GetBytes(SocketServer.STX + request + SocketServer.ETX);
                     stream.Write(data, 0, data.Length);
                 };
                 // The reply to a request, skipping the wallet messages the server sends unasked.
@@ -189,14 +190,14 @@ namespace Telririx.Tests
                     send(request);
                     while (true)
                     {
-                        int end = received.IndexOf('\u0003');
+                        int end = received.IndexOf(SocketServer.ETX);
                         if (end < 0)
                         {
                             byte[] reply = new byte[1024];
                             received += Encoding.UTF8.GetString(reply, 0, stream.Read(reply, 0, reply.Length));
                             continue;
                         }
-                        string message = received.Substring(0, end).TrimStart('\u0002');
+                        string message = received.Substring(0, end).TrimStart(SocketServer.STX);
                         received = received.Substring(end + 1);
                         if (!message.StartsWith("/"))
                             return message;

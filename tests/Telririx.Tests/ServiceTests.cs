@@ -289,7 +289,7 @@ namespace Telririx.Tests
                 int mark = StandIn.Log().Length;
                 Click(shell, "toggleRedButton");
                 StandIn.WaitFor(() => LogSince(mark).Contains("output 24 on"));
-                Assert.Equal(3, shell.Core.IO.GetOutput(24));
+                Assert.Equal(3, shell.Core.IO.GetOutput(CabinetConfigurationEnumeration.CabinetOutputsEnum.Lamp1Red));
                 Click(shell, "toggleRedButton");
                 StandIn.WaitFor(() => LogSince(mark).Contains("output 24 off"));
             }
