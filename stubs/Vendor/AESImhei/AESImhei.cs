@@ -4,7 +4,7 @@
 // acceptor (address 40) whose path 1 feeds a note recycler (address 40, empty at start), 32
 // inputs, 32 outputs and 256 counters. Payouts and dumps run in time, one coin or note a step.
 //
-// Events come from the shared feed (stubs/Vendor/Common/DeviceFeed.cs), one per line:
+// Events come from the shared feed (stubs/Vendor/DeviceFeed.cs), one per line:
 //   coin <pence>                           a coin is inserted
 //   note <pence>                           a note is inserted
 //   door service|cash open|close           inputs 9 and 8 (an input is active while its door is open)
