@@ -799,7 +799,7 @@ namespace Telririx.Unit.Shell
 
             bool nothingNew = true;
 
-            CultureInfo usEnUS = CultureInfo.InvariantCulture;
+            CultureInfo invariant = CultureInfo.InvariantCulture;
 
             DateTime ts_now = DateTime.UtcNow;
             DateTime ts_eventlogstart = ts_now;
@@ -820,7 +820,7 @@ namespace Telririx.Unit.Shell
                     DateTime ts;
 					// Only round-trip ("o") timestamps count toward the From/To range of the log.
 					// Other rows are still tallied.
-					if(DateTime.TryParseExact(ei.timestamp,"o",usEnUS,DateTimeStyles.AdjustToUniversal,out ts))
+					if(DateTime.TryParseExact(ei.timestamp,"o",invariant,DateTimeStyles.AdjustToUniversal,out ts))
                     {
                         if (ts < ts_eventlogstart)
                         {
@@ -962,7 +962,7 @@ namespace Telririx.Unit.Shell
 
             if (summary != null)
             {
-                CultureInfo usEnUS = CultureInfo.InvariantCulture;
+                CultureInfo invariant = CultureInfo.InvariantCulture;
 
                 DateTime now = DateTime.UtcNow;
                 DateTime limit = now.AddDays(-90);
@@ -977,7 +977,7 @@ namespace Telririx.Unit.Shell
                         DateTime ts;
 
                         // Need to read first
-                        if (DateTime.TryParseExact(elist[0].timestamp, "o", usEnUS, DateTimeStyles.AdjustToUniversal, out ts))
+                        if (DateTime.TryParseExact(elist[0].timestamp, "o", invariant, DateTimeStyles.AdjustToUniversal, out ts))
                         {
                             if (ts > limit)
                             {
