@@ -176,7 +176,10 @@ namespace Telririx.Tests
             Assert.Equal(before + 1, board.Dispensed.Count);
             Assert.Contains("note 1000 paid from recycler", StandIn.Log());
 
-            // Two notes are asked for in one Dispense, and both are paid.
+            // Emptied to the cashbox, the recycler takes two notes; both are paid in one Dispense.
+            DispenseResult dump = board.IO.Dispense(new DispenseArgs { Dispenser = board.NoteRecycler, Data = 9999 });
+            Assert.True(dump.Success, dump.ResultText);
+            before = board.Dispensed.Count;
             int mark = StandIn.Log().Length;
             StandIn.Feed("note 1000");
             StandIn.Feed("note 1000");
@@ -186,7 +189,7 @@ namespace Telririx.Tests
             result = board.IO.Dispense(new DispenseArgs { Dispenser = board.NoteRecycler, Data = 2000 });
 
             Assert.True(result.Success, result.ResultText);
-            Assert.Equal(before + 3, board.Dispensed.Count);
+            Assert.Equal(before + 2, board.Dispensed.Count);
             Assert.Equal(2, Regex.Matches(StandIn.Log().Substring(mark), "note 1000 paid from recycler").Count);
         }
 
