@@ -47,6 +47,13 @@ namespace Telririx.Unit.Devices
 			}
 		}
 		public event DeviceStatusChangedHandler DeviceStatusChanged;
+		/// <summary>
+		/// Fatal, Stopping or Stopped: no pump will end a payout that a caller waits for.
+		/// </summary>
+		protected bool IsStoppedOrFatal()
+		{
+			return Status == DeviceStatus.Fatal || Status == DeviceStatus.Stopping || Status == DeviceStatus.Stopped;
+		}
 
 		//
 		// Properties

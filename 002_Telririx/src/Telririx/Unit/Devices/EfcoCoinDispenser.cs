@@ -511,7 +511,7 @@ namespace Telririx.Unit.Devices
 
                 int dispenseStarted = Environment.TickCount;
 
-                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped)
+                while (paying && !this.IsStoppedOrFatal())
                 {
                     System.Threading.Thread.Sleep(100);
                 }

@@ -311,7 +311,7 @@ namespace Telririx.Unit.Devices
                 do
                 {
                     System.Threading.Thread.Sleep(100);
-                } while (paying && Status != DeviceStatus.Fatal && Status != DeviceStatus.Stopping && Status != DeviceStatus.Stopped);
+                } while (paying && !IsStoppedOrFatal());
 
                 if (paying)
                 {

@@ -323,7 +323,7 @@ namespace Telririx.Unit.Devices
             {
                 System.Threading.Thread.Sleep(100);
             }
-            while (dispensing && Status != DeviceStatus.Fatal && Status != DeviceStatus.Stopping && Status != DeviceStatus.Stopped);
+            while (dispensing && !IsStoppedOrFatal());
             if (dispensing)
             {
                 throw new Exception("Device stopped");

@@ -358,7 +358,7 @@ namespace Telririx.Unit.Devices
                 // the device goes Fatal or is stopped.
                 do
                     System.Threading.Thread.Sleep(100);
-                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped);
+                while (paying && !this.IsStoppedOrFatal());
 
                 dispenseResult.Empty = empty;
 

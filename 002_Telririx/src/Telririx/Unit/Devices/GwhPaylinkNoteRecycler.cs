@@ -286,7 +286,7 @@ namespace Telririx.Unit.Devices
                 {
                     System.Threading.Thread.Sleep(100);                    
                 }
-                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped);
+                while (paying && !this.IsStoppedOrFatal());
 
                 logger.Write(string.Format("Dropping out of loop: paying {0}, paid {1}", paying, paid));
 

@@ -1423,7 +1423,7 @@ namespace Telririx.Unit.Devices
                 int t1 = Environment.TickCount;
 
                 // wait
-                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped)
+                while (paying && !this.IsStoppedOrFatal())
                 {
                     Thread.Sleep(100);
                 }

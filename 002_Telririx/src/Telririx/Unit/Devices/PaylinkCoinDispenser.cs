@@ -444,7 +444,7 @@ namespace Telririx.Unit.Devices
                 {
                     Thread.Sleep(100);
                 }
-                while (this.paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped);
+                while (this.paying && !this.IsStoppedOrFatal());
 
                 result.Empty = this.empty;
 

@@ -248,7 +248,7 @@ namespace Telririx.Unit.Devices
                 // Blocks the calling thread until the pump clears the flag or the device goes Fatal
                 // or is stopped, so Pump must run on another thread or this never returns. There is
                 // no timeout.
-                while (paying && this.Status != DeviceStatus.Fatal && this.Status != DeviceStatus.Stopping && this.Status != DeviceStatus.Stopped)
+                while (paying && !this.IsStoppedOrFatal())
                 {
 
                     System.Threading.Thread.Sleep(100);
