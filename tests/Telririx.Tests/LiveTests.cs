@@ -66,15 +66,17 @@ namespace Telririx.Tests
         public void ACoinAndANoteBecomeCreditTheGameShowsAndTheNotesChangeIsPaid()
         {
             FillHopper(10);
+            // Two coins within one poll of the acceptor: the board reports them as one rise of 70.
             StandIn.Feed("coin 50");
-            StandIn.WaitFor(() => Since().Contains("credit=50&"));
+            StandIn.Feed("coin 20");
+            StandIn.WaitFor(() => Since().Contains("credit=70&"));
             StandIn.Feed("note 1000");
-            StandIn.WaitFor(() => Since().Contains("credit=550&"));
+            StandIn.WaitFor(() => Since().Contains("credit=570&"));
             StandIn.WaitFor(() => shell.Core.Blackbox.GetChange(Term.Long) == 500);
 
             Assert.Equal(5, Count("efco: hopper 0 paid a coin"));
-            Assert.Equal(550, shell.Core.Wallet.GetWalletState().Credit);
-            Assert.Equal(50, shell.Core.Blackbox.GetCashIn(Term.Long));
+            Assert.Equal(570, shell.Core.Wallet.GetWalletState().Credit);
+            Assert.Equal(70, shell.Core.Blackbox.GetCashIn(Term.Long));
             Assert.Equal(1000, shell.Core.Blackbox.GetNoteIn(Term.Long));
         }
 

@@ -308,24 +308,26 @@ namespace Telririx.Unit.Devices
                             try
                             {
                                 // Each pass compares one total, so two coins within a 500 ms poll
-                                // show up as one summed value, for example 50+20=70, which matches
-                                // an item only if some item is worth 70.
+                                // show up as one summed value, for example 50+20=70. A pass takes
+                                // the largest item that the rise holds, and leaves the rest of it
+                                // to the next pass.
                                 if (efcoParent.TotalCoinIn > totalCoinIn)
                                 {
                                     int value = efcoParent.TotalCoinIn - totalCoinIn;
-                                    totalCoinIn = efcoParent.TotalCoinIn;
                                     LogMessage(MessageSource.EfcoCoinAcceptor, String.Format("Coin In: {0}", value));
                                     item = null;
                                     foreach (AcceptorItem i in this.AcceptorItems)
                                     {
-                                        // The first item with the same value wins, so items
+                                        // The first item with the largest value wins, so items
                                         // sharing a value cannot be told apart.
-                                        if (i.Value == value)
+                                        if (i.Value <= value && (item == null || i.Value > item.Value))
                                         {
                                             item = i as AcceptorItem;
-                                            break;
                                         }
                                     }
+                                    if (item != null)
+                                        value = item.Value;
+                                    totalCoinIn += value;
 
                                     if (item != null)
                                     {
@@ -363,9 +365,8 @@ namespace Telririx.Unit.Devices
                                         {
                                             ItemAcceptedArgs args = new ItemAcceptedArgs(this, item.Id);
                                             args.Type = item.Type;
-                                            // Value is the measured total increase, not
-                                            // item.Value, though the two are equal whenever an
-                                            // item was matched.
+                                            // Value is the part of the rise that this pass
+                                            // took, the matched item's value.
                                             args.Value = value;
                                             args.Path = path;
                                             ItemAccepted(this, args);
