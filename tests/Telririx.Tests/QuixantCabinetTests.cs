@@ -201,6 +201,11 @@ namespace Telririx.Tests
                 Assert.Equal(held - 1, recycler.GetNumItems(2));
                 Assert.Equal(accepted + 1, quixant.Accepted.Count);
                 Assert.Contains("nv11: note 1000 paid from recycler", StandIn.Log());
+
+                // Emptied to the cashbox, the recycler pays no note: a payout that falls short fails.
+                DispenseResult dump = quixant.IO.Dispense(new DispenseArgs { Dispenser = recycler, itemId = 2, Data = 9999 });
+                Assert.True(dump.Success, dump.ResultText);
+                Assert.False(quixant.IO.Dispense(new DispenseArgs { Dispenser = recycler, itemId = 2, Data = 1000 }).Success);
             }
             finally
             {

@@ -1207,9 +1207,9 @@ namespace Telririx.Unit.Devices
                                 if (remaincnt != 0)
                                     break;
                                                                 
-                                // For a dump, paid takes itemstopay once no notes remain, so
-                                // Dispense reports the completed dump as done.
-                                this.paid = this.itemstopay;
+                                // For a dump, paid takes the number of stored notes the unit
+                                // reports rather than counting events one by one.
+                                this.paid = storedcnt;
 
                                 DispenserItem item = null;
                                 foreach (DispenserItem i in this.DispenserItems)
@@ -1433,7 +1433,8 @@ namespace Telririx.Unit.Devices
 
                 dispenseResult.Empty = empty;
 
-                if (num == 9999)
+                // A dump succeeds once it ends; a payout only when every note asked for was paid.
+                if (num != 9999)
                 {
 
                     if (this.paid != num)
