@@ -147,6 +147,21 @@ namespace Telririx.Tests
             }
         }
 
+        [Fact]
+        public void TheEventLogSummaryAddsTheCreditAddedSinceTheLastSummary()
+        {
+            using (ShellRun shell = new ShellRun(ShellRun.NewInstall()))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                shell.Core.Wallet.AddCredit(500);
+                shell.Core.CoreEventLog.Summarize();
+                shell.Core.Wallet.AddCredit(300);
+
+                CoreEventLog.Summary summary = shell.Core.CoreEventLog.Summarize();
+                Assert.Equal(800, summary.EverSummary.Hashtable.Values.Cast<CoreEventLog.ContentPerformanceItem>().Sum(u => u.cadd + u.badd));
+            }
+        }
+
         /// <summary>
         /// The newest copy is corrupt and the slot before it empty: an older copy is loaded.
         /// </summary>

@@ -838,6 +838,8 @@ namespace Telririx.Unit.Shell
                         if (ps != null)
                         {
                             summary = ps;
+                            // The usage after it is counted into this summary.
+                            appStats = summary.EverSummary.Hashtable;
                             // Finding a later summary resets the range start to that summary's
                             // From. It also clears nothingNew, so only usage after it causes a
                             // save.
