@@ -144,6 +144,8 @@ namespace Telririx.Unit.Servers
       catch (SocketException se)
       {
         Debugger.Log(0, "1", se.Message);
+        // A client lost during its accept leaves the server listening for the next one.
+        this.m_mainSocket.BeginAccept(new AsyncCallback(this.OnClientConnect), null);
       }
     }
 
