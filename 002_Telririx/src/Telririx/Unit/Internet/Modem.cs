@@ -45,7 +45,8 @@ namespace Telririx.Unit.Internet
         }
 
         /// <summary>
-        /// Raised once the time is up, whether or not a reply came.
+        /// Raised once the time is up, whether or not a reply came, or at once when the port
+        /// cannot be opened.
         /// </summary>
         void RaiseCommandFinished()
         {
@@ -136,9 +137,13 @@ namespace Telririx.Unit.Internet
 
                 // Allow the device 500ms to respond, then close
                 CommandTimer.Interval = 500;
-                // A failed Open means the timer never starts, so CommandFinished never fires and
-                // GsmModem keeps this Modem.
                 CommandTimer.Start();
+            }
+            else
+            {
+                // A port that cannot be opened ends the request at once, so GsmModem lets go of
+                // this Modem and asks again later.
+                RaiseCommandFinished();
             }
         }
     }
