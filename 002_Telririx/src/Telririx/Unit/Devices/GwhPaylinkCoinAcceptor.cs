@@ -203,6 +203,10 @@ namespace Telririx.Unit.Devices
                                         new CoinChannel() { itemId = 100, count = 0, enable = -1, enableRequired = 0},
                                         new CoinChannel() { itemId = 200, count = 0, enable = -1, enableRequired = 0},
                                     };
+                                // Counting starts from the board's counts now, so coins it counted
+                                // before this start are not reported again.
+                                foreach (CoinChannel coinChannel in coinChannels)
+                                    coinChannel.count = ((GwhPaylink)ParentDevice).GetAcceptorItemCount(coinChannel.itemId);
                                 
                                 UpdateStatus(DeviceStatus.Opened, string.Empty);
                                 nextTick = Environment.TickCount;

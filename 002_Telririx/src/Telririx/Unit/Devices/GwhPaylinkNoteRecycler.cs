@@ -424,6 +424,10 @@ namespace Telririx.Unit.Devices
 								coinChannels[2].count = 0;
 								coinChannels[2].enable = -1;
 								coinChannels[2].enableRequired = 0;
+								// Counting starts from the board's counts now, so notes it counted
+								// before this start are not reported again.
+								foreach (CoinChannel coinChannel in coinChannels)
+									coinChannel.count = ((GwhPaylink)ParentDevice).GetAcceptorItemCount(coinChannel.itemId);
 								UpdateStatus(DeviceStatus.Opened, string.Empty);
 								nextTick = System.Environment.TickCount;
 							}
