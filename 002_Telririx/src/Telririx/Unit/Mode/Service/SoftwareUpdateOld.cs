@@ -135,6 +135,7 @@ namespace Telririx.Unit.Mode.Service
 
                 case Stage.NoUpdatesFound:
                 case Stage.NoAppropriateUpdatesFound:
+                case Stage.DownloadFailed:
                     this.stage = Stage.LookingForUpdates;
                     this.DoStage();
                     break;
@@ -149,7 +150,6 @@ namespace Telririx.Unit.Mode.Service
                     break;
 
                 case Stage.Processing:
-                case Stage.DownloadFailed:
                 case Stage.Install:
                     break;
             }
@@ -348,7 +348,6 @@ namespace Telririx.Unit.Mode.Service
                         
                         Telririx.Unit.Library.Edd updateEdd = new Telririx.Unit.Library.Edd();
                         updateEdd.LoadFromFile(_patchFileName);
-                        File.Delete(_patchFileName);
 
                         Telririx.Unit.Library.EditionID editionID = new Telririx.Unit.Library.EditionID(updateEdd.EditionID);
 
@@ -364,8 +363,10 @@ namespace Telririx.Unit.Mode.Service
                             updateArchive = filename;
                             updateRBS = updateEdd.RemoteBits;
                             _piecesExe = updateEdd.RemotePieces;
+                            // The patch file is kept for the installer, which Install hands it to.
                             break;
                         }
+                        File.Delete(_patchFileName);
 
                     }
                     catch (Exception ex)
