@@ -814,10 +814,11 @@ namespace Telririx.Unit.Shell
             {
                 this._core.CreateCoreException("HeartbeatCompleted", ex);
             }
-            // The completion flags are set after the try block, so they are set even when handling
-            // throws. Otherwise the heartbeat thread would wait forever and no further heartbeats
-            // would be sent.
-            this.anyHeartbeatProcessed = true;
+            // A heartbeat counts as processed only once the server has answered it, so the clock
+            // is set from the first good one. The completion flag below is set after the try
+            // block, so it is set even when handling throws. Otherwise the heartbeat thread would
+            // wait forever and no further heartbeats would be sent.
+            if (Status == "OK") this.anyHeartbeatProcessed = true;
 
             // finished must be set before the event is signalled. The waiting loop checks finished
             // when it wakes.
