@@ -111,6 +111,7 @@ namespace Epic950Tester
 
             // Send the validation number using UTF-8 encoding
             int result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.ValidationNumber.Length + 3);
+            bool sent = result == 1;
             logTextBox.Text += String.Format("Send Validation Number Result: {0}", result) + Environment.NewLine;
 
             // The buffer is reused without clearing; only the first Length+3 bytes are sent, so
@@ -118,36 +119,43 @@ namespace Epic950Tester
             sendBuffer[2] = 0x02;
             encoding.GetBytes(cashoutVoucher.EstablishmentName, 0, cashoutVoucher.EstablishmentName.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.EstablishmentName.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Establishment Name Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x03;
             encoding.GetBytes(cashoutVoucher.StreetAddress, 0, cashoutVoucher.StreetAddress.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.StreetAddress.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Street Address Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x04;
             encoding.GetBytes(cashoutVoucher.City, 0, cashoutVoucher.City.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.City.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send City Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x05;
             encoding.GetBytes(cashoutVoucher.Date, 0, cashoutVoucher.Date.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.Date.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Date Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x06;
             encoding.GetBytes(cashoutVoucher.Time, 0, cashoutVoucher.Time.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.Time.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Time Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x07;
             encoding.GetBytes(cashoutVoucher.VoucherNumber, 0, cashoutVoucher.VoucherNumber.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.VoucherNumber.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Voucher Number Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x08;
             encoding.GetBytes(cashoutVoucher.AlphabeticAmount, 0, cashoutVoucher.AlphabeticAmount.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.AlphabeticAmount.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Alphabetic Amount Result: {0}", result) + Environment.NewLine;
 
             // Field numbers skip 0x09; the sequence goes 0x08 then 0x0A.
@@ -157,21 +165,25 @@ namespace Epic950Tester
             // NumericAmount (the "X" in "X0.00\r") is only a placeholder that becomes 0xA3.
             sendBuffer[3] = 0xA3; // £
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.NumericAmount.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Numeric Amount Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x0B;
             encoding.GetBytes(cashoutVoucher.Expiration, 0, cashoutVoucher.Expiration.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.Expiration.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Expiration Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x0C;
             encoding.GetBytes(cashoutVoucher.MachineNumber, 0, cashoutVoucher.MachineNumber.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.MachineNumber.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send Machine Number Result: {0}", result) + Environment.NewLine;
 
             sendBuffer[2] = 0x0D;
             encoding.GetBytes(cashoutVoucher.BarcodeNumber, 0, cashoutVoucher.BarcodeNumber.Length, sendBuffer, 3);
             result = posPrinter.SendDataArr(sendBuffer, cashoutVoucher.BarcodeNumber.Length + 3);
+            sent &= result == 1;
             logTextBox.Text += String.Format("Send First Barcode Number Result: {0}", result) + Environment.NewLine;
 
             // Hexadecimal command for execute template
@@ -182,6 +194,7 @@ namespace Epic950Tester
 
             // Sent only after all field frames, so the template runs with the values just loaded.
             result = posPrinter.SendString(hexStr2, hexStr2.Length);
+            sent &= result == 1;
             logTextBox.Text += String.Format("ExecuteTemplate Result: {0}", result) + Environment.NewLine;
 
             // Read response (timeout of 200ms)
@@ -189,8 +202,8 @@ namespace Epic950Tester
 
             logTextBox.AppendText(status);
 
-            // Always returns 1, whatever the individual send results were.
-            return 1;
+            // Returns 1 only when the printer took every field and the execute command.
+            return sent ? 1 : 0;
         }
 
         private void executeTemplateButton_Click(object sender, EventArgs e)
