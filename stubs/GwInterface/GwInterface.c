@@ -237,12 +237,14 @@ EXPORT int32_t _OpenMHE(void)
     return 0;
 }
 
-/* The firmware version as a number (major * 256 + minor); the two string arguments are the
- * caller's and are left as they are. */
-EXPORT int32_t _FirmwareVersion(const char *compileDate, const char *compileTime)
+/* The firmware version as a number (major * 256 + minor); the firmware's compile date and time
+ * (this stand-in's own) are written to the caller's two buffers. */
+EXPORT int32_t _FirmwareVersion(char *compileDate, char *compileTime)
 {
-    (void)compileDate;
-    (void)compileTime;
+    if (compileDate)
+        strcpy(compileDate, __DATE__);
+    if (compileTime)
+        strcpy(compileTime, __TIME__);
     return 0x0100;
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace Telririx.Unit.Devices
 {
@@ -21,7 +22,7 @@ namespace Telririx.Unit.Devices
         [DllImport("GwInterface.dll", EntryPoint = "_OpenMHE")]
         public static extern int OpenMHE();
         [DllImport("GwInterface.dll", EntryPoint = "_FirmwareVersion")]
-        public static extern int FirmwareVersion(string compileDate, string complileTime);
+        public static extern int FirmwareVersion(StringBuilder compileDate, StringBuilder complileTime);
         [DllImport("GwInterface.dll", EntryPoint = "_EnableInterface")]
         public static extern void EnableInterface();
         [DllImport("GwInterface.dll", EntryPoint = "_DisableInterface")]
