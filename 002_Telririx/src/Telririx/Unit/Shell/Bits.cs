@@ -16,7 +16,7 @@ namespace Telririx.Unit.Shell
         public bool Mount()
         {
             bool ret = false;
-            string password = "yourpassword";
+            string password = System.Configuration.ConfigurationSettings.AppSettings["BitsPassword"];
             string driveName = "Y";
 
             processSignal = new System.Threading.ManualResetEvent(false);
