@@ -298,7 +298,7 @@ namespace Telririx.Unit.Mode.Service
                         EnterModule(typeof(ChangeSettings), target);
                         break;
                     case ModuleMode.ConfigureCabinet:
-                        EnterModule(typeof(ConfigureCashless), target);
+                        EnterModule(typeof(ChangeSettings), "Cabinet");
                         break;
                     case ModuleMode.ChangePin:
                         EnterModule(typeof(ChangePin), target);
