@@ -159,6 +159,23 @@ namespace Telririx.Tests
 
                 CoreEventLog.Summary summary = shell.Core.CoreEventLog.Summarize();
                 Assert.Equal(800, summary.EverSummary.Hashtable.Values.Cast<CoreEventLog.ContentPerformanceItem>().Sum(u => u.cadd + u.badd));
+
+                // A file archived as Archive does (.evt to .arc) stays in the index, with none of its rows.
+                string events = Path.Combine(shell.Core.Paths.ShellVarsRoot, "events");
+                foreach (string file in Directory.GetFiles(events, "*.evt"))
+                    File.Move(file, Path.ChangeExtension(file, ".arc"));
+                Assert.NotNull(shell.Core.CoreEventLog.Summarize());
+            }
+        }
+
+        [Fact]
+        public void AnEventMessageOfTwoLinesIsLoggedAsOneRow()
+        {
+            using (ShellRun shell = new ShellRun(ShellRun.NewInstall()))
+            {
+                shell.WaitForMode(ModeSetting.LIVE);
+                shell.Core.CreateCoreException("Test", new ArgumentNullException("pin"));
+                Assert.Contains("pin", shell.Core.CoreEventLog.GetEventsForErrorLog(1).Single().data);
             }
         }
 

@@ -191,6 +191,17 @@ namespace Telririx.Tests
             Assert.True(result.Success, result.ResultText);
             Assert.Equal(before + 2, board.Dispensed.Count);
             Assert.Equal(2, Regex.Matches(StandIn.Log().Substring(mark), "note 1000 paid from recycler").Count);
+
+            // Asked for two notes while it holds one: it pays that one and runs empty.
+            mark = StandIn.Log().Length;
+            StandIn.Feed("note 1000");
+            StandIn.WaitFor(() => StandIn.Log().Substring(mark).Contains("note 1000 stacked to recycler"));
+            Thread.Sleep(1500);
+
+            result = board.IO.Dispense(new DispenseArgs { Dispenser = board.NoteRecycler, Data = 2000 });
+
+            Assert.False(result.Success, result.ResultText);
+            Assert.True(result.Empty);
         }
 
         [Fact]

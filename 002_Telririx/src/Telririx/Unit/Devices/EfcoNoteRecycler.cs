@@ -337,7 +337,7 @@ namespace Telririx.Unit.Devices
                 }
                 else
                 {
-                    result.Success = !payoutUnavailable; 
+                    result.Success = !payoutUnavailable && paid == itemsToPay;
                     result.ResultText = string.Format("Paid {0} items", paid);
                 }
             }

@@ -331,7 +331,7 @@ namespace Telririx.Unit.Devices
 		
             //Return a result
             result.Empty = empty;
-            result.Success = !payoutUnavailable;
+            result.Success = !payoutUnavailable && (dumping || totalValuePaid == totalValueToPay);
             result.ResultText = "Paid " + totalValuePaid;
             }
             catch (Exception ex)
@@ -1051,17 +1051,17 @@ namespace Telririx.Unit.Devices
                                     //Raise the event
                                     if (ItemDispensed != null)
                                     {
-					    // First an exact match on a single note value is tried. Failing that, the
-					    // first item whose value is at least the delta is used, so the result
-					    // depends on the order of DispenserItems. A delta above every value is
-					    // logged and dropped, but it has already been added to totalValuePaid.
+					    // Each pass takes the largest note value that the rest of the delta holds,
+					    // so notes paid between two polls raise one event each. Failing that, the
+					    // first item whose value is at least the rest is used.
+					    while (deltaPaid > 0)
+					    {
 					    DispenserItem acceptorItem = null;
 						    foreach (DispenserItem item in DispenserItems)
 						    {
-							    if (deltaPaid == item.Value)
+							    if (item.Value <= deltaPaid && (acceptorItem == null || item.Value > acceptorItem.Value))
 							    {
 								    acceptorItem = item;
-								    break;
 							    }
 						    }
 
@@ -1080,6 +1080,7 @@ namespace Telririx.Unit.Devices
                                             if (acceptorItem == null)
                                             {
                                                 LogMessage(MessageSource.EfcoNoteRecycler, "Illegal deltaPaid value " + deltaPaid + " ... ignored");
+                                                break;
                                             }
                                             else
 					    {
@@ -1088,11 +1089,13 @@ namespace Telririx.Unit.Devices
 
                                                 //Create args for the event
                                                 ItemDispensedArgs args = new ItemDispensedArgs(this, acceptorItem.Id);
-                                                args.Value = deltaPaid;
+                                                args.Value = Math.Min(deltaPaid, acceptorItem.Value);
 
                                                 //Raise the event
                                                 LogMessage(MessageSource.EfcoNoteRecycler, "Calling ItemDispensed - id: " + acceptorItem.Id + ", value: " + args.Value);
                                                 ItemDispensed(this, args);
+                                                deltaPaid -= acceptorItem.Value;
+					    }
 					    }
                                     }
                                 }

@@ -956,10 +956,9 @@ namespace Telririx.Unit.Devices
 
             GptLib.GPT_GMI_STATUS status = GptLib.GPT_GMI_STATUS.GPT_GMI_STATUS_SECURE_STORAGE_FAILED;
 
-            // Store the item (write to file).
-            WriteSecureStoreItem16(secureStoreItem16);
-
-            status = GptLib.GPT_GMI_STATUS.GPT_GMI_STATUS_SUCCESS;
+            // Store the item (write to file); a failed write is reported as such.
+            if (WriteSecureStoreItem16(secureStoreItem16))
+                status = GptLib.GPT_GMI_STATUS.GPT_GMI_STATUS_SUCCESS;
 
             result = GptLib.gmReportGptSecureStorage16Request(secureStoreItem16.ItemIdentifier, status, ref gptSystemStatus.PendingRequestType);
             if (result != GptLib.GPT_GMI_STATUS.GPT_GMI_STATUS_SUCCESS)
@@ -1146,7 +1145,7 @@ namespace Telririx.Unit.Devices
         {
         }
 
-        private void WriteSecureStoreItem16(GptLib.SecureStoreItem16 secureStoreItem16)
+        private bool WriteSecureStoreItem16(GptLib.SecureStoreItem16 secureStoreItem16)
         {
             // Each item lives in its own file named after its identifier under VarsRoot;
             // identifier 7 is stored as 7.nvr. The file holds the identifier as a 4-byte integer
@@ -1161,10 +1160,12 @@ namespace Telririx.Unit.Devices
                     writer.Write(secureStoreItem16.ItemIdentifier);
                     writer.Write(secureStoreItem16.ItemBuffer);
                 }
+                return true;
             }
             catch (Exception)
             {
                 LogMessage(MessageSource.Gpt, "Failed to save key " + fileName);
+                return false;
             }
         }
 

@@ -795,7 +795,8 @@ namespace Telririx.Unit.Devices
                                         // This is just for state on startup
                                         // We assume rc_num_bills_in_recycler is correct otherwise
                                         rc_num_bills_in_recycler = (int)ncurrent;
-                                        DispenserItems[0].ItemStore.NumItems = rc_num_bills_in_recycler;
+                                        if (DispenserItems[0].ItemStore != null)
+                                            DispenserItems[0].ItemStore.NumItems = rc_num_bills_in_recycler;
                                     }
 
                                 }

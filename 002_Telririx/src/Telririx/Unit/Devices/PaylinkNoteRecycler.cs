@@ -480,9 +480,8 @@ namespace Telririx.Unit.Devices
                                                 rc_max_bills_in_recycler = 0;
                                             int numInRecycler = paylink.GetDispenserCoinCount(this.dispenserIndex);
                                             rc_num_bills_in_recycler = numInRecycler;
-                                            // ItemStore is assumed non-null here although the line
-                                            // above allows it to be null.
-                                            DispenserItems[0].ItemStore.NumItems = rc_num_bills_in_recycler;
+                                            if (DispenserItems[0].ItemStore != null)
+                                                DispenserItems[0].ItemStore.NumItems = rc_num_bills_in_recycler;
                                         }
                                     }
                                 }

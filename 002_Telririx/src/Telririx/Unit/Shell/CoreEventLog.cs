@@ -545,7 +545,8 @@ namespace Telririx.Unit.Shell
                 sb.Append(FieldDelimiter);
                 sb.Append(coreEvent.Source);
                 sb.Append(FieldDelimiter);
-                sb.Append(coreEvent.Message);
+                // A tab or line break would split the row, so each is written as a space.
+                sb.Append(coreEvent.Message?.Replace("\r\n", " ").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '));
 
                 rv = Add(sb.ToString());
 
@@ -811,9 +812,9 @@ namespace Telririx.Unit.Shell
                 CoreEventLogFileInfo efi = listLogFileInfo[ix];
                 List<CoreEventLogItem> elist = ReadEventsFromFile(efi.fileName);
 
-                // The inner loop is bounded by efi.rows, the index count, not by elist.Count.
-                // After compaction, or when a file was read partly, these two can differ.
-                for (int ixe = (ix == startIx ? startRow : 0); ixe < efi.rows; ixe++)
+                // The inner loop is bounded by the rows read, not by efi.rows, the index count:
+                // a file archived or read partly holds fewer rows than the index says.
+                for (int ixe = (ix == startIx ? startRow : 0); ixe < elist.Count; ixe++)
                 {
                     CoreEventLogItem ei = elist[ixe];
 

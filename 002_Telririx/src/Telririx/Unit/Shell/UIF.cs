@@ -443,9 +443,10 @@ namespace Telririx.Unit.Shell
             }
             catch (Exception ex)
             {
-                // On any failure, the exception message is appended after whatever part of the
-                // System section was already written.
-                sys.AppendFormat("<System><Exception>{0}</Exception></System>", ex.Message);
+                // On any failure, the part of the System section already written, which may
+                // leave elements open, is replaced by the exception message.
+                sys.Length = 0;
+                sys.AppendFormat("<System><Exception>{0}</Exception></System>", XmlHelper.XmlString(ex.Message, false));
             }
 
             _HeartbeatRequest += "<Shell>";
@@ -559,10 +560,13 @@ namespace Telririx.Unit.Shell
 
 
                             ///Heartbeat Operation
-                            _core.Blackbox.LastHeartbeatUTC = DateTime.UtcNow;
-                            // The time of the last good heartbeat is saved right away, so it
-                            // outlives a restart.
-                            _core.Blackbox.Save();
+                            if (_core.Blackbox != null)
+                            {
+                                _core.Blackbox.LastHeartbeatUTC = DateTime.UtcNow;
+                                // The time of the last good heartbeat is saved right away, so it
+                                // outlives a restart.
+                                _core.Blackbox.Save();
+                            }
 
                             // SECTION - LastEventID
                             object objEventId = GetObjectFromXmlNode(hbNode, "LastEventID", typeof(Int64));
